@@ -151,7 +151,7 @@ public static class DiagnosticTrace {
 					if (type?.FullName == null || !type.FullName.StartsWith("GALREDOR.", StringComparison.Ordinal))
 						continue;
 					var symbol = $"{type.FullName}.{method!.Name}";
-					if (symbol.Length <= 180 && Regex.IsMatch(symbol, @"\AJG78\.OPS\.[A-Za-z0-9_.<>`+]+\z"))
+					if (symbol.Length <= 180 && Regex.IsMatch(symbol, @"\AGALREDOR\.[A-Za-z0-9_.<>`+]+\z"))
 						record.Frames.Add(symbol);
 					// At most twelve frames per record.
 					if (record.Frames.Count == 12) break;

@@ -112,7 +112,7 @@ public static class DiagnosticRules
  {
   // 253402300799 is the last second of year 9999 in Unix seconds, the upper limit for timestamps
   // here; a null HttpStatus passes, otherwise it must lie in 100 to 599.
-  if(e!=null&&e.Schema==1&&Match(e.Id,@"\A[a-f0-9]{32}\z",32)&&Match(e.OperationId,@"\A[a-f0-9]{32}\z",32)&&0<=e.Utc&&253402300799>=e.Utc&&Enum.IsDefined(typeof(DiagnosticLevel),e.Level)&&Enum.IsDefined(typeof(DiagnosticWorkflow),e.Workflow)&&Enum.IsDefined(typeof(DiagnosticAction),e.Action)&&Enum.IsDefined(typeof(DiagnosticFailure),e.Failure)&&!(e.HttpStatus<100&&e.HttpStatus!=null)&&!(e.HttpStatus>599&&e.HttpStatus!=null)&&e.Frames!=null&&e.Frames.Count<=12&&!e.Frames.Any(f=>!Match(f,@"\AJG78\.OPS\.[A-Za-z0-9_.<>`+]+\z",180)))Context(e.Context);
+  if(e!=null&&e.Schema==1&&Match(e.Id,@"\A[a-f0-9]{32}\z",32)&&Match(e.OperationId,@"\A[a-f0-9]{32}\z",32)&&0<=e.Utc&&253402300799>=e.Utc&&Enum.IsDefined(typeof(DiagnosticLevel),e.Level)&&Enum.IsDefined(typeof(DiagnosticWorkflow),e.Workflow)&&Enum.IsDefined(typeof(DiagnosticAction),e.Action)&&Enum.IsDefined(typeof(DiagnosticFailure),e.Failure)&&!(e.HttpStatus<100&&e.HttpStatus!=null)&&!(e.HttpStatus>599&&e.HttpStatus!=null)&&e.Frames!=null&&e.Frames.Count<=12&&!e.Frames.Any(f=>!Match(f,@"\AGALREDOR\.[A-Za-z0-9_.<>`+]+\z",180)))Context(e.Context);
   else throw new InvalidDataException("Invalid diagnostic event");
   // The size limit is checked on the encoded form after all field checks, so an oversize but valid
   // record still fails.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 using System.Text.RegularExpressions;

@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 namespace GALREDOR.Backup;

@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using GALREDOR.Backup;
 using GALREDOR.Backup.Format;
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using GALREDOR.Admin;
 using GALREDOR.Protocol;
 using System.IO.Compression;

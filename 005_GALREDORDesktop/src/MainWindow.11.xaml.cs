@@ -1,5 +1,5 @@
 using GALREDOR.Backup;
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 using System;

@@ -1,6 +1,6 @@
 using GALREDOR.Backup;
 using GALREDOR.Backup.Format;
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 using Microsoft.Win32;

@@ -3,7 +3,7 @@ using System.IO.Pipes;
 using System.Text.Json;
 using System.Windows;
 using GALREDOR.Admin;
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 using Microsoft.Data.Sqlite;

@@ -1,7 +1,7 @@
 using GALREDOR.Admin;
 using GALREDOR.Backup;
 using GALREDOR.Backup.Format;
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 using System;

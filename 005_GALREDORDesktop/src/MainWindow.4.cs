@@ -3,7 +3,7 @@ using GALREDOR.App;
 using GALREDOR.Backup;
 using GALREDOR.Backup.Format;
 using GALREDOR.Infrastructure;
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using GALREDOR.Presentation;
 using GALREDOR.Protocol;
 using System.ComponentModel;

@@ -18,7 +18,7 @@ using Convert = System.Convert;
 using System.Net.Http;
 using GALREDOR.Protocol;
 using GALREDOR.Infrastructure;
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using GALREDOR.Admin.Accounts;
 using GALREDOR.Admin.Authentication;
 

@@ -7,7 +7,7 @@ using GALREDOR.Backup;
 using GALREDOR.Desktop;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 

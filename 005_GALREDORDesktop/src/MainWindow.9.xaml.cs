@@ -15,7 +15,7 @@ using System.Windows.Controls;
 using System.ComponentModel;
 using GALREDOR.Backup;
 using GALREDOR.Backup.Format;
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 namespace GALREDOR.Desktop;

@@ -19,7 +19,7 @@ using GALREDOR.Backup;
 using GALREDOR.Bootstrap;
 using GALREDOR.Admin;
 using GALREDOR.Backup.Format;
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using GALREDOR.Hardware;
 using GALREDOR.Infrastructure;
 using GALREDOR.Presentation;

@@ -1,4 +1,4 @@
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 
 namespace GALREDOR.Infrastructure;

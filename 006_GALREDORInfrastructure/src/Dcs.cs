@@ -9,7 +9,7 @@ using System.Security.AccessControl;
 using System.Text;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Win32.SafeHandles;
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using Safe = GALREDOR.Infrastructure.SafePaths;
 using static GALREDOR.Protocol.Wire;
 

@@ -1,4 +1,4 @@
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using static GALREDOR.Protocol.Wire;
 
 namespace GALREDOR.Infrastructure;

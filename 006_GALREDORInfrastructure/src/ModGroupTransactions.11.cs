@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 
 namespace GALREDOR.Infrastructure;

@@ -13,7 +13,7 @@ using System.Security.Cryptography;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
-using GALREDOR.ClientTransport;
+using GALREDOR.Infrastructure;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 namespace GALREDOR.Admin
