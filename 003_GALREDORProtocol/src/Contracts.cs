@@ -192,6 +192,25 @@ public static class AdministrationRules
         }
     }
 
+    /// <summary>
+    /// False for loopback, private, shared (100.64/10), link-local, unspecified, multicast and
+    /// reserved ranges; IPv4-mapped IPv6 addresses are judged as IPv4.
+    /// </summary>
+    public static bool IsPublicAddress(System.Net.IPAddress address)
+    {
+        if (address.IsIPv4MappedToIPv6) address = address.MapToIPv4();
+        if (System.Net.IPAddress.IsLoopback(address)) return false;
+        if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+        {
+            var b = address.GetAddressBytes();
+            return !(b[0] is 0 or 10 or >= 224 || b[0] == 100 && (b[1] & 0xC0) == 64 || b[0] == 169 && b[1] == 254 ||
+                b[0] == 172 && (b[1] & 0xF0) == 16 || b[0] == 192 && b[1] == 168);
+        }
+        var v6 = address.GetAddressBytes();
+        return !(address.Equals(System.Net.IPAddress.IPv6None) || address.IsIPv6LinkLocal || address.IsIPv6SiteLocal ||
+            address.IsIPv6Multicast || (v6[0] & 0xFE) == 0xFC);
+    }
+
     public static void Status(ClientStatus? s, long now)
     {
         ContentWorkReport.Validate(s?.ContentWork);

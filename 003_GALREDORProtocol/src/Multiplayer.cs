@@ -158,6 +158,18 @@ public sealed class RolloutDevice
  public long? ContentRevision { get; set; }
  public bool Offline { get; set; }
  public ReportedRolloutProgress ReportedProgress { get; set; }
+ // App release state of the device, read by the rollout setup and content hints.
+ public bool Activating { get; set; }
+ public RolloutFailure? Blocker { get; set; }
+ public string Active { get; set; } = "";
+ public string ReleasePhase { get; set; } = "";
+ public bool UpdateBlocked { get; set; }
+ public RolloutFailure? Failure { get; set; }
+ public string Mode { get; set; } = "";
+}
+public sealed class RolloutFailure
+{
+ public string Code { get; set; } = "";
 }
 public sealed class ReportedRolloutProgress
 {

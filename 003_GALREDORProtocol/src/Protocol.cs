@@ -134,7 +134,7 @@ public static class DiagnosticRules
  {
   // Both arrays are indexed by the enum value, so their order must match DiagnosticWorkflow and
   // DiagnosticAction; Validate runs first so IsDefined guards the index.
-  var work=new[]{"Anwendung","Discord-Anmeldung","Mitgliedschaft","Serververbindung","Inhaltskatalog","Download","Veröffentlichung","Livery-Synchronisation","Mod-Synchronisation","Installation","Aktivierung","Dateizuordnung","Wiederherstellung","Verwaltung","Deinstallation","App-Update","Update-Rückstellung","DCS-Erkennung","Profilzuordnung","Diagnose"};
+  var work=new[]{"Anwendung","Discord-Anmeldung","Mitgliedschaft","Serververbindung","Inhaltskatalog","Download","Veröffentlichung","Livery-Synchronisation","Mod-Synchronisation","Installation","Aktivierung","Dateizuordnung","Wiederherstellung","Verwaltung","Deinstallation","App-Update","Update-Rückstellung","DCS-Erkennung","Profilzuordnung","Diagnose","Allgemein","HTTP-Antwort","Integrationsprüfung"};
   var action=new[]{"gestartet","abgeschlossen","fehlgeschlagen","abgebrochen","aufgeschoben","wiederhergestellt","Status geändert"};
   Validate(e);
   // Each known code is the base 0xA1780100 plus a failure value, as LeaseValidationException sets

@@ -24,6 +24,29 @@ public sealed class AttachedHardware
     public int DesktopHeight { get; set; }
     public bool VrAvailable { get; set; }
     /// <summary>
+    /// Plugin ids of the installed add-ons, as the plugins table of options.lua names them.
+    /// </summary>
+    public ISet<string> Applications { get; } = new HashSet<string>(StringComparer.Ordinal);
+    static readonly Regex Plugin = new(@"declare_plugin\s*\(\s*[""']([^""'\r\n]{1,128})[""']",
+        RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
+    /// <summary>
+    /// Adds the plugins declared in &lt;root&gt;/Mods/&lt;kind&gt;/&lt;name&gt;/entry.lua, the layout of
+    /// both a DCS installation and a Saved Games profile; a missing Mods folder adds nothing.
+    /// </summary>
+    internal void ReadPlugins(string root)
+    {
+        var mods = Path.Combine(root, "Mods");
+        if (!Directory.Exists(mods)) return;
+        foreach (var kind in Directory.EnumerateDirectories(mods).Take(64))
+            foreach (var module in Directory.EnumerateDirectories(kind).Take(4096))
+            {
+                var entry = Path.Combine(module, "entry.lua");
+                if (!File.Exists(entry) || new FileInfo(entry).Length > LuaData.MaxBytes) continue;
+                var m = Plugin.Match(File.ReadAllText(entry));
+                if (m.Success) Applications.Add(m.Groups[1].Value);
+            }
+    }
+    /// <summary>
     /// Only areas in the set contribute; an excluded area hashes as empty, zero or false, so
     /// hardware changes outside the chosen areas leave the fingerprint unchanged.
     /// </summary>
@@ -97,11 +120,11 @@ static class AttachedRestoreFilter
         mapping = map;
         // Round-tripping through the wire format yields a copy, so edits to the result and its
         // payloads leave the input document unchanged.
-        var result = Wire.Decode<BackupDocument>(Wire.Encode(document));
+        var result = BackupFormat.Decode<BackupDocument>(Wire.Encode(document));
         result.Area = null; result.Parts.Clear();
         foreach (BackupPayload source in document.Parts)
         {
-            BackupPayload payload = Wire.Decode<BackupPayload>(Wire.Encode(source));
+            BackupPayload payload = BackupFormat.Decode<BackupPayload>(Wire.Encode(source));
             if (payload.Path.IndexOf("/joystick/", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 Match m = Suffix.Match(Path.GetFileName(payload.Path));
@@ -127,7 +150,7 @@ static class AttachedRestoreFilter
                     // back, so a restore does not erase settings for hardware absent here.
                     string active = SafePaths.Resolve(profile, payload.Path);
                     if (File.Exists(active))
-                        using (FileStream stream = BackupFiles.Read(active, share: false))
+                        using (FileStream stream = BackupFiles.Read(active, exclusive: true))
                             foreach (KeyValuePair<string, LuaValue> field in
                                 LuaData.Parse(ConfigurationRestore.ReadForFilter(stream)).Value.Fields)
                                 if (!entries.ContainsKey(field.Key)) entries.Add(field.Key, field.Value);
@@ -178,7 +201,7 @@ static class AttachedRestoreFilter
                     // file with that name that fits the current desktop; "1camera" is always kept.
                     if (gf.TryGetValue("multiMonitorSetup", out LuaValue? layout) &&
                         layout.Scalar != "1camera" && !document.Parts.Any(layoutPart =>
-                            layoutPart.Category == BackupCategory.DisplayLayouts &&
+                            layoutPart.Category == BackupCategory.MonitorLayouts &&
                             Path.GetFileNameWithoutExtension(layoutPart.Path).Equals(
                                 layout.Scalar, StringComparison.OrdinalIgnoreCase) &&
                             LayoutFits(layoutPart, hardware)))
@@ -192,7 +215,7 @@ static class AttachedRestoreFilter
                     doc.Value.WithFields(fields).Canonical() + "\n");
             }
             // Layout parts are checked independently of the options part that references them.
-            if (payload.Category == BackupCategory.DisplayLayouts && !LayoutFits(payload, hardware))
+            if (payload.Category == BackupCategory.MonitorLayouts && !LayoutFits(payload, hardware))
             { skipped.Add("Bildschirmlayout: " + Path.GetFileName(payload.Path)); continue; }
             // The hash is recomputed because the content may have been rewritten above.
             payload.Hash = Wire.Hash(payload.Content); result.Parts.Add(payload);

@@ -4,6 +4,7 @@ using System.Text;
 using GALREDOR.Infrastructure;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
+using GALREDOR.Hardware;
 namespace GALREDOR.Backup;
 
 public sealed class BackupCoordinator
@@ -155,6 +156,120 @@ public sealed class BackupCoordinator
             await remote.FinishRestore(ticket,ct).ConfigureAwait(false);Access(ct);
             State.FinishingRestore=null;State.Fingerprint="";Store().Write("profile.state",State);Status="Vorherige Konfiguration wiederhergestellt.";
         }finally{lease?.Dispose();gate.Release();}
+    }
+    /// <summary>
+    /// The timed backup of the selected profile. The caller's binding must still be this
+    /// coordinator's: the same transport and a lease of the same owner and device that grants
+    /// backups. A default time means the coordinator's clock.
+    /// </summary>
+    public async Task Push(CancellationToken ct,DateTimeOffset now,DeviceLease lease,DeviceClient session,IBackupRemote transport,Func<bool>otherProfileBusy){
+        var current=session.CurrentLease(DateTimeOffset.UtcNow,false);
+        if(!ReferenceEquals(transport,remote)||lease is null||lease.Subject!=owner||lease.DeviceId!=device||current is null||current.Subject!=owner||current.DeviceId!=device||!Features.Allows(current,Features.BackupRecovery))throw new UnauthorizedAccessException();
+        // A content operation on another registered profile may be rewriting files there; the push
+        // waits and is retried.
+        if(otherProfileBusy())throw new LocalOperationBusyException();
+        await Run(ct,true,true,now==default?clock():now).ConfigureAwait(false);
+    }
+    /// <summary>
+    /// backup captures the whole profile, settings captures each enabled area on its own; entries
+    /// already queued are uploaded either way.
+    /// </summary>
+    public Task RunAreas(CancellationToken ct,bool backup,bool settings)=>Run(ct,backup,settings,clock());
+    async Task Run(CancellationToken ct,bool backup,bool settings,DateTimeOffset now){
+        await gate.WaitAsync(ct).ConfigureAwait(false);
+        IDisposable?lease=null;
+        try{
+            lease=Lease();Access(ct);
+            // A restore in flight is finished or recovered first; a backup now would save a
+            // half-restored profile.
+            if(State.FinishingRestore!=null||State.RestorePhase is "Requested" or "Applying" or "UndoApplying"){RecoveryRequired=true;Status="Unterbrochene Wiederherstellung muss zuerst geprüft werden.";return;}
+            Inventory=await remote.Inventory(ct).ConfigureAwait(false);Access(ct);
+            var branch=Inventory.Branches.SingleOrDefault(b=>b.Device==device&&b.Profile==ProfileId);
+            if((backup||settings)&&dcsRunning())Status="DCS läuft. Die Sicherung wartet, bis DCS beendet ist.";
+            else if(backup||settings){
+                var snapshot=await Task.Run(()=>capture(ct),ct).ConfigureAwait(false);Access(ct);
+                var history=Inventory.Points.Count>0;
+                // The first backup of an account has nothing on the server to protect, so its
+                // branch is opened at once; a new profile or device beside existing history waits
+                // for a restore decision.
+                if(branch==null&&!history){branch=await remote.CreateBranch(new BackupBranchRequest{Profile=ProfileId,Revision=Inventory.Revision,KeepLocal=true},ct).ConfigureAwait(false);Access(ct);}
+                var reference=branch?.ReferenceCoverage is{}covered&&BackupFormat.Id(branch.Reference)?new ConfigurationQuality(branch.Reference,covered.Files,covered.Contexts,covered.Commands,covered.Controllers,covered.Complete,true,covered.Settings):null;
+                var admission=BackupSafetyPolicy.Evaluate(ConfigurationQuality.From(snapshot),reference,true,branch==null,branch is{RestorePending:false}&&branch.Epoch!="",history);
+                RecoveryRequired=admission==BackupAdmission.RecoveryRequired;
+                Status=admission switch{
+                    BackupAdmission.RecoveryRequired=>"Sicherung pausiert. Bitte zuerst einen vorhandenen Sicherungsstand prüfen oder wiederherstellen.",
+                    BackupAdmission.CoverageIncomplete=>"Sicherung unvollständig. Einige Einstellungen konnten nicht erfasst werden.",
+                    BackupAdmission.NoPersonalConfiguration=>"Noch keine persönliche Konfiguration zum Sichern.",
+                    _=>Status};
+                if(!RecoveryRequired){
+                    var document=Document(snapshot,now);document.ProfileLabel=DisplayLabel(Path.GetFileName(profile));document.DeviceLabel=DisplayLabel(Environment.MachineName);document.Controllers=hardware().ToList();
+                    BackupFormat.Validate(document);
+                    var day=BackupRetention.Day(DateTimeOffset.FromUnixTimeSeconds(document.CapturedUtc));
+                    var queued=Queue();var sequence=queued.Select(q=>q.Entry.Sequence).DefaultIfEmpty(0).Max();
+                    var fingerprint=Fingerprint(document);
+                    if(backup&&admission==BackupAdmission.RequiresServerValidation&&fingerprint!=State.Fingerprint&&!queued.Any(q=>q.Entry.Document.Area==null&&q.Entry.Fingerprint==fingerprint))
+                        Enqueue(document,fingerprint,day,++sequence);
+                    var capture=Wire.RandomId();
+                    if(settings)foreach(var area in Enum.GetValues<DcsSettingsArea>().Where(AreaEnabled)){
+                        var selected=DcsSettingsAreas.Select(document,area);selected.CaptureId=capture;
+                        var coverage=BackupFormat.Validate(selected);
+                        var state=State.Areas.TryGetValue(area,out var known)?known:new BackupAreaState();
+                        var areaFingerprint=AreaFingerprint(selected);
+                        // An empty or incomplete area is not sent; one that would fall below its
+                        // reference on the server waits for review instead.
+                        if(selected.Parts.Count==0||!coverage.Complete||areaFingerprint==state.Fingerprint||queued.Any(q=>q.Entry.Document.Area==area&&q.Entry.Fingerprint==areaFingerprint))continue;
+                        if(branch!=null&&branch.AreaCoverage.TryGetValue(area,out var areaReference)&&BackupFormat.Declined(coverage,areaReference)){state.ReviewRequired=true;State.Areas[area]=state;continue;}
+                        Enqueue(selected,areaFingerprint,day,++sequence);
+                    }
+                    Store().Write("profile.state",State);
+                }
+            }
+            // Uploads need the profile's branch on the server; until one exists the queue waits.
+            var uploaded=false;
+            foreach(var(name,entry)in Queue().OrderBy(q=>q.Entry.Sequence)){
+                if(branch==null)break;
+                Access(ct);
+                try{ValidateEntry(entry,name);}catch(InvalidDataException){continue;}
+                // A stored request is reused while it still fits the branch, so a retried upload
+                // keeps its operation id.
+                if(entry.Request is not{}request||request.Lineage!=branch.Lineage||request.Epoch!=branch.Epoch||request.Revision!=Inventory.Revision){
+                    request=Request(entry.Document,branch,Inventory.Revision,false);entry.Request=request;Store().Write(name,entry);}
+                Status="Sicherung wird hochgeladen …";
+                var point=await remote.Upload(request,entry.Document,ct).ConfigureAwait(false);Access(ct);
+                if(entry.Document.Area is DcsSettingsArea area)State.Areas[area]=new BackupAreaState{ConfirmedUtc=point.CommittedUtc,Fingerprint=entry.Fingerprint,Point=point.Id};
+                else{State.ConfirmedUtc=point.CommittedUtc;State.Fingerprint=entry.Fingerprint;State.Point=point.Id;State.ConfirmedDay=point.Day;}
+                Store().Write("profile.state",State);DeleteQueue(name);uploaded=true;
+                Inventory=await remote.Inventory(ct).ConfigureAwait(false);Access(ct);
+                branch=Inventory.Branches.SingleOrDefault(b=>b.Device==device&&b.Profile==ProfileId);
+            }
+            if(uploaded&&!RecoveryRequired)Status="Konfiguration gesichert.";
+        }finally{lease?.Dispose();gate.Release();}
+    }
+    /// <summary>
+    /// The composite preview the client shows before a restore; hardware and installed add-ons are
+    /// read from this machine.
+    /// </summary>
+    public async Task<RestorePreview>PreviewComposite(BackupAreaSource[]sources,ConfigurationRestore restore,string profile,string[]installations,bool vr,CancellationToken ct){
+        await gate.WaitAsync(ct).ConfigureAwait(false);
+        try{Access(ct);if(Path.GetFullPath(profile)!=this.profile)throw new InvalidDataException("Restore preview belongs to another profile");
+            return await Task.Run(()=>restore.PreviewAttached(this.profile,sources,()=>WindowsAttachedHardware.Read(installations,vr)),ct).ConfigureAwait(false);}
+        finally{gate.Release();}
+    }
+    void Enqueue(BackupDocument document,string fingerprint,string day,long sequence){
+        RequireSpace(document);
+        Store().Write(PendingName(day,document.Area,document.CaptureId),new BackupQueueEntry{Owner=owner,Device=device,Profile=ProfileId,Day=day,Fingerprint=fingerprint,Sequence=sequence,Document=document});
+    }
+    /// <summary>
+    /// Entries that cannot be read are left in place for the retention pass to judge.
+    /// </summary>
+    List<(string Name,BackupQueueEntry Entry)>Queue(){
+        var result=new List<(string,BackupQueueEntry)>();var store=Store();
+        foreach(var path in Directory.EnumerateFiles(root,"*.pending")){
+            var name=Path.GetFileName(path);
+            try{if(store.Read<BackupQueueEntry>(name)is{}entry)result.Add((name,entry));}
+            catch(Exception error)when(error is InvalidDataException or System.Security.Cryptography.CryptographicException){}
+        }
+        return result;
     }
     static BackupDocument Document(ConfigurationSnapshot snapshot,DateTimeOffset now)=>new(){CapturedUtc=now.ToUnixTimeSeconds(),
         Parts=snapshot.Parts.Select(p=>new BackupPayload{Path=p.RelativePath,Category=p.Category,RestoreClass=p.RestoreClass,Adapter=p.Adapter,Hash=p.Sha256,Content=p.CopyContent()}).ToList(),

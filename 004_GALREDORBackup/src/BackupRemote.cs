@@ -25,7 +25,7 @@ public sealed class BackupRemote : IBackupRemote, IDisposable {
         http = new HttpClient(handler ??
             new HttpClientHandler { AllowAutoRedirect = false }) {
                 Timeout = TimeSpan.FromSeconds(60),
-                MaxResponseContentBufferSize = BackupFormat.MaxBytes
+                MaxResponseContentBufferSize = BackupFormat.MaxEncodedBytes
             };
     }
 
@@ -175,7 +175,7 @@ public sealed class BackupRemote : IBackupRemote, IDisposable {
             throw new InvalidDataException("Invalid backup download");
         // Decoding happens only after size and whole-content hash match, and the result is
         // validated again before use.
-        BackupDocument document = Wire.Decode<BackupDocument>(whole);
+        BackupDocument document = BackupFormat.Decode<BackupDocument>(whole);
         BackupFormat.Validate(document);
         return document;
     }

@@ -42,6 +42,6 @@ public static class BackupRestoreSelection {
         BackupFormat.Validate(result);
         // The encode and decode round trip returns a copy that shares no lists with the source
         // documents.
-        return Wire.Decode<BackupDocument>(Wire.Encode(result));
+        return BackupFormat.Decode<BackupDocument>(Wire.Encode(result));
     }
 }

@@ -29,7 +29,7 @@ public static class BackupCacheRetention
             {
                 using IDisposable owner = NativeFiles.PinAncestors(queue);
                 using FileStream ownerLock = BackupFiles.Read(Path.Combine(queue,
-                    "coordinator.lock"), durable: true);
+                    "coordinator.lock"), exclusive: true);
                 ProtectedLocalState local = new(queue);
                 LocalFileLedger files = new(queue, null);
                 // Rows collect only entries whose contents agree with the queue and file names

@@ -24,6 +24,13 @@ public sealed class ConfigurationCapture {
     public ConfigurationSnapshot Read(string confirmedProfile,
         CancellationToken cancellation = default)
         => ReadCore(confirmedProfile, cancellation, false);
+    /// <summary>
+    /// Reads while DCS may hold the files open: each file is released at once and the listing is
+    /// checked again after the reread.
+    /// </summary>
+    public ConfigurationSnapshot ReadLive(string confirmedProfile,
+        CancellationToken cancellation = default)
+        => ReadCore(confirmedProfile, cancellation, true);
     private ConfigurationSnapshot ReadCore(string confirmedProfile,
         CancellationToken cancellation, bool live) {
         string profile = Path.GetFullPath(confirmedProfile);

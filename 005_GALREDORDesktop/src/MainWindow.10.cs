@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using INativeContextMenu = GALREDOR.Admin.Win32ContextMenu.IContextMenu;
 
 namespace GALREDOR.Desktop;
 public partial class MainWindow
@@ -36,7 +35,7 @@ public partial class MainWindow
         try
         {
             Status = "Neue Position wird geprüft …";
-            List<GALREDOR.Protocol.ContentInstallRequest> queue = synchronization.InspectQueue();
+            ModSyncState queue = synchronization.InspectQueue();
             // The queue snapshot is taken on the calling thread and passed in, so the background
             // preparation works from one fixed list.
             await Task.Run(() => synchronization.PreparePositionReassignment(issue.Package.PackageRoot, selected, queue, out _), closing.Token);

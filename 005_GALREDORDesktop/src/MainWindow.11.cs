@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using GALREDOR.Backup;
-using GALREDOR.Backup.Format;
 using GALREDOR.Infrastructure;
 using GALREDOR.Admin;
 using GALREDOR.Protocol;
@@ -53,7 +52,7 @@ public partial class MainWindow : Window
             string owner=DiagnosticUploadOwner();
             if(owner=="")return;
             // With no reporting lease, upload only for the approved diagnostic owner. This path
-            // goes through UploadApprovedDiagnosticPackage with no ServerApi, so any API from a
+            // goes through the approved diagnostic upload with no ServerApi, so any API from a
             // lease path is disposed.
             if(identity.ReportingLease(DateTimeOffset.UtcNow,false) is null)
             {
@@ -63,13 +62,13 @@ public partial class MainWindow : Window
                 if(diagnosticPackageUploader is null||diagnosticPackageOwner!=owner)
                 {
                     diagnosticPackageApi?.Dispose();diagnosticPackageApi=null;diagnosticPackageOwner=owner;
-                    diagnosticPackageUploader=new DiagnosticPackageUploader(DiagnosticUploads(),(name,length,content,token)=>UploadApprovedDiagnosticPackage(owner,name,length,content,token));
+                    diagnosticPackageUploader=new DiagnosticPackageUploader(DiagnosticUploads(),new DiagnosticUploadScope{window=this,owner=owner}.UploadAsync);
                 }
             }
             else if(diagnosticPackageUploader is null||diagnosticPackageOwner!=owner)
             {
                 diagnosticPackageApi?.Dispose();diagnosticPackageOwner=owner;
-                diagnosticPackageApi=new ServerApi(configuration,token=>ReportingToken(owner,token),null,identity.RefreshReportingAuthorizationAsync);
+                diagnosticPackageApi=new ServerApi(configuration,token=>new ReportingBearerScope{window=this,owner=owner}.BearerAsync(token),null,identity.RefreshReportingAuthorizationAsync);
                 diagnosticPackageUploader=new DiagnosticPackageUploader(DiagnosticUploads(),diagnosticPackageApi);
             }
             if(await diagnosticPackageUploader.TrySend(owner,DateTimeOffset.UtcNow,closing.Token))
@@ -81,7 +80,7 @@ public partial class MainWindow : Window
         catch(Exception ex) when(ex is not OutOfMemoryException){}
     }
 
-    async Task ReportDiagnostics()
+    async Task ReportDiagnosticsCore()
     {
         // The package upload runs first and handles its own failures, so the journal report below
         // still runs afterwards.
@@ -94,13 +93,13 @@ public partial class MainWindow : Window
         if(diagnosticReporter is null||diagnosticReporterOwner!=owner)
         {
             diagnosticApi?.Dispose();diagnosticReporterOwner=owner;
-            diagnosticApi=new ServerApi(configuration,token=>ReportingToken(owner,token),null,identity.RefreshReportingAuthorizationAsync);
+            diagnosticApi=new ServerApi(configuration,token=>new ReportingBearerScope{window=this,owner=owner}.BearerAsync(token),null,identity.RefreshReportingAuthorizationAsync);
             diagnosticReporter=new DiagnosticReporter(diagnosticJournal,owner,diagnosticApi);
         }
         await diagnosticReporter.TrySend(DateTimeOffset.UtcNow,closing.Token);
     }
 
-    async Task SetOfficialActivation(string id,bool activate)
+    async Task SetOfficialActivationCore(string id,bool activate)
     {
         if(activate&&contentRecoveryBlocked)
         {
@@ -111,7 +110,7 @@ public partial class MainWindow : Window
         // removal path instead of the normal plan. Turning one on is refused above.
         if(!activate&&contentRecoveryBlocked){await RecoverRemoveContentCore(id,false,false);return;}
         if(!CanManageContent||!await LoadActionPlan())return;
-        displayedManifests=displayedContentPlan.Packages.ActivationOrder.Select(p=>PlannedManifest(p,id)).ToArray();
+        displayedManifests=displayedContentPlan.Packages.ActivationOrder.Select(new ContentChoiceScope{window=this,id=id}.ReadManifest).ToArray();
         var chosen=displayedManifests.SingleOrDefault(m=>m.Id==id);
         if(chosen is null){Status="Paket ist im aktuellen freigegebenen Katalog nicht vorhanden.";return;}
         // Packages sharing a pack key are switched together, so one member never stays active

@@ -74,10 +74,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             operation.LastSuccessfulSyncUtc = lastSuccessfulSync;
             // At most 64 queued kinds are listed, and unknown kinds are folded into "Other".
             operation.QueuedKinds = [.. queuedWork.Take(64).Select(w => new[] { "Update", "Pause", "Import", "Clean", "Activation" }.Contains(w.Kind) ? w.Kind : "Other")];
-            // The lease is read with locallyAssumeUnchanged set to false, so the revision, check
+            // The lease is read with allowCache set to false, so the revision, check
             // time and expiry below come from the recorded lease rather than a locally extended
             // one.
-            DeviceLease? historicalLease = identity?.CurrentLease(DateTimeOffset.UtcNow, locallyAssumeUnchanged: false);
+            DeviceLease? historicalLease = identity?.CurrentLease(DateTimeOffset.UtcNow, allowCache: false);
             operation.Journey = new JourneyObservation
             {
                 WindowVisible = IsVisible && WindowState != WindowState.Minimized,
@@ -279,66 +279,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private SupportArchive? SupportReport(bool closed = false)
     {
         return supportDiagnostics?.Snapshot(closed, CaptureSupportOperation(detailed: true));
-    }
-
-    private void InitializeSynchronization()
-    {
-        // Synchronization can only be built once both configuration and identity exist. Otherwise
-        // it stays unset.
-        if (configuration is null || identity is null) return;
-        synchronization = new(
-            Path.Combine(dataRoot, "content-state"),
-            Path.Combine(dataRoot, "state", "ops.db"),
-            configuration,
-            () => CanChangeMods,
-            new DeferredContentGuard(CreateContentGuard))
-        {
-            IncludeAllLiveries = false, SelectTargets = SelectInstallationTargets
-        };
-        // A supplied factory replaces the default ContentClient, using the same cache directory
-        // and bearer source.
-        content = contentFactory is not null
-            ? contentFactory(configuration, Path.Combine(dataRoot, "content-cache"), identity.OnlineBearerAsync)
-            : new ContentClient(configuration, Path.Combine(dataRoot, "content-cache"), identity.OnlineBearerAsync);
-        // The callbacks below can run on worker threads. Anything that touches window state goes
-        // through Dispatcher.Invoke.
-        content.PreparationActivity = action => Dispatcher.Invoke(() => { activeWork = "content"; activePackageId = ""; PublishStatus(); });
-        content.Progress = TrackDownload;
-        synchronization.PreparationRequired = WorkStarted;
-        synchronization.InspectionProgress = ContentInspection;
-        synchronization.ApplicationProgress = ContentApplication;
-        synchronization.PreparationStarted = () => Dispatcher.Invoke(() => { activeWork = "content"; ResetDownloadTelemetry(); });
-        synchronization.PreparationScope = (manifests, notices) => Dispatcher.Invoke(AdoptPreparedContent);
-        object? savedProgress = null; long? savedTotal = null;
-        synchronization.RepairStarted = manifest => Dispatcher.Invoke(() =>
-        {
-            activeWork = "content"; PublishStatus();
-            SetContent(TranslationCatalog.Text("ModRepairing"), new SolidColorBrush(Colors.DodgerBlue));
-        });
-        synchronization.RepairFinished = () => Dispatcher.Invoke(() =>
-        {
-            if (activeWork == "content") activeWork = "";
-            ApplyContentPolicy();
-            RenderMods();
-            PublishStatus();
-        });
-        synchronization.AllowsRepair = manifest => Dispatcher.Invoke(() => !contentPolicy.Paused(manifest) && CanReplaceInstalledFiles());
-        // Repair is refused while the simulator is running.
-        synchronization.MayRepair = () => !IsFlightRunning();
-        // Zero done reports a default progress value, and the total is floored at 1 to avoid
-        // dividing by zero. For example, 3 of 12 gives 25%.
-        synchronization.RepairProgress = (done, total) => Dispatcher.Invoke(() => SetContent(string.Format(TranslationCatalog.Text("ModRepairingProgress"), done, total), new SolidColorBrush(Colors.DodgerBlue), done == 0 ? new() : done * 100D / Math.Max(1, total)));
-        synchronization.StagingProgress = ContentInspection;
-        synchronization.PreparationProgress = (done, total) => ContentApplication("", done, total);
-        content.RefreshAuthorization = identity.RefreshOnlineAuthorizationAsync;
-        content.NetworkBytesReceived = bytes =>
-        {
-            TrackDownload("", "", 0, 0);
-            // Negative byte counts are clamped to zero.
-            lock (telemetryGate) DownloadReceived = Math.Max(0, bytes);
-        };
-        content.DownloadRequired = manifest => Dispatcher.Invoke(() => { workProgress = AddManifestWork(workProgress, manifest, ContentWorkPhase.Preparing, true); });
-        content.NetworkTransferActive = active => { lock (telemetryGate) contentNetworkActive = active; };
     }
 
     private IGameGuard CreateContentGuard()

@@ -1,5 +1,4 @@
 using GALREDOR.Backup;
-using GALREDOR.Backup.Format;
 using GALREDOR.Infrastructure;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
@@ -23,9 +22,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using DialogResult = System.Windows.Forms.DialogResult;
-using DefinitionFile = GALREDOR.Infrastructure.ClientState.DefinitionFile;
 using WpfApplication = System.Windows.Application;
-using VersionParts = GALREDOR.Infrastructure.Versions.VersionParts;
 using Path = System.IO.Path;
 using Directory = System.IO.Directory;
 
@@ -91,7 +88,7 @@ public partial class MainWindow : Window
         var persisted = new ProtectedLocalState(Path.Combine(dataRoot, "telemetry")).Read<ClientStatus>("last-sync.json");
         // The last successful sync is restored, so it survives restarts.
         lastSuccessfulSync = persisted?.LastSuccessfulSyncUtc;
-        statusApi = new ServerApi(configuration, identity.ReportingBearerAsync, refreshReportingAuthorization: identity.RefreshReportingAuthorizationAsync);
+        statusApi = new ServerApi(configuration, identity.ReportingBearerAsync, refreshAuthorization: identity.RefreshReportingAuthorizationAsync);
         reporter = new StatusReporter(statusApi);
         statusTimer.Tick += ReportStatus;
         statusTimer.Start();
@@ -451,7 +448,7 @@ public partial class MainWindow : Window
             if (queuedWork.Any(w => w.Kind == "Update" && w.Subject == identity?.CurrentLease(DateTimeOffset.UtcNow, allowCache: false)?.Subject))
             {
                 durableRetry = DateTime.MinValue;
-                await ProcessQueuedChanges();
+                await ProcessDurableWork();
             }
             else { await QueueChange("Update"); }
         }
@@ -473,7 +470,7 @@ public partial class MainWindow : Window
         synchronizationCancellation = CancellationTokenSource.CreateLinkedTokenSource(closing.Token);
         // durableHandled is set only after a successful check. A failure leaves the queued request
         // in place.
-        try { await CheckUpdateInBackground(synchronizationCancellation.Token); durableHandled = true; }
+        try { await TryInstallOrAnnounceAutomaticUpdateAsync(synchronizationCancellation.Token); durableHandled = true; }
         catch (Exception error) when (IsIdentityFailure(error) || error is System.ComponentModel.Win32Exception) { PerformanceTrace.State(PerformanceChannel.Update, PerformanceState.Interrupted); WorkFailed("update", error); RecordFailure("update-preparation-failed", error);
             // A failed preparation keeps the installed version. Only the status text and the
             // failure record change.

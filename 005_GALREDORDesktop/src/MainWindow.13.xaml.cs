@@ -276,7 +276,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     : new DiscoveryResult();
                 // A full search never skips the Windows scan unless the registered targets already
                 // cover both an installation and a profile; a scoped search always scans.
-                if (only is null && registered.Candidates.Any(c => c.Kind == DcsPathKind.Installation) && registered.Candidates.Any(c => c.Kind == DcsPathKind.Profile)) return registered;
+                if (only is null && registered.Candidates.Any(c => c.Kind == DcsPathKind.Installation) && registered.Candidates.Any(c => c.Kind == DcsPathKind.SavedGames)) return registered;
                 var scoped = DcsDiscovery.SearchWindows(only, cancellation, true);
                 // Merges registered targets the scan did not find, matching on kind and a
                 // case-insensitive path, so the same folder is never listed twice.
@@ -316,7 +316,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // ApplyDiscovery resets both selections, so the selection of the kind that was not
             // searched is restored afterwards.
             if(only==DcsPathKind.Installation){SelectedProfile=selectedProfile;Changed(nameof(SelectedProfile));}
-            if(only==DcsPathKind.Profile){SelectedInstallation=selectedInstallation;Changed(nameof(SelectedInstallation));}
+            if(only==DcsPathKind.SavedGames){SelectedInstallation=selectedInstallation;Changed(nameof(SelectedInstallation));}
             applied = true;
         }
         catch (OperationCanceledException) when (automaticSearch?.IsCancellationRequested == true){}

@@ -175,16 +175,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             var lease = (System.Windows.Application.Current as App)?.BorrowInstallationBinding()
                 ?? throw new IOException("Missing installed startup lease");
             var identity = lease.InstallationId;
-            // The staging request and the Windows grant run off the UI thread, in this order. The
-            // grant targets content\s2 for the current user.
-            var granted = await Task.Run(() => {
-                    RobloxStaging.RequestS2Access(installRoot, RobloxPackage.ContentPackageId,
-                        identity);
-                    var outcome = Interop.GrantAccess(
-                        Path.Combine(installRoot, "content", "s2"),
-                        Environment.UserName);
-                    return outcome == Interop.AccessOutcome.Granted;
-                });
+            // The file-service enrollment runs off the UI thread; it grants the current Windows
+            // user access to the DCS content folders of this installation.
+            var granted = await Task.Run(() => FileServiceRegistration.Configure(installRoot, dataRoot, identity));
             if (!granted)
             {
                 // A grant that was not completed keeps queued package jobs. Only identity failures

@@ -172,10 +172,10 @@ async Task SwitchMode(bool restore)
             ContentManifest[] manifests = plan.Packages.ActivationOrder.Select(p => p.Manifest).ToArray();
             var disabledIds = ManagedModIds(manifests);
             IEnumerable<string> keep = DefaultSelection(manifests).Except(disabledIds)
-                .Concat(manifests.Where(m => m.Kind != ContentKind.Mods).Select(m => m.Id));
+                .Concat(manifests.Where(m => ContentPackRules.Kind(m) != "Mod").Select(m => m.Id));
             // Refuses to turn mods off when an active livery or mission package still requires a
             // mod that would no longer be kept.
-            if (plan.Packages.ForActivation(keep).Any(p => p.Manifest.Kind != ContentKind.Mods && p.Manifest.Requirements.ModIds.ValidatedValues.Any(id => !keep.Contains(id))))
+            if (plan.Packages.ForActivation(keep).Any(p => ContentPackRules.Kind(p.Manifest) != "Mod" && p.Manifest.Dependencies.Any(id => !keep.Contains(id))))
             { Status = "Ein aktives Livery- oder Missionspaket benötigt diese Mods. Bitte zuerst das abhängige Paket deaktivieren."; durableHandled = true; return; }
 
             // Only packages currently Active or about to Activate are remembered, so restore

@@ -54,7 +54,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (backups == null || !BackupAllowed()) return;
         SetBackupEditing(false);
         var selected = backupAreaChoices.Where(p => !only.HasValue || p.Key == only.Value)
-            .Select(p => new { Area = p.Key, Point = p.Value.SelectedItem as BackupPoint })
+            .Select(p => new { Area = p.Key, Point = (p.Value.SelectedItem as BackupPointRow)?.Point })
             .Where(p => p.Point != null).ToArray();
         if (selected.Length == 0) { BackupMessage("Noch kein Sicherungsstand für diese Auswahl vorhanden."); return; }
         var profile = BackupTargetProfile()?.Path;

@@ -190,12 +190,12 @@ namespace GALREDOR.Desktop
             }
             // Processing starts only after a successful save, and outside the finally block, so
             // the admission count is already released when it runs.
-            if (saved && process) await ProcessQueuedChanges();
+            if (saved && process) await ProcessDurableWork();
         }
 
         static bool IsLocalWork(UserWork work) => work.Kind == "Import" || work.Kind == "Local" || work.Kind == "RemoveLocal";
         static string WorkLabel(UserWork work) => work.Kind == "Update" ? "App aktualisieren" : work.Kind == "Pause" ? "Synchronisation ändern" : work.Kind == "Import" ? "Paket hinzufügen" : work.Kind == "Clean" ? (work.Value ? "Mods wiederherstellen" : "Mods deaktivieren") : work.Value ? "Paket aktivieren" : "Paket deaktivieren";
-        async void RetryQueuedWork(object sender, RoutedEventArgs e) { durableRetry = DateTime.MinValue; await ProcessQueuedChanges(); }
+        async void RetryQueuedWork(object sender, RoutedEventArgs e) { durableRetry = DateTime.MinValue; await ProcessDurableWork(); }
         async void DiscardQueuedWork(object sender, RoutedEventArgs e) => await DiscardQueuedWorkCore();
 
         async Task DiscardQueuedWorkCore()

@@ -1,6 +1,5 @@
 using GALREDOR.Admin;
 using GALREDOR.Backup;
-using GALREDOR.Backup.Format;
 using GALREDOR.Infrastructure;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;

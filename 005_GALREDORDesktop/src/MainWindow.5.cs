@@ -163,7 +163,7 @@ namespace GALREDOR.Desktop
         /// example "42.37 %"; any other progress is floored, so 99.9 shows "99 %" and never rounds
         /// up to 100 early.
         /// </summary>
-        public string WorkPercent=>displayed.Progress==null?"":((displayed.Source=="content"||displayed.Source=="authorization")&&contentOperationProgress!=null&&contentOperationProgress.Phase>=ContentProgressPhase.TransferringContent
+        public string WorkPercent=>displayed.Progress==null?"":((displayed.Source=="content"||displayed.Source=="authorization")&&contentOperationProgress!=null&&contentOperationProgress.Phase>=ContentOperationPhase.TransferringContent
             ?WorkProgress.ToString("0.00")
             :Math.Floor(WorkProgress).ToString("0"))+" %";
 
@@ -196,7 +196,7 @@ namespace GALREDOR.Desktop
             var status=PresentUpdateFeedback(PresentLocalFeedback(readiness.Read(hasLease)));
             // The activity animation is turned off only for content or authorization work that has
             // reached the transfer phase, which shows measured progress.
-            ProgressActivity.SetActivityEnabled(ContentWorkProgressBar,status.Source!="content"&&status.Source!="authorization"||contentOperationProgress==null||contentOperationProgress.Phase<ContentProgressPhase.TransferringContent);
+            ProgressActivity.SetActivityEnabled(ContentWorkProgressBar,status.Source!="content"&&status.Source!="authorization"||contentOperationProgress==null||contentOperationProgress.Phase<ContentOperationPhase.TransferringContent);
             // Notifications are raised only when some displayed field has changed, so a timer tick
             // with nothing new does not rebind the view.
             if(status.Color==displayed.Color&&status.Title==displayed.Title&&status.Detail==displayed.Detail&&
@@ -249,7 +249,7 @@ namespace GALREDOR.Desktop
             if(displayed.Source=="authorization"||displayed.Action=="Anmeldung prüfen")RecheckAuthorization(sender,e);
             else if(displayed.Action=="Erneut versuchen"&&CanRetryQueuedWork)RetryQueuedWork(sender,e);
             else if(displayed.Action=="Pfad auswählen"){SelectSection("Einstellungen");SetupExpanded=true;PathsPanel.BringIntoView();}
-            else if(displayed.Action == "Update öffnen") CheckApplicationUpdate(sender, e);else if(displayed.Action=="Zugriff einrichten")ConfigureContentAccess(sender,e);
+            else if(displayed.Action == "Update öffnen") CheckApplicationUpdate(sender, e);else if(displayed.Action=="Zugriff einrichten")AuthorizeContentAccess_Click(sender,e);
             else if(displayed.Action=="Erneut versuchen"&&CanManageContent) SynchronizeLiveries(sender,e);
             else Recheck(sender,e);
         }

@@ -181,13 +181,13 @@ public partial class MainWindow
         }
         catch (Exception ex) when (ex is IOException or Win32Exception)
         {
-            FinishContentTiming(nameof(ActionOutcome.Failed));
+            FinishContentTiming(nameof(DiagnosticAction.Failed));
             // IO and Win32 failures capture recovery state before rethrowing.
             await CaptureContentRecoveryFailure(ct);
             throw;
         }
-        catch (OperationCanceledException) { FinishContentTiming(nameof(ActionOutcome.Cancelled)); throw; }
-        catch { FinishContentTiming(nameof(ActionOutcome.Failed)); throw; }
+        catch (OperationCanceledException) { FinishContentTiming(nameof(DiagnosticAction.Cancelled)); throw; }
+        catch { FinishContentTiming(nameof(DiagnosticAction.Failed)); throw; }
         finally { EndContentProgress(); }
     }
 }

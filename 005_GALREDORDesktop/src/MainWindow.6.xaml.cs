@@ -87,7 +87,7 @@ public partial class MainWindow : Window,INotifyPropertyChanged
     }
     // Both an Installation and a SavedGames target are required; with only one of them the pass
     // ends without touching any content.
-    setupConfigured=targets.Any(t=>t.Role=="Installation")&&targets.Any(t=>t.Role=="SavedGames");
+    setupConfigured=targets.Any(t=>t.Kind==DcsPathKind.Installation)&&targets.Any(t=>t.Kind==DcsPathKind.SavedGames);
     PathsStatus();
     if(!setupConfigured){EndContentProgress();readiness.End("content");return;}
     ModSyncState queue=synchronization.InspectQueue();
@@ -162,7 +162,7 @@ public partial class MainWindow : Window,INotifyPropertyChanged
       LocalContent().RequireNoOverlap(manifests.Where(m=>m.Source=="ops"));
     profileNames??=new(new ProtectedLocalState(Path.Combine(dataRoot,"telemetry")));
     rolloutProgress=new(plan,
-      targets.Select(t=>new RolloutTargetProfile(profileNames.Pseudonymize(t.Path,t.Role==ModFileOperations.Installation?ReleaseRolloutRole.SimulationInstallation:ReleaseRolloutRole.SavedGames,plan.RolloutSalt,UpdateDeviceClass),t.Role==ModFileOperations.Installation?ReleaseRolloutRole.SimulationInstallation:ReleaseRolloutRole.SavedGames,UpdateDeviceClass)),
+      targets.Select(t=>new RolloutTargetProfile{Profile=profileNames.ForPath(t.Path),Kind=t.Kind.ToString()}),
       expanded);
     BeginDownload(manifests.Where(m=>m.Source=="ops").ToArray());
     LegacyContentBridge bridge=new(stateRoot,database,configuration,
@@ -203,7 +203,7 @@ public partial class MainWindow : Window,INotifyPropertyChanged
       if(!await Task.Run(()=>bridge.OfficialCurrent(manifest),ct))
       {
         WorkStarted(manifest);
-        DcsCandidate target=targets.FirstOrDefault(t=>t.Role==(manifest.Kind==ContentKind.Installation?ModFileOperations.Installation:ModFileOperations.SavedGames));
+        DcsCandidate target=targets.FirstOrDefault(t=>t.Kind==(manifest.Target=="DcsInstallation"?DcsPathKind.Installation:DcsPathKind.SavedGames));
         await Task.Run(()=>bridge.ApplyOfficialTargetAsync(manifest,target,ct),ct);
       }
       rolloutProgress.Verified(manifest.Id);
@@ -246,12 +246,12 @@ public partial class MainWindow : Window,INotifyPropertyChanged
       rolloutProgress.Verified(package);
     // Single throws if a row has no matching manifest or more than one, so every displayed row
     // must come from this plan.
-    foreach(LiveryItem row in Liveries)row.SetState(contentPolicy.Removed(manifests.Single(m=>m.Kind==ContentKind.Livery&&m.Id==row.Id))?"Entfernt":"Bereit","Green");
+    foreach(LiveryItem row in Liveries)row.SetState(contentPolicy.Removed(manifests.Single(m=>ContentPackRules.Kind(m)=="Livery"&&m.Id==row.Id))?"Entfernt":"Bereit","Green");
     foreach(ModItem row in Mods)
       row.SetState(
         pausedMods.Contains(row.Id)
           ?"Mods deaktiviert"
-          :contentPolicy.Removed(manifests.Single(m=>m.Kind==ContentKind.Mod&&m.Id==row.Id))
+          :contentPolicy.Removed(manifests.Single(m=>ContentPackRules.Kind(m)=="Mod"&&m.Id==row.Id))
             ?"Entfernt"
             :row.Selected?"Bereit · aktiv":"Bereit · deaktiviert",
         "Green");

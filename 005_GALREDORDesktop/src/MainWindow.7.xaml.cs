@@ -19,8 +19,6 @@ using System.Net.Http;
 using GALREDOR.Protocol;
 using GALREDOR.Infrastructure;
 using GALREDOR.Infrastructure;
-using GALREDOR.Admin.Accounts;
-using GALREDOR.Admin.Authentication;
 
 namespace GALREDOR.Desktop;
 
@@ -100,6 +98,9 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             RefreshActivePaths();
         }
         catch (Exception ex) when (!(ex is OutOfMemoryException)) { }
+        // The session is then observed every interval of dcsSessionTimer.
+        dcsSessionTimer.Tick += DcsSessionTick;
+        dcsSessionTimer.Start();
         await ObserveDcsSession();
     }
 

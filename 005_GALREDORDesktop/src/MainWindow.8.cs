@@ -15,55 +15,6 @@ namespace GALREDOR.Desktop;
 
 public partial class MainWindow : System.Windows.Window, INotifyPropertyChanged
 {
-    private sealed class ReportingBearerScope
-    {
-        public MainWindow window;
-        public string owner;
-
-        internal async Task<string> BearerAsync(CancellationToken ct)
-        {
-            ct.ThrowIfCancellationRequested();
-            // The lease owner is checked before and after the token fetch because signing out or a
-            // different member signing in can happen while the await is pending; a token is
-            // returned only if the same owner holds the lease on both sides.
-            if (window.signingOut || DiagnosticOwner(window.identity.ReportingLease(DateTimeOffset.UtcNow, interactive: false)) != owner)
-                throw new UnauthorizedAccessException();
-            var token = await window.identity.ReportingBearerAsync(ct);
-            // Rechecked after the await so a token fetched for one owner is never handed to an
-            // upload running under another.
-            if (window.signingOut || DiagnosticOwner(window.identity.ReportingLease(DateTimeOffset.UtcNow, interactive: false)) != owner)
-                throw new UnauthorizedAccessException();
-            return token;
-        }
-    }
-
-    private sealed class DiagnosticUploadScope
-    {
-        public MainWindow window;
-        public string owner;
-
-        internal Task<DiagnosticPackageReceipt> UploadAsync(string id, long created, byte[] bytes, CancellationToken ct)
-        {
-            // The approved diagnostic owner must still match the owner captured when the scope was
-            // built; otherwise the package would be uploaded under whoever is signed in now.
-            if (window.signingOut || window.identity.ApprovedDiagnosticOwner != owner)
-                throw new UnauthorizedAccessException();
-            return window.identity.UploadApprovedDiagnosticAsync(owner, id, created, bytes, ct);
-        }
-
-        internal async Task<string> BearerAsync(CancellationToken ct)
-        {
-            // Same before-and-after owner check as the reporting scope, so an upload can't
-            // continue with a bearer issued after a change of member.
-            if (window.signingOut || DiagnosticOwner(window.identity.ReportingLease(DateTimeOffset.UtcNow, interactive: false)) != owner)
-                throw new UnauthorizedAccessException();
-            var token = await window.identity.ReportingBearerAsync(ct);
-            if (window.signingOut || DiagnosticOwner(window.identity.ReportingLease(DateTimeOffset.UtcNow, interactive: false)) != owner)
-                throw new UnauthorizedAccessException();
-            return token;
-        }
-    }
-
     private sealed partial class dk
     {
         public Task previous;
@@ -191,30 +142,6 @@ private sealed partial class ar
         internal bool IsRemoved(PlannedContent p)
         {
             return window.contentPolicy.Removed(plan.Packages.ReadManifest(p.Id));
-        }
-    }
-
-    private sealed class ContentChoiceScope
-    {
-        public string id;
-        public MainWindow window;
-        public ContentManifest chosen;
-
-        internal ContentManifest ReadManifest(PlannedContent p)
-        {
-            return window.displayedContentPlan.Packages.ReadManifest(p.Id);
-        }
-
-        internal bool IsChosen(ContentManifest m)
-        {
-            return m.Id==id;
-        }
-
-        internal bool SamePack(ContentManifest m)
-        {
-            // Two manifests belong to the same pack when their pack keys match, even if their ids
-            // differ.
-            return ContentPackRules.Key(m)==ContentPackRules.Key(chosen);
         }
     }
 

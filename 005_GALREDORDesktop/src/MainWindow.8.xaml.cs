@@ -17,7 +17,6 @@ using GALREDOR.Protocol;
 using Microsoft.Win32;
 using IOPath = System.IO.Path;
 using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using KeyTexts = GALREDOR.Infrastructure.KeyTextFormatter;
 namespace GALREDOR.Desktop;
 public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyChanged
 {
@@ -233,7 +232,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         string mode = kind == "Mod" ? "DcsInstallation" : "SavedGames";
         foreach (string path in paths)
             await QueueChange("Import", path, false, kind + "|" + mode);
-        await ProcessQueuedChanges();
+        await ProcessDurableWork();
     }
 
     private async Task ImportLocalCore(UserWork work)
@@ -264,8 +263,8 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         finally { identityBusy = false; RefreshLocalPackages(); RefreshAccountPresentation(); }
     }
 
-    private async void ToggleLocal(object sender, RoutedEventArgs e) => await ChangeLocal(sender, false);
-    private async void RemoveLocal(object sender, RoutedEventArgs e) => await ChangeLocal(sender, true);
+    private async void ToggleLocal(object sender, RoutedEventArgs e) => await ToggleLocalPackageAsync(sender, false);
+    private async void RemoveLocal(object sender, RoutedEventArgs e) => await ToggleLocalPackageAsync(sender, true);
 
     private async Task ChangeLocalCore(string id, bool active, bool remove)
     {

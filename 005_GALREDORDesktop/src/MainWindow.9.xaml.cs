@@ -14,7 +14,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.ComponentModel;
 using GALREDOR.Backup;
-using GALREDOR.Backup.Format;
 using GALREDOR.Infrastructure;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
@@ -67,7 +66,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged{
             MaintenanceStatus="Verbindung derzeit unterbrochen. Der zuletzt bestätigte Inhaltsstand bleibt erhalten; OPS versucht es erneut.";
         };
         contentMaintenance=new(new[]{
-            new MaintenanceJob("updates",TimeSpan.FromMinutes(5),async ct=>await CheckUpdateInBackground(ct)&&preparedApplicationRoot==null,false),
+            new MaintenanceJob("updates",TimeSpan.FromMinutes(5),async ct=>await TryInstallOrAnnounceAutomaticUpdateAsync(ct)&&preparedApplicationRoot==null,false),
             new MaintenanceJob("content",TimeSpan.FromMinutes(5),async ct=>{
                 // A disabled module ends the content readiness entry and returns success, so the
                 // scheduler does not keep retrying while content is switched off.
@@ -126,7 +125,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged{
         if(flightPreparationBusy&&(preparedApplicationRoot!=null||!IsFlightRunning()))synchronizationCancellation?.Cancel();
         if(backgroundWorkBusy&&automaticUpdatePolling!=null&&!closing.IsCancellationRequested)await automaticUpdatePolling.TickAsync(closing.Token);
         if(!ClientWorkflowPolicy.CanRunMaintenance(ObserveWorkflow()))return;
-        if(identity==null){await ResumeOfficialRemoval(closing.Token);return;}
+        if(identity==null){await ResumeOfficialRemovalCore(closing.Token);return;}
         ShowAccess();ApplyObservedDcsSession();
         if(ClientWorkflowPolicy.Stopping(ObserveWorkflow()))return;
         // Interactive identity checks remain responsive; the work job keeps its schedule.
@@ -142,12 +141,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged{
         if(preparedApplicationRoot!=null){TryApplicationHandoff();return;}
         await PrepareFlightContent(IsFlightRunning());
         if(flightPreparationBusy)return;
-        await ProcessQueuedChanges();
+        await ProcessDurableWork();
         if(userOperationPending||durableProcessing||ClientWorkflowPolicy.Stopping(ObserveWorkflow()))return;
         if(searching)return;
         if(preparedApplicationRoot==null)await RetryAutomaticPaths();
         if(searching||ClientWorkflowPolicy.Stopping(ObserveWorkflow()))return;
-        if(!await ResumeOfficialRemoval(closing.Token))return;
+        if(!await ResumeOfficialRemovalCore(closing.Token))return;
         await ResumeLocalContentCore(true);
         if(userOperationPending||handoffPreparing||closing.IsCancellationRequested||signingOut)return;
         // Without even a grace lease, any synchronization still in flight is cancelled so no
@@ -408,7 +407,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged{
     // cannot reveal Mod management from a stale row checkbox.
     void RefreshModuleAccess()
     {
-        foreach(string property in new[]{"ModmanagementNavigationEnabled","BackupNavigationEnabled","AdministrationNavigationEnabled","AdminVisibility"})
+        foreach(string property in new[]{"ModmanagementNavigationEnabled","BackupNavigationEnabled","AdministrationNavigationEnabled","AdministrationVisibility"})
             Changed(property);
         foreach(string property in new[]{"ModmanagementNavigationVisibility","BackupNavigationVisibility","PerformanceAnalyzerNavigationVisibility","AutoTunerNavigationVisibility","FightAnalysisNavigationVisibility"})
             Changed(property);

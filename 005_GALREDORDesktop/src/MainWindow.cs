@@ -16,11 +16,8 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using GALREDOR.Backup;
-using GALREDOR.Bootstrap;
 using GALREDOR.Admin;
-using GALREDOR.Backup.Format;
 using GALREDOR.Infrastructure;
-using GALREDOR.Hardware;
 using GALREDOR.Infrastructure;
 using GALREDOR.Presentation;
 using GALREDOR.Protocol;
@@ -201,7 +198,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         var database = Path.Combine(dataRoot, "state", "ops.db");
         return !File.Exists(database)
             ? Array.Empty<DcsCandidate>()
-            : ReadRegisteredTargets(database).Where(c => c.Kind == DcsPathKind.Profile && Directory.Exists(c.Path)).ToArray();
+            : ReadRegisteredTargets(database).Where(c => c.Kind == DcsPathKind.SavedGames && Directory.Exists(c.Path)).ToArray();
     }
     private DcsCandidate? BackupTargetProfile() => SelectBackupProfile(
         RegisteredBackupProfiles(), contentPolicy.SavedGames, SelectedProfile?.Path);

@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using GALREDOR.Desktop.Presentation;
 using GALREDOR.Admin;
 using GALREDOR.Backup;
 using GALREDOR.Infrastructure;
@@ -60,7 +59,7 @@ async Task CheckAdministration()
 		{
 			RecordFailure("publisher-resume-unavailable",ex);
 		}
-		PropertyChanged?.Invoke(this,new PropertyChangedEventArgs(nameof(AdminVisibility)));
+		PropertyChanged?.Invoke(this,new PropertyChangedEventArgs(nameof(AdministrationVisibility)));
 		Changed(nameof(AdministrationNavigationEnabled));
 	}
 	catch(Exception ex)when(IsIdentityFailure(ex))
@@ -229,7 +228,7 @@ void InitializeAutomaticUpdatePolling()
 {
 	automaticUpdatePolling=new([
 		new("update-offer",TimeSpan.FromMinutes(5),
-			ProbeAutomaticApplicationUpdate,false)
+			TryAutomaticUpdateProbeAsync,false)
 	])
 	{
 		// Lets the poller know when server events are connected; the 5-minute interval is the
@@ -243,41 +242,6 @@ bool CanProbeAutomaticUpdate()
 	return ClientWorkflowPolicy.CanProbeUpdate(
 		ObserveWorkflow(),
 		()=>identity?.CurrentLease(DateTimeOffset.UtcNow,true)is not null);
-}
-async Task<bool> ProbeAutomaticApplicationUpdate(CancellationToken ct)
-{
-	using var operation = applicationOperations.TryEnter();
-	if(operation is null)return false;
-	if(!CanProbeAutomaticUpdate()||signingOut||identity is null||configuration is null||moduleConfiguration is null)return false;
-	var output = Path.Combine(dataRoot, "update-probe");
-	var probe=new UpdateProbeWorkflow(identity,configuration,dataRoot,output);
-	var result=await probe.RunAsync(moduleConfiguration.ApplicationVersion,null,ct);
-	if(result.ProcessInterrupted)return false;
-	// An expired lease starts authentication on the UI thread instead of installing an update.
-	if(result.ExpiredLeasePreserved)
-	{
-		Dispatcher.Invoke(()=>StartAuthentication(false));
-		return false;
-	}
-	if(result.OfficialAccessRevoked)return true;
-	// An offer matching the pending access-removal request is not installed.
-	if(result.Offer?.Summary is not {} summary||moduleConfiguration.PendingOfficialAccessRemoval==summary.RequestId)return false;
-	var system=new WindowsObservedSystemService();
-	var managedRoot=system.ResolveAssignedInstallation(dataRoot);
-	string? installed=null;
-	if(managedRoot is not null)
-	{
-		installed=Path.Combine(managedRoot,"bin");
-		// Checks that the installed bin directory and the probe output directory have the same
-		// identity.
-		DirectoryNative.AssertSameIdentity(installed,output);
-	}
-	// The installed executable is used when present; otherwise the one in the probe output.
-	var executable=installed is null||!File.Exists(Path.Combine(installed,"GALREDOR.exe"))
-		?Path.Combine(output,"GALREDOR.exe")
-		:Path.Combine(installed,"GALREDOR.exe");
-	_=await Dispatcher.InvokeAsync(()=>StartApplicationUpdate(summary!.RequestId,summary.MinimumLauncherVersion,summary.TargetVersion,executable,output,installed,managedRoot));
-	return true;
 }
 public string AutostartStatus
 {

@@ -122,7 +122,7 @@ public sealed class ApplicationInstallationLease : IDisposable
             // across these entry points.
             pins.Add(NativeFiles.PinAncestors(installRoot,true));
 
-            var pinnedInstall=pins.Add(new DirectoryPin(installRoot,create:false,writable:false));
+            var pinnedInstall=pins.Add(new DirectoryPin(installRoot));
 
             // The gate is keyed by the physical identity of the install folder rather than its
             // path, so two spellings of the same folder share one gate.
@@ -130,7 +130,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
             pins.Add(new ApplicationDataLease(dataRoot));
 
-            var pinnedData=pins.Add(new DirectoryPin(dataRoot,create:false,writable:false));
+            var pinnedData=pins.Add(new DirectoryPin(dataRoot));
 
             // Both directions are checked: neither root may be the other, and neither may sit
             // anywhere beneath the other by physical identity. This catches overlaps that path
@@ -164,9 +164,9 @@ public sealed class ApplicationInstallationLease : IDisposable
 
                 pins.Add(NativeFiles.PinAncestors(dataStore,true));
 
-                var pinnedStore=pins.Add(new DirectoryPin(installStore,create:false,writable:false));
+                var pinnedStore=pins.Add(new DirectoryPin(installStore));
 
-                var pinnedDataStore=pins.Add(new DirectoryPin(dataStore,create:false,writable:false));
+                var pinnedDataStore=pins.Add(new DirectoryPin(dataStore));
 
                 // The stored binding must still describe these exact folders by identity. A moved
                 // or replaced root fails here before any phase is acted on.
@@ -234,7 +234,7 @@ public sealed class ApplicationInstallationLease : IDisposable
             // The personal tree is held read-only for the rest of the method. RequireUnchanged is
             // repeated around every write and checkpoint so that changes made during a pause are
             // caught.
-            var tree=new ReadOnlyTree(dataRoot,migrationPins,requireNonWritable:true);
+            var tree=new ReadOnlyTree(dataRoot,migrationPins);
 
             var migrationReport=new InstallationMigrationReport();
 
@@ -306,9 +306,9 @@ public sealed class ApplicationInstallationLease : IDisposable
 
                 pins.Add(NativeFiles.PinAncestors(dataStore,true));
 
-                var installDir=pins.Add(new DirectoryPin(installStore,create:false,writable:false));
+                var installDir=pins.Add(new DirectoryPin(installStore));
 
-                var dataDir=pins.Add(new DirectoryPin(dataStore,create:false,writable:false));
+                var dataDir=pins.Add(new DirectoryPin(dataStore));
 
                 // Checked again after creation because the folders could have been filled between
                 // the first check and now.
@@ -428,13 +428,13 @@ public sealed class ApplicationInstallationLease : IDisposable
 
             pins.Add(NativeFiles.PinAncestors(installRoot,true));
 
-            var pinnedInstall=pins.Add(new DirectoryPin(installRoot,create:false,writable:false));
+            var pinnedInstall=pins.Add(new DirectoryPin(installRoot));
 
             pins.Add(LocalOperationGate.ForIdentity("Global\\GALREDOR.InstallationBinding.",pinnedInstall.Identity));
 
             pins.Add(new ApplicationDataLease(dataRoot));
 
-            var pinnedData=pins.Add(new DirectoryPin(dataRoot,create:false,writable:false));
+            var pinnedData=pins.Add(new DirectoryPin(dataRoot));
 
             RequireSeparateIdentities(installRoot,pinnedData.Identity); RequireSeparateIdentities(dataRoot,pinnedInstall.Identity);
 
@@ -444,9 +444,9 @@ public sealed class ApplicationInstallationLease : IDisposable
 
             pins.Add(NativeFiles.PinAncestors(dataStore,true));
 
-            var pinnedInstallStore=pins.Add(new DirectoryPin(installStore,create:false,writable:false));
+            var pinnedInstallStore=pins.Add(new DirectoryPin(installStore));
 
-            var pinnedDataStore=pins.Add(new DirectoryPin(dataStore,create:false,writable:false));
+            var pinnedDataStore=pins.Add(new DirectoryPin(dataStore));
 
             DataAdoption adoption;
 
@@ -888,7 +888,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
                 {
 
-                    using var data=new DirectoryPin(dataRoot,create:false,writable:false);
+                    using var data=new DirectoryPin(dataRoot);
 
                     if(data.Identity!=binding.DataIdentity)
 
@@ -900,7 +900,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
                 {
 
-                    using var program=new DirectoryPin(installRoot,create:false,writable:false);
+                    using var program=new DirectoryPin(installRoot);
 
                     if(program.Identity!=binding.InstallIdentity)
 
@@ -948,13 +948,13 @@ public sealed class ApplicationInstallationLease : IDisposable
 
                 lease.pins.Add(NativeFiles.PinAncestors(installRoot,true));
 
-                var pinnedInstall=lease.pins.Add(new DirectoryPin(installRoot,create:false,writable:false));
+                var pinnedInstall=lease.pins.Add(new DirectoryPin(installRoot));
 
                 lease.pins.Add(LocalOperationGate.ForIdentity("Global\\GALREDOR.InstallationBinding.",pinnedInstall.Identity));
 
                 lease.pins.Add(new ApplicationDataLease(dataRoot));
 
-                var pinnedData=lease.pins.Add(new DirectoryPin(dataRoot,create:false,writable:false));
+                var pinnedData=lease.pins.Add(new DirectoryPin(dataRoot));
 
                 RequireSeparateIdentities(installRoot,pinnedData.Identity);RequireSeparateIdentities(dataRoot,pinnedInstall.Identity);
 
@@ -984,9 +984,9 @@ public sealed class ApplicationInstallationLease : IDisposable
 
                 lease.pins.Add(NativeFiles.PinAncestors(dataStore,true));
 
-                var storeDir=lease.pins.Add(new DirectoryPin(storePath,create:false,writable:false));
+                var storeDir=lease.pins.Add(new DirectoryPin(storePath));
 
-                var dataDir=lease.pins.Add(new DirectoryPin(dataStore,create:false,writable:false));
+                var dataDir=lease.pins.Add(new DirectoryPin(dataStore));
 
                 var installReceipt=ReadPinned(storePath,lease.pins);
 
@@ -1124,9 +1124,9 @@ public sealed class ApplicationInstallationLease : IDisposable
 
             pins.Add(NativeFiles.PinAncestors(value.DataPath,true));
 
-            using var currentInstall=new DirectoryPin(value.InstallPath,create:false,writable:false);
+            using var currentInstall=new DirectoryPin(value.InstallPath);
 
-            using var currentData=new DirectoryPin(value.DataPath,create:false,writable:false);
+            using var currentData=new DirectoryPin(value.DataPath);
 
             if(currentInstall.Identity!=install || currentData.Identity!=data)
 
@@ -1174,7 +1174,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
             {
 
-                using var pin=new DirectoryPin(current,create:false,writable:false);
+                using var pin=new DirectoryPin(current);
 
                 if(pin.Identity==other)
 
@@ -1301,7 +1301,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
             using var ancestors=NativeFiles.PinAncestors(installRoot,true);
 
-            using var pin=new DirectoryPin(installRoot,create:false,writable:false);
+            using var pin=new DirectoryPin(installRoot);
 
             using var gate=LocalOperationGate.ForIdentity("Global\\GALREDOR.InstallationBinding.",pin.Identity);
 
@@ -1423,11 +1423,11 @@ public sealed class ApplicationInstallationLease : IDisposable
 
             // The program root passed in must itself be the folder the receipt names, and its
             // store must be unchanged.
-            using(var programParent=new DirectoryPin(installRoot,create:false,writable:false))
+            using(var programParent=new DirectoryPin(installRoot))
 
-            using(var currentProgram=new DirectoryPin(before.InstallPath,create:false,writable:false))
+            using(var currentProgram=new DirectoryPin(before.InstallPath))
 
-            using(var storeDir=new DirectoryPin(store,create:false,writable:false))
+            using(var storeDir=new DirectoryPin(store))
 
             {
 
@@ -1439,7 +1439,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
             // The parent of the missing data folder is pinned for the rest of the operation. A
             // recorded recovery must have seen this same parent.
-            var parent=pins.Add(new DirectoryPin(Path.GetDirectoryName(before.DataPath)!,create:false,writable:false));
+            var parent=pins.Add(new DirectoryPin(Path.GetDirectoryName(before.DataPath)!));
 
             if(recovery is not null)
 
@@ -1524,7 +1524,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
         {
 
-            using(var parent=new DirectoryPin(root,create:false,writable:false))
+            using(var parent=new DirectoryPin(root))
 
                 if(after is not null && parent.Identity!=after.DataIdentity)
 
@@ -1562,7 +1562,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
             }
 
-            using(var current=new DirectoryPin(store,create:false,writable:false))
+            using(var current=new DirectoryPin(store))
 
                 if(current.Identity!=after.DataStoreIdentity)
 
@@ -1626,7 +1626,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
             using var ancestors=NativeFiles.PinAncestors(installRoot,true);
 
-            using var pin=new DirectoryPin(installRoot,create:false,writable:false);
+            using var pin=new DirectoryPin(installRoot);
 
             using var gate=LocalOperationGate.ForIdentity("Global\\GALREDOR.InstallationBinding.",pin.Identity);
 
@@ -1638,7 +1638,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
             var store=Path.Combine(before.InstallPath,Folder);
 
-            using(var parent=new DirectoryPin(Path.GetDirectoryName(before.DataPath)!,create:false,writable:false))
+            using(var parent=new DirectoryPin(Path.GetDirectoryName(before.DataPath)!))
 
             {
 
@@ -1686,7 +1686,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
                     Directory.CreateDirectory(before.DataPath);
 
-                using var current=new DirectoryPin(before.DataPath,create:false,writable:false);
+                using var current=new DirectoryPin(before.DataPath);
 
                 // Holds the data lease on the new folder while its identities are captured and
                 // receipts written.
@@ -1700,7 +1700,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
                 using var newStoreAncestors=NativeFiles.PinOrCreateAncestors(newStore);
 
-                using var directory=new DirectoryPin(newStore,create:false,writable:false);
+                using var directory=new DirectoryPin(newStore);
 
                 if(recovery.After is null)
 
@@ -1880,7 +1880,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
                 pins.Add(NativeFiles.PinAncestors(root,true));
 
-                var pin=pins.Add(new DirectoryPin(root,create:false,writable:false));
+                var pin=pins.Add(new DirectoryPin(root));
 
                 string store=Path.Combine(root,Folder);
 
@@ -1892,7 +1892,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
                 pins.Add(NativeFiles.PinAncestors(store,true));
 
-                var storePin=pins.Add(new DirectoryPin(store,create:false,writable:false));
+                var storePin=pins.Add(new DirectoryPin(store));
 
                 var binding=ReadPinned(store,pins);
 
@@ -1951,7 +1951,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
                     using var ancestors=NativeFiles.PinAncestors(path,true);
 
-                    using var directory=new DirectoryPin(path,create:false,writable:false);
+                    using var directory=new DirectoryPin(path);
 
                     result.Append(prefix+"IdentityMatchesReceipt="+(directory.Identity==identity)+"\r\n");
 
@@ -2191,11 +2191,11 @@ public sealed class ApplicationInstallationLease : IDisposable
 
             InstallationSetupInspection.PinSeparatePaths(intended.InstallPath,intended.DataPath,pins);
 
-            using(var dataParent=new DirectoryPin(dataRoot,create:false,writable:false))
+            using(var dataParent=new DirectoryPin(dataRoot))
 
-            using(var currentData=new DirectoryPin(intended.DataPath,create:false,writable:false))
+            using(var currentData=new DirectoryPin(intended.DataPath))
 
-            using(var storeDir=new DirectoryPin(store,create:false,writable:false))
+            using(var storeDir=new DirectoryPin(store))
 
             {
 
@@ -2205,7 +2205,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
             }
 
-            var programParent=pins.Add(new DirectoryPin(Path.GetDirectoryName(intended.InstallPath)!,create:false,writable:false));
+            var programParent=pins.Add(new DirectoryPin(Path.GetDirectoryName(intended.InstallPath)!));
 
             if(recovery is not null)
 
@@ -2262,7 +2262,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
         {
 
-            using(var parent=new DirectoryPin(root,create:false,writable:false))
+            using(var parent=new DirectoryPin(root))
 
                 if(after is not null && parent.Identity!=after.InstallIdentity)
 
@@ -2300,7 +2300,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
             }
 
-            using(var current=new DirectoryPin(store,create:false,writable:false))
+            using(var current=new DirectoryPin(store))
 
                 if(current.Identity!=after.InstallStoreIdentity)
 
@@ -2368,7 +2368,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
             var store=Path.Combine(before.DataPath,Folder);
 
-            using(var parent=new DirectoryPin(Path.GetDirectoryName(before.InstallPath)!,create:false,writable:false))
+            using(var parent=new DirectoryPin(Path.GetDirectoryName(before.InstallPath)!))
 
             {
 
@@ -2402,7 +2402,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
                     Directory.CreateDirectory(before.InstallPath);
 
-                using var current=new DirectoryPin(before.InstallPath,create:false,writable:false);
+                using var current=new DirectoryPin(before.InstallPath);
 
                 // The installation gate is taken on the recreated folder's identity, because the
                 // old folder and its gate are gone.
@@ -2416,7 +2416,7 @@ public sealed class ApplicationInstallationLease : IDisposable
 
                 using var newStoreAncestors=NativeFiles.PinOrCreateAncestors(newStore);
 
-                using var directory=new DirectoryPin(newStore,create:false,writable:false);
+                using var directory=new DirectoryPin(newStore);
 
                 if(recovery.After is null)
 

@@ -1,3 +1,4 @@
+using GALREDOR.Protocol;
 namespace GALREDOR.Infrastructure;
 public sealed class InstallationMigrationReport
 {

@@ -3,11 +3,23 @@ using System.Diagnostics;
 using GALREDOR.Protocol;
 namespace GALREDOR.Infrastructure;
 /// <summary>Closed reasons and events; no URL, path, file names, or identifiable personal value is recorded.</summary>
-public enum LifecycleReason { Unknown, State, Elevation, HiddenStartup, InfrastructureFailure, Update, Maintenance }
+/// <remarks>Launcher and client share these; their names for an existing reason are aliases, and None stays apart from Unknown.</remarks>
+public enum LifecycleReason { Unknown, State, Elevation, HiddenStartup, DesktopAutostart = HiddenStartup, Autostart = HiddenStartup,
+    InfrastructureFailure, BootstrapException = InfrastructureFailure, Update, UpdateRequest = Update, UpdateProbe = Update, Maintenance,
+    None, ManualStart, AppShutdown, Unhandled, Tray, Requested, WindowStartupMode, TrustedNativeRequest, RecognizedDirectClose,
+    ApplicationHandoffInProgress, DeferAfterPendingUpdate, DeferredAfterPendingUpdate }
 /// <summary>
 /// Events and reasons are closed enums, so no free text reaches the history.
 /// </summary>
-public enum LifecycleEvent { ProcessStarted, RequestedState, ProcessDeferred, ProcessStarting, CommandResult, BindingReady, InfrastructureFailure, UiReady, ShortExit, UninstallGate, AppUpdateGate, LauncherUpdated, AutostartEnabled, ProcessExit }
+public enum LifecycleEvent { ProcessStarted, RequestedState, ProcessDeferred, BootstrapAppStarted = ProcessStarting, HelperStarted = ProcessStarting,
+    ProcessStarting = 3, CommandResult, BindingReady, InfrastructureFailure, BootstrapFailure = InfrastructureFailure, WindowRendered = UiReady,
+    UiReady = 7, ShortExit, BootstrapAppExited = ShortExit, UninstallGate, AppUpdateGate, UpdateApplyStarted = AppUpdateGate, LauncherUpdated,
+    AutostartEnabled, BootstrapProcessExit = ProcessExit, ProcessExit = 13, ProcessExited = ProcessExit,
+    ConfigurationLoading, ConfigurationLoaded, MainWindowConstructionStarted, MainWindowConstructorEntered, MainWindowConstructorReturned,
+    MainWindowConstructionFinished, WindowLoaded, WindowState, ShellCreated, ForegroundStallSample, DuplicateInstance, ActivationRequested,
+    SessionEnding, ErrorReported, FatalError, GracefulRequest, RestoreRequested, RestoreCompleted, TrayCreationStarted, TrayCreated,
+    TrayFallbackScheduled, TrayFailed, TrayDisposed, TrayProbe, TrayRecovery, AutostartRepairStarted, AutostartApplying,
+    AutostartRepairCompleted }
 /// <summary>One entry of the bounded protected-local lifecycle history.</summary>
 public sealed class LifecycleEntry
 {
@@ -159,34 +171,4 @@ public static class LifecycleDiagnostics
         // A failed read adds one failure to the in-memory count.
         return new LifecycleArchive { Coverage = "ReadFailed", PersistenceFailures = Interlocked.Read(ref failures) + 1 }; }
     }
-}
-public sealed class LifecycleWindowsReport
-{
-    public string Coverage { get; set; } = "";
-    public string StartupEntry { get; set; } = "";
-    public string ScheduledTask { get; set; } = "";
-    public string ManifestHash { get; set; } = "";
-    public long ManifestFileLength { get; set; }
-    public long ManifestLastWriteUtcMilliseconds { get; set; }
-    public bool? ManifestReadOnly { get; set; }
-    public List<LifecycleWindowsEvent> Events { get; set; } = new();
-}
-public sealed class LifecycleWindowsEvent
-{
-    public long UtcMilliseconds { get; set; }
-    public string ProviderId { get; set; } = "";
-    public string ChannelName { get; set; } = "";
-    public string EventCode { get; set; } = "";
-    public string ActivityCode { get; set; } = "";
-    public int? ProcessId { get; set; }
-    public string Outcome { get; set; } = "Observed";
-    public int? StatusCode { get; set; }
-    public List<LifecycleWindowsAction> Actions { get; set; } = new();
-}
-public sealed class LifecycleWindowsAction
-{
-    public int Row { get; set; }
-    public string ActionType { get; set; } = "";
-    public string Hash { get; set; } = "";
-    public bool ReferencesManifest { get; set; }
 }

@@ -426,6 +426,7 @@ public sealed class ModGroupJournal
   public Dictionary<string, PublicKey> Keys { get; set; } = [];
   public List<ModGroupBinding> Packages { get; set; } = [];
   public bool ActivationCompleted { get; set; }
+  public bool DeactivationCompleted { get; set; }
 }
 
 public sealed class LiveryHandoffJournal

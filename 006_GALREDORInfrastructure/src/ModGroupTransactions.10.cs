@@ -172,7 +172,7 @@ public sealed partial class ModGroupTransactions
                 ++InspectionTargetsChecked;
             }
             var confirmed = pins.Add(new ConfirmedModTarget(registry, binding.TargetRoot));
-            var target = confirmed.Kind == ActiveModTargetKind.DcsInstallation ? "DcsInstallation" : "SavedGames";
+            var target = confirmed.Kind == DcsPathKind.Installation ? "DcsInstallation" : "SavedGames";
             // The target is re-resolved from the registry. Both its identity and its kind must
             // still match the binding and the manifest.
             if (confirmed.Identity != binding.TargetIdentity || manifest.Target != target) throw new IOException("Active target identity or kind changed");

@@ -220,7 +220,7 @@ public sealed partial class ModGroupTransactions
         {
             var target = locks.Add(new ConfirmedModTarget(registry, binding.TargetRoot));
             var signedPackage = content.Packages.ActivationOrder.Single(p => p.Id == binding.PackageId);
-            var kind = target.Kind == ConfirmedModTargetKind.Saved ? "SavedGames" : "DcsInstallation";
+            var kind = target.Kind == DcsPathKind.SavedGames ? "SavedGames" : "DcsInstallation";
             if (target.Identity != binding.TargetIdentity || kind != signedPackage.Target)
                 throw new IOException("Retained target is no longer the confirmed original target");
             var key = PackageStaging.Key(binding.TargetRoot, binding.PackageId) + ".overlay";
@@ -334,7 +334,7 @@ public sealed partial class ModGroupTransactions
         }
         return items;
     }
-    internal static void RequireNoPendingRepair(ProtectedLocalState state, string? target)
+    internal static void RequireNoPendingRepair(ProtectedLocalState state, string? target = null)
     {
         foreach (var r in state.ReadAll<ContentRepairJournal>(".modrepair"))
         {

@@ -70,7 +70,7 @@ public sealed partial class ModGroupTransactions
         };
         // The state directory identity is captured so pinning can later detect a replaced
         // directory.
-        using (var pinnedState = new DirectoryPin(stateRoot, writable: false))
+        using (var pinnedState = new DirectoryPin(stateRoot))
             retire.StateIdentity = pinnedState.Identity;
         retire.Groups = evidenceGroups.Select(g => g.GroupId).Distinct().OrderBy(g => g, StringComparer.Ordinal).ToList();
         retire.Switches = versions.Select(v => v.SwitchId).OrderBy(v => v, StringComparer.Ordinal).ToList();
@@ -201,7 +201,7 @@ public sealed partial class ModGroupTransactions
             {
                 if (children.Count != 0 && children.Any(o => o.BackupIdentity != children[0].BackupIdentity))
                     throw new IOException("Conflicting original backup directory evidence");
-                using var pin = new DirectoryPin(backups, writable: false); retire.Directories.Add(new ModRetirementDirectory { Path = backups, Identity = children.Count == 0 ? pin.Identity : children[0].BackupIdentity });
+                using var pin = new DirectoryPin(backups); retire.Directories.Add(new ModRetirementDirectory { Path = backups, Identity = children.Count == 0 ? pin.Identity : children[0].BackupIdentity });
             }
             else if (children.Count != 0) throw new IOException("Original backup directory disappeared");
         }
@@ -225,7 +225,7 @@ public sealed partial class ModGroupTransactions
     {
         // The state root must be the same directory that was identified when the journal was
         // built.
-        using (var pinnedState = new DirectoryPin(stateRoot, writable: false))
+        using (var pinnedState = new DirectoryPin(stateRoot))
             if (pinnedState.Identity != journal.StateIdentity) throw new IOException("Retirement state directory was replaced");
         // Deletion records may only name files directly inside the state root with one of the
         // retirement journal extensions.
@@ -236,7 +236,7 @@ public sealed partial class ModGroupTransactions
         foreach (var record in journal.RetainedRecords)
         {
             if (Path.GetDirectoryName(record.Path) != stateRoot) throw new IOException("Retained evidence exceeds state root");
-            held.Add(NativeFiles.PinAncestors(stateRoot, writable: false));
+            held.Add(NativeFiles.PinAncestors(stateRoot, false));
             // A retained record already pinned by the caller is compared for equal content instead
             // of being pinned a second time.
             var alreadyPin = alreadyPinned?.SingleOrDefault(f => f.Path.Equals(record.Path, StringComparison.OrdinalIgnoreCase));
@@ -259,7 +259,7 @@ public sealed partial class ModGroupTransactions
             {
                 var operation = Path.GetFileName(Path.GetDirectoryName(directory.Path))
                     ?? throw new IOException("Missing staging operation");
-                _ = AdministrationRules.Hash(operation);
+                AdministrationRules.Hash(operation);
                 var ownedDirectory = SafePaths.Resolve(owner.Path, ".GALREDOR/staging/" + operation + "/" +
                     (directory.Staging ? "new" : "originals"));
                 if (!directory.Path.Equals(ownedDirectory, StringComparison.OrdinalIgnoreCase) ||
@@ -268,7 +268,7 @@ public sealed partial class ModGroupTransactions
             }
             // The pin holds the directory open while its identity is compared with the recorded
             // one.
-            if (held.Add(new DirectoryPin(directory.Path, writable: false)).Identity != directory.Identity)
+            if (held.Add(new DirectoryPin(directory.Path)).Identity != directory.Identity)
                 throw new IOException("Retirement directory was replaced");
             // A backup directory is deleted only when it is empty, so any remaining originals or
             // foreign files stop the retirement.
@@ -279,7 +279,7 @@ public sealed partial class ModGroupTransactions
         foreach (var file in journal.Files.Concat(journal.Records))
         {
             ct.ThrowIfCancellationRequested();
-            held.Add(NativeFiles.PinAncestors(Path.GetDirectoryName(file.Path), writable: false));
+            held.Add(NativeFiles.PinAncestors(Path.GetDirectoryName(file.Path), false));
             // Once deletion has begun a file may already be gone; only a prepared journal treats a
             // missing file as lost evidence.
             if (!File.Exists(file.Path) && !Directory.Exists(file.Path))

@@ -180,12 +180,13 @@ public sealed partial class ModGroupTransactions
         ReadRevisionHistory(out var floor, out var historicalHash);
         // The snapshot comes from the group the completed sync names, then from a prior retirement
         // matching the revision history hash, else from the active group.
-        var current = groups.Concat(saved.Select(v => v.Candidate)).FirstOrDefault(g => g.GroupId == completedSync?.ActiveGroup);
+        var completedQueue = state.Read<ModSyncState>("content-sync.state") ?? state.Read<ModSyncState>("mod-sync.state");
+        var current = groups.Concat(saved.Select(v => v.Candidate)).FirstOrDefault(g => g.GroupId == completedQueue?.ActiveGroup);
         if (current != null) { journal.Snapshot = current.Snapshot; journal.Keys = current.Keys; }
         else if (historicalHash != null)
         {
             // First throws if history names a hash no retirement journal carries.
-            var previous = state.ReadAll<ModRetirementJournal>(".modretire").First(j => j.ActiveHash == historicalHash);
+            var previous = state.ReadAll<ModRetirementJournal>(".modretire").First(j => ValidateRetirement(j) is { } plan && plan.Revision == floor && plan.SnapshotHash == historicalHash);
             journal.Snapshot = previous.Snapshot; journal.Keys = previous.Keys;
         }
         else { journal.Snapshot = active.Snapshot; journal.Keys = active.Keys; }

@@ -85,7 +85,7 @@ public sealed partial class ModGroupTransactions
                 PackageId=bind.PackageId,ExpectedFiles=m.Files.Count,ActualFiles=r.Files.Count,OwnershipMissing=!r.InstalledByOPS,PackageMismatch=r.PackageId!=bind.PackageId,VersionMismatch=r.Version!=m.Version,TargetMismatch=r.TargetPath!=path,
                 IdentityMismatch=r.RootIdentity!=root.Identity});
             foreach(var file in m.Files){var full=SafePaths.Resolve(path,file.Path);
-                {using var parents=NativeFiles.PinAncestors(Path.GetDirectoryName(full));using var pin=new OverlayFilePin(full,file.Path);
+                {using var parents=NativeFiles.PinAncestors(Path.GetDirectoryName(full));using var pin=new OverlayFilePin(full,file.Path,true);
                 // Each file must match both the recorded stage proof (identity, hash, size) and
                 // the signed manifest (hash, size). A file absent from the proof is reported as
                 // missing.
@@ -168,14 +168,14 @@ public sealed partial class ModGroupTransactions
         // rejected.
         if(!selected.Any(b=>!previous.Packages.Single(p=>p.PackageId==b.PackageId).TargetRoot.Equals(b.TargetRoot,StringComparison.OrdinalIgnoreCase))) throw new IOException("Local relocation requires a different confirmed target");
     }
-    static void RequireNoGroupVersionChange(ProtectedLocalState state,string groupId,string allowed,CancellationToken ct=default)
+    static void RequireNoGroupVersionChange(ProtectedLocalState state,string groupId,string? allowed=null,CancellationToken ct=default)
     {
         ct.ThrowIfCancellationRequested();RequireNoLocationRecovery(state);RequireNoWithdrawal(state,null,groupId,allowed);
         // Every saved switch is validated first, so a corrupt journal blocks all group changes.
         // Only the allowed switch and finished switches are skipped.
         foreach(var j in state.ReadAll<ModVersionChangeJournal>(".modswitch")){ct.ThrowIfCancellationRequested();ValidateSwitch(j);if(j.SwitchId!=allowed&&j.Phase!="Committed"&&j.Phase!="RolledBack"&&(j.Previous.GroupId==groupId||j.Candidate.GroupId==groupId))throw new IOException("Group awaits version change recovery");}
     }
-    internal static void RequireNoVersionChange(ProtectedLocalState state,string root,string allowed,bool checkLegacy=true,CancellationToken ct=default)
+    internal static void RequireNoVersionChange(ProtectedLocalState state,string root,string? allowed=null,bool checkLegacy=true,CancellationToken ct=default)
     {
         ct.ThrowIfCancellationRequested();RequireNoWithdrawal(state,root,null,allowed);
         if(checkLegacy){ContentMutationSafety.RequireNoPendingFiles(state,root);ContentMutationSafety.RequireNoPendingRemoval(state,root);}

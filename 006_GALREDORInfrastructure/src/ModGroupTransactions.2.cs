@@ -157,7 +157,7 @@ public sealed partial class ModGroupTransactions
         var recordedPlan = Validate(recorded);
         var moved = recorded.Packages.Where(b => b.TargetRoot.Equals(oldPath, StringComparison.OrdinalIgnoreCase)).ToArray();
         var identity = pins.Add(new DirectoryPin(newPath, false, false)).Identity;
-        var kind = (registry.GetTargets(allowMissing: true).SingleOrDefault(t =>
+        var kind = (registry.GetTargets(false).SingleOrDefault(t =>
             t.Path.Equals(registryAlreadyMoved ? newPath : oldPath, StringComparison.OrdinalIgnoreCase))
             ?? throw new IOException("Target is no longer registered")).Kind;
         var groups = state.ReadAll<ModGroupJournal>(".modgroup").ToArray();

@@ -212,8 +212,8 @@ public sealed partial class ModGroupTransactions
             }
             else
                 transactions.ReassignMovedTargetCore(registry, record.GroupId, journal.OldPath,
-                    journal.NewPath, CancellationToken.None, chatAlreadyReassigned: true,
-                    managedRuntimeAlreadyReassigned: false);
+                    journal.NewPath, CancellationToken.None, registryAlreadyMoved: true,
+                    allowMissingContent: false);
             // The index bindings are rewritten only after the child move succeeds. If the run is
             // interrupted before the index is written, the package still matches the old path and
             // is picked up again on retry.

@@ -37,7 +37,7 @@ public sealed partial class ModGroupTransactions {
         // Queue items whose livery is not being withdrawn keep their work folders.
         foreach(var item in before.Items.Where(i=>!review.Liveries.Any(l=>l.Item.Operation==i.Operation&&l.Item.TargetRoot==i.TargetRoot))) plan.ProtectedPaths.Add(SafePaths.Resolve(item.WorkRoot,item.Operation));
         foreach(var group in state.ReadAll<ModGroupJournal>(".modgroup")) foreach(var c in group.Packages) { plan.ProtectedPaths.Add(SafePaths.Resolve(c.TargetRoot,Validate(group).Packages.ReadManifest(c.PackageId).Root)); plan.ProtectedPaths.Add(SafePaths.Resolve(c.WorkRoot,c.Operation)); }
-        foreach(var mod in review.Mods.Standalone) plan.ProtectedPaths.Add(SafePaths.Resolve(mod.Overlay.TargetRoot,ValidateStandalone(mod).Root));
+        foreach(var standalone in review.Mods.Standalone) plan.ProtectedPaths.Add(SafePaths.Resolve(standalone.Overlay.TargetRoot,ValidateStandalone(standalone).Root));
         // A stage record not claimed by this plan belongs to content that stays, so its target
         // folder is protected.
         foreach(var stageFile in Directory.EnumerateFiles(stateRoot,"*.stage"))

@@ -30,9 +30,9 @@ public sealed partial class ModGroupTransactions
    // A target is refused while any non-Inactive overlay or unfinished group overlaps it.
    foreach(var root in roots){held.Add(AcquireGate(root));RequireUnreserved(state,root,switchScope?.SwitchId);if(state.ReadAll<ModOverlayJournal>(".overlay").Any(j=>j.Phase!="Inactive"&&j.TargetRoot.Equals(root,StringComparison.OrdinalIgnoreCase)))throw new IOException("Resolve existing active overlays before starting a group");}
    held.Add(AcquireGame());
-   // The confirmed target kind must equal the signed manifest target: Dcs maps to
+   // The confirmed target kind must equal the signed manifest target: Installation maps to
    // "DcsInstallation", anything else to "SavedGames".
-   foreach(var binding in verifiedBindings){var guarded=held.Add(new ConfirmedModTarget(registry,binding.TargetRoot));var manifest=plan.Packages.ReadManifest(binding.PackageId);string targetKind=guarded.Kind==ModTargetKind.Dcs?"DcsInstallation":"SavedGames";if(manifest.Target!=targetKind)throw new IOException("Group manifest does not match confirmed target");binding.TargetIdentity=guarded.Identity;}
+   foreach(var binding in verifiedBindings){var guarded=held.Add(new ConfirmedModTarget(registry,binding.TargetRoot));var manifest=plan.Packages.ReadManifest(binding.PackageId);string targetKind=guarded.Kind==DcsPathKind.Installation?"DcsInstallation":"SavedGames";if(manifest.Target!=targetKind)throw new IOException("Group manifest does not match confirmed target");binding.TargetIdentity=guarded.Identity;}
    // Schema 5 marks shared content, 4 instances and 1 a normal non-empty group. 3 and 2 mark an
    // empty group with or without an allowed empty selection. Validate requires schemas other than
    // 5 to be 2 or 3 exactly when Packages is empty.
@@ -91,7 +91,7 @@ public sealed partial class ModGroupTransactions
    journal.Phase="Restoring";Save(journal);checkpoint?.Invoke("GroupRestoring");
    ReportApplication("ReturnPrevious",0,prepared.Count);
    for(int i=0;i<prepared.Count;i++){prepared[i].Apply();ReportApplication("ReturnPrevious",i+1,prepared.Count);}
-   journal.Phase="Inactive";Save(journal);checkpoint?.Invoke("GroupInactive");
+   journal.DeactivationCompleted=requested;journal.Phase="Inactive";Save(journal);checkpoint?.Invoke("GroupInactive");
   }
  }
  private List<PreparedOverlay> PrepareGroupRestore(ModGroupJournal journal,VerifiedContentPlan plan,OverlayPins held)

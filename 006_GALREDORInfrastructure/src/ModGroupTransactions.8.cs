@@ -60,8 +60,8 @@ public sealed partial class ModGroupTransactions
              previous.Packages.Any(b=>!nextInstances.Contains(InstanceKey(b))&&before[b.PackageId].Type=="Mission")||
              selected.Any(b=>!oldInstances.Contains(InstanceKey(b))&&after[b.PackageId].Type=="Mission"))&&
             (old.SnapshotHash!=next.SnapshotHash||!oldInstances.SetEquals(nextInstances))&&
-            previous.Packages.Where(b=>!nextInstances.Contains(InstanceKey(b))).All(b=>xo(before[b.PackageId].Type))&&
-            selected.Where(b=>!oldInstances.Contains(InstanceKey(b))).All(b=>xo(after[b.PackageId].Type))) return true;
+            previous.Packages.Where(b=>!nextInstances.Contains(InstanceKey(b))).All(b=>before[b.PackageId].Type is "Mod" or "Mission")&&
+            selected.Where(b=>!oldInstances.Contains(InstanceKey(b))).All(b=>after[b.PackageId].Type is "Mod" or "Mission")) return true;
         return false;
     }
     static bool IsMissionExtension(ModGroupJournal previous,VerifiedContentPlan old,VerifiedContentPlan next,IReadOnlyCollection<ModGroupBinding> selected)

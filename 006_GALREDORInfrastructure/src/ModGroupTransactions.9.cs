@@ -65,7 +65,7 @@ public sealed partial class ModGroupTransactions
             // A binding present in the previous selection is checked against the old plan's
             // manifest, any other against the new plan, because the two snapshots may differ.
             var p = previous.Packages.Any(old => old.Operation == binding.Operation) ? oldPlan : plan;
-            if (live.Identity != binding.TargetIdentity || (live.Kind == ModTargetKind.DcsInstallation ? "DcsInstallation" : "SavedGames") != p.Packages.ReadManifest(binding.PackageId).Target) throw new IOException("Selection target changed");
+            if (live.Identity != binding.TargetIdentity || (live.Kind == DcsPathKind.Installation ? "DcsInstallation" : "SavedGames") != p.Packages.ReadManifest(binding.PackageId).Target) throw new IOException("Selection target changed");
         }
         // An overlay still owned by another group on any touched root would be overwritten by this
         // switch, so the whole change is refused.

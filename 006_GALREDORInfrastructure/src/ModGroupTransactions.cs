@@ -6,20 +6,17 @@ using System.Text.Json.Nodes;
 
 namespace GALREDOR.Infrastructure;
 
-public sealed partial class ModGroupTransactions(string stateRoot, ProtectedLocalState state, IReadOnlyDictionary<string, PublicKey> keys,
-    IGameGuard? game = null, Action<string>? checkpoint = null,
-    string? stageRoot = null, ModCrossVolumeStaging? staging = null,
-    StateStore? registry = null, Func<DcsInstallationHandle>? installationHandle = null)
+public sealed partial class ModGroupTransactions
 {
     private const string IdentityRecoveryName = "content-identity.state";
     internal const string LocationStateName = "content-location.state";
     private const string WorkspaceRecoveryName = "content-workspace.state";
-    private readonly string stateRoot = stateRoot;
-    private readonly ProtectedLocalState state = state;
-    private readonly IReadOnlyDictionary<string, PublicKey> keys = keys;
-    private readonly IGameGuard game = game ?? new NoGameGuard();
-    private readonly Action<string>? checkpoint = checkpoint;
-    private readonly VersionScope switchScope = new(stateRoot);
+    private readonly string stateRoot;
+    private readonly ProtectedLocalState state;
+    private readonly IReadOnlyDictionary<string, PublicKey> keys;
+    private readonly IGameGuard game;
+    private readonly Action<string>? checkpoint;
+    private readonly VersionScope? switchScope;
     /// <summary>
     /// A Completed journal is reported as MetadataConfirmed. When no journal exists, the default
     /// status is returned.
@@ -234,7 +231,7 @@ public sealed partial class ModGroupTransactions(string stateRoot, ProtectedLoca
             try
             {
                 using (var ancestor = NativeFiles.PinAncestors(binding.TargetRoot, false))
-                using (var target = new DirectoryPin(binding.TargetRoot, allowReparsePoint: false))
+                using (var target = new DirectoryPin(binding.TargetRoot))
                 {
                     if (target.Identity != binding.TargetIdentity)
                     {
@@ -292,7 +289,7 @@ public sealed partial class ModGroupTransactions(string stateRoot, ProtectedLoca
         var plan = Validate(group);
         selected = ModOverlayTransactions.NormalizeRoot(selected);
         pins.Add(NativeFiles.PinAncestors(Path.GetDirectoryName(selected), false));
-        var source = pins.Add(new DirectoryPin(selected, allowReparsePoint: true));
+        var source = pins.Add(new DirectoryPin(selected));
         // Single throws when no binding, or more than one binding, of this package records the
         // selected folder's identity.
         var binding = group.Packages.Single(b => b.PackageId == packageId && ReadBoundChild(group, b, plan).TargetIdentity == source.Identity);
@@ -322,7 +319,7 @@ public sealed partial class ModGroupTransactions(string stateRoot, ProtectedLoca
         // because the folder could have been swapped in the gap.
         using var oldParent = NativeFiles.PinAncestors(Path.GetDirectoryName(selected), false);
         using var newParent = NativeFiles.PinOrCreateAncestors(Path.GetDirectoryName(destination));
-        using var movable = new DirectoryPin(selected, allowReparsePoint: true);
+        using var movable = new DirectoryPin(selected, canRename: true);
         ct.ThrowIfCancellationRequested();
         if (movable.Identity != child.TargetIdentity) throw new IOException("Selected folder changed during review");
         // An existing file or folder at the destination is never overwritten.
@@ -336,7 +333,7 @@ public sealed partial class ModGroupTransactions(string stateRoot, ProtectedLoca
         using var syncGate = new LocalOperationGate("Global\\GALREDOR.SyncQueue.", stateRoot);
         using var fileGate = new LocalOperationGate("Global\\GALREDOR.Overlay.", stateRoot);
         using var ancestors = NativeFiles.PinAncestors(stateRoot, false);
-        using var root = new DirectoryPin(stateRoot, allowReparsePoint: false);
+        using var root = new DirectoryPin(stateRoot);
         List<PendingContentWithdrawal> active = [];
         foreach (var file in Directory.EnumerateFiles(stateRoot, "*.contentwithdraw"))
         {

@@ -33,6 +33,7 @@ public sealed class ModOverlayJournal
     public string StageIdentity { get; set; } = "";
     public string BackupIdentity { get; set; } = "";
     public List<ModOverlayEntry> Entries { get; set; } = [];
+    public bool DeactivationCompleted { get; set; }
 }
 
 /// <summary>
@@ -77,7 +78,7 @@ public sealed class ModOverlayTransactions
     {
         using ConfirmedModTarget confirmed = new(targets, targetRoot);
         ActivateCore(confirmed.Path, operation, document,
-            confirmed.Kind == ModTargetKind.DcsInstallation
+            confirmed.Kind == DcsPathKind.Installation
             ? "DcsInstallation" : "SavedGames", confirmed.Identity);
     }
 
@@ -510,6 +511,7 @@ public sealed class ModOverlayTransactions
                 Save(key, journal);
                 checkpoint?.Invoke("Restoring");
                 foreach (Action move in moves!) move();
+                journal.DeactivationCompleted = true;
                 journal.Phase = "Inactive";
                 Save(key, journal);
                 cache.Commit();

@@ -111,7 +111,7 @@ public sealed class PackageStaging
             stageRecord.Binding.TargetRoot != target.Path || stageRecord.Binding.TargetIdentity != target.Identity ||
             workRoot != SafePaths.Resolve(target.Path, ".GALREDOR/staging")) throw new IOException("Staging binding differs from confirmed target");
         var durableManifest = plan.Packages.ReadManifest(stageRecord.Binding.PackageId);
-        if(durableManifest.Target != (target.Kind is ContentTargetKind.Installation ? "DcsInstallation" : "SavedGames")) throw new IOException("Staging target kind differs");
+        if(durableManifest.Target != (target.Kind is DcsPathKind.Installation ? "DcsInstallation" : "SavedGames")) throw new IOException("Staging target kind differs");
         // The manifest is read back from the verified plan rather than taken from the caller.
         return StageCore(operation, durableManifest, source, filePrepared, ct, true);
     }

@@ -33,7 +33,7 @@ public sealed class ProtectedLocalState : IPrivateState
         // else is decrypted fresh and its plaintext wiped after decoding.
         if (CacheableMetadata<T>())
             return Wire.DecodeMetadata<T>(DecodedMetadataCache.Read("PrivateState", bytes, () =>
-                ProtectedData.Unprotect(bytes, entropy, DataProtectionScope.CurrentUser), path: slot))!;
+                ProtectedData.Unprotect(bytes, entropy, DataProtectionScope.CurrentUser), slot: slot))!;
         var decoded = ProtectedData.Unprotect(bytes, entropy, DataProtectionScope.CurrentUser);
         try { return Wire.DecodeMetadata<T>(decoded); }
         finally { Array.Clear(decoded, 0, decoded.Length); }
@@ -137,6 +137,6 @@ public sealed class ProtectedLocalState : IPrivateState
         else File.Move(temporary, path);
         // Checkpoint writes skip the final record.
         if (!checkpoint) ledger.RecordFinal(name, evidence);
-        if (CacheableMetadata<T>()) DecodedMetadataCache.Read("PrivateState", bytes, () => plain, path: path);
+        if (CacheableMetadata<T>()) DecodedMetadataCache.Read("PrivateState", bytes, () => plain, slot: path);
     }
 }

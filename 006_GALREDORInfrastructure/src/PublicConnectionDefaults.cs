@@ -52,7 +52,7 @@ public static class PublicConnectionDefaults
     {
         if (source is null) return false;
         dataRoot = ModOverlayTransactions.NormalizeRoot(dataRoot);
-        using var guard = NativeFiles.PinAncestors(dataRoot, create: true);
+        using var guard = NativeFiles.PinOrCreateAncestors(dataRoot);
         var path = Path.Combine(dataRoot, "connection.json");
         SafePaths.EnsureNoReparsePoints(path);
         // Existing settings always win; defaults are only installed where no connection file

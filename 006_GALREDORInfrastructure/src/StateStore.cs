@@ -261,7 +261,6 @@ public sealed class StateStore : IDisposable
         RequireSchema(connection,tx,CurrentSchemaVersion);
         checkpoint?.Invoke("SchemaBeforeCommit"); tx.Commit(); checkpoint?.Invoke("SchemaCommitted");
     }
-    internal sealed class WithdrawalRegistryTarget{public string Id="";public string Path="";public string Kind="";public int Enabled;}
     internal List<WithdrawalRegistryTarget> CaptureWithdrawalTargets(IEnumerable<string> paths)
     {
         using var tx=connection.BeginTransaction(); var targets=paths.Select(p=>ReadWithdrawalTarget(tx,p)).ToList(); tx.Commit(); return targets;

@@ -10,10 +10,10 @@ namespace GALREDOR.Infrastructure;
 public sealed class WorkTimeEstimate
 {
 	readonly Func<double> seconds; readonly object gate = new(); readonly string work;
-	public static Action<GALREDOR.Protocol.OperationTimeRecord>? Evidence;
+	public static Action<OperationTimeRecord>? Evidence;
 	long current, total, measured, firstMeasured, firstCompleted; double started, lastObserved, lastAdvance, publishedAt; double? shown;
 	readonly double[] recentRemaining = new double[3], recentAt = new double[3]; int recentCount, recentNext;
-	GALREDOR.Protocol.OperationTimeRecord? timing;
+	OperationTimeRecord? timing;
 	bool available;
 	public WorkTimeEstimate(Func<double>? monotonicSeconds = null, string work = "Transfer")
 	{ this.work = work; seconds = monotonicSeconds ?? (() => Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency); }
@@ -23,7 +23,7 @@ public sealed class WorkTimeEstimate
 		// Any change of total, backward progress or clock regression starts a new run: the old
 		// timing record is closed as interrupted and the first sample is only remembered, never
 		// estimated from.
-		if(!available|| count!=total||completed<current||progress<measured||now<lastObserved){CompleteEvidence("Interrupted");timing=new GALREDOR.Protocol.OperationTimeRecord{Work=work,TotalBytes=count};firstCompleted=current=completed;total=count;firstMeasured=measured=progress;started=lastAdvance=lastObserved=now;publishedAt=double.NegativeInfinity;shown=null;recentCount=recentNext=0;available=true;return;}
+		if(!available|| count!=total||completed<current||progress<measured||now<lastObserved){CompleteEvidence("Interrupted");timing=new OperationTimeRecord{Work=work,TotalBytes=count};firstCompleted=current=completed;total=count;firstMeasured=measured=progress;started=lastAdvance=lastObserved=now;publishedAt=double.NegativeInfinity;shown=null;recentCount=recentNext=0;available=true;return;}
 		lastObserved=now; bool progressed=completed>current||progress>measured;current=completed;measured=progress; if(current>=total){CompleteEvidence("Completed");shown=null;recentCount=recentNext=0;return;}
 		// A stall longer than 30 seconds drops the smoothing window so a figure from before the
 		// pause is not averaged in.
@@ -43,7 +43,7 @@ public sealed class WorkTimeEstimate
 	/// Subscribers get an encoded-and-decoded copy, so they never hold the live record; their
 	/// exceptions are swallowed except out-of-memory.
 	/// </summary>
-	void PublishEvidence(){if(timing==null||Evidence==null)return;try{Evidence(Wire.Decode<GALREDOR.Protocol.OperationTimeRecord>(Wire.Encode(timing)));}catch(Exception x)when(x is not OutOfMemoryException){}}
+	void PublishEvidence(){if(timing==null||Evidence==null)return;try{Evidence(Wire.Decode<OperationTimeRecord>(Wire.Encode(timing)));}catch(Exception x)when(x is not OutOfMemoryException){}}
 	/// <summary>
 	/// Estimate errors are only filled on completion, positive meaning the estimate was too long.
 	/// </summary>

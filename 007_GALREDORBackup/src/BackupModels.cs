@@ -29,15 +29,23 @@ public enum RestoreClass
 }
 
 /// <summary>
-/// Sections of the game's settings screen that backed-up settings belong to.
+/// Sections of the game's settings screen that backed-up settings belong to. The other names are
+/// aliases placed after the section they name, so ToString keeps the section name.
 /// </summary>
 public enum DcsSettingsArea
 {
     System,
+    DisplayResolution = System,
     Controls,
+    JoystickProfiles = Controls,
+    Input = Controls,
     Gameplay,
     Miscellaneous,
+    Map = Miscellaneous,
     Special,
     Audio,
-    VR
+    AudioDevices = Audio,
+    VR,
+    VirtualReality = VR,
+    Devices = VR
 }

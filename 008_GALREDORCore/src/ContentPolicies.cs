@@ -10,7 +10,8 @@ public enum FileProvenance
 {
     Unknown,
     PreExisting,
-    OPSInstalled
+    OPSInstalled,
+    Installation = OPSInstalled
 }
 
 public enum UninstallDisposition

@@ -8,8 +8,10 @@ public enum OperationStage
     WaitingForDcs,
     Prepared,
     Committing,
+    Swapped = Committing,
     Committed,
     RecoveryRequired,
+    RollbackRequired = RecoveryRequired,
     RolledBack
 }
 

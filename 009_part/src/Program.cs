@@ -255,7 +255,7 @@ static class Program {
             // The mutex name is derived from the upper-cased full install path, so two bootstrap
             // processes for the same installation serialize regardless of path casing, while
             // different installations run independently.
-            using var mutex = new Mutex(false, "Local\\ZensaRo." + Wire.Hash(Encoding.UTF8.GetBytes(install.ToUpperInvariant())));
+            using var mutex = new Mutex(false, "Local\\CYVATO." + Wire.Hash(Encoding.UTF8.GetBytes(install.ToUpperInvariant())));
             bool owns;
             // WaitOne(0) never blocks: a second bootstrap for the same installation fails at once
             // with an IOException instead of queueing behind the first.
@@ -452,7 +452,7 @@ static class Program {
             var app = SetupManifest(args[3]); var helper = SetupManifest(args[4]);
             ApplicationSetupTransaction.ValidatePair(app, helper);
             RequireBinaryVersion(args[3], "GALREDOR.exe", app.Version);
-            RequireBinaryVersion(args[4], "ZensaRo.exe", helper.Version);
+            RequireBinaryVersion(args[4], "CYVATO_Bootstrap.exe", helper.Version);
             // If only one half of the installation (data or program) is missing, the plain
             // inspection result is returned without checking candidate recovery.
             if (ApplicationInstallationLease.InspectMissingData(install) is not null) return (int)InstallationSetupInspection.Inspect(install, d);
@@ -556,7 +556,7 @@ static class Program {
     /// </summary>
     static ApplicationProcessGuard SetupGuard(string? data = null) =>
         new(DcsDiscovery.SearchWindows()
-            .Candidates.Where(c => c.Kind == DcsPathKind.Root)
+            .Candidates.Where(c => c.Kind == DcsPathKind.Installation)
             .SelectMany(c => new[] { Path.Combine(c.Path, "bin", "DCS.exe"), Path.Combine(c.Path, "bin-mt", "DCS.exe") })
             .Where(File.Exists), data is null ? null : Path.Combine(data, "state", "ops.db"));
     static int RecoverBundle(string[] args)
@@ -604,7 +604,7 @@ static class Program {
                 var helper = SetupManifest(helperSource);
                 ApplicationSetupTransaction.ValidatePair(app, helper);
                 RequireBinaryVersion(appSource, "GALREDOR.exe", app.Version);
-                RequireBinaryVersion(helperSource, "ZensaRo.exe", helper.Version);
+                RequireBinaryVersion(helperSource, "CYVATO_Bootstrap.exe", helper.Version);
                 // Set before Recover, so any later exception also triggers a rollback.
                 previousRecovered = true;
                 report.Stage = SetupStage.RecoverPrevious;
@@ -730,7 +730,7 @@ static class Program {
     {
         try
         {
-            var helper = Path.Combine(install, "bootstrap", "ZensaRo.exe");
+            var helper = Path.Combine(install, "bootstrap", "CYVATO_Bootstrap.exe");
             var start = new ProcessStartInfo(helper,
                 $"--setup-helper-health {Quote(install)} {Quote(data)} {nonce}" +
                 (diagnosticPath is null ? "" : " " + Quote(diagnosticPath))) {
@@ -799,7 +799,7 @@ static class Program {
     }
     static bool RunUpdatedHelperProbe(string install, string data, UpdateState update)
     {
-        var updatedHelper = Path.Combine(install, "app", "update-helper", "ZensaRo.exe");
+        var updatedHelper = Path.Combine(install, "app", "update-helper", "CYVATO_Bootstrap.exe");
         return RunUpdateDiagnosticProbe(install, update,
             UpdateDiagnosticStage.HelperContentVerification, "IsolatedUpdateHelperV1", ".update-helper-health",
             () =>
@@ -832,7 +832,7 @@ static class Program {
             using var process = start();
             started = true;
             if (!process.WaitForExit(30000)) {
-                record(UpdateDiagnosticResult.TimedOut); process.Kill();
+                record(UpdateDiagnosticResult.Timeout); process.Kill();
                 if (!process.WaitForExit(5000)) throw new IOException("Update probe did not exit");
                 return false;
             }
@@ -846,19 +846,19 @@ static class Program {
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or
                                        System.Security.Cryptography.CryptographicException or
                                        System.Text.Json.JsonException) {
-                record(UpdateDiagnosticResult.ReceiptVerificationFailed, ex);
+                record(UpdateDiagnosticResult.ReceiptUnreadable, ex);
                 return false;
             }
             var result = UpdateDiagnostics.Receipt(health, protocol, update.HealthNonce,
                                                    process.Id, process.ExitCode);
             record(result);
-            return result == UpdateDiagnosticResult.Accepted;
+            return result == UpdateDiagnosticResult.Passed;
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            // LaunchFailed means the process never started; Failed means it started and then
+            // StartFailed means the process never started; Failed means it started and then
             // something went wrong.
-            record(started ? UpdateDiagnosticResult.Failed : UpdateDiagnosticResult.LaunchFailed, ex);
+            record(started ? UpdateDiagnosticResult.Failed : UpdateDiagnosticResult.StartFailed, ex);
             return false;
         }
     }
@@ -881,7 +881,7 @@ static class Program {
             var app = SetupManifest(args[3]); var helper = SetupManifest(args[4]);
             ApplicationSetupTransaction.ValidatePair(app, helper);
             RequireBinaryVersion(args[3], "GALREDOR.exe", app.Version);
-            RequireBinaryVersion(args[4], "ZensaRo.exe", helper.Version);
+            RequireBinaryVersion(args[4], "CYVATO_Bootstrap.exe", helper.Version);
             var archivePath = Path.Combine(args[3], "ops-setup-payload.zip");
             using (var archive = File.Exists(archivePath) ? new SetupArchiveSource(archivePath, app) : null)
                 foreach (var file in app.Files)

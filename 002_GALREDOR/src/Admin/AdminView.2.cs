@@ -20,7 +20,6 @@ public sealed partial class AdminView : UserControl, IDisposable
     public ApplicationOperations Operations { get; set; }
 
     static TextBox Box(string value = "") => new() { Text = value, Margin = new Thickness(0, 4, 0, 10) };
-    static DataGrid Grid() => new() { IsReadOnly = true, AutoGenerateColumns = true, CanUserAddRows = false, Margin = new Thickness(4) };
     FrameworkElement CardTable(DataGrid table)
     {
         table.SetResourceReference(StyleProperty, "JgCardTable");
@@ -154,7 +153,7 @@ public sealed partial class AdminView : UserControl, IDisposable
         // its passive review snapshot.
         var displayJob = job?.DeferredDraft ?? job; var editing = displayJob is not null && BatchWorkflow.Open(displayJob);
         Dictionary<string, ContentManifest> baseline = (editing ? displayJob.Baseline : repository.Catalog)
-            .Select(ContentPackRules.ParseDocument<ContentManifest>).ToDictionary(m => m.Id);
+            .Select(VerifyManifest).ToDictionary(m => m.Id);
         Dictionary<string, ContentManifest> desired = baseline.Values.ToDictionary(m => m.Id);
         if (editing) foreach (var package in displayJob.Request.Packages) desired[package.Id] = package;
         // A newly created, content-identical draft is intentionally represented
@@ -164,17 +163,9 @@ public sealed partial class AdminView : UserControl, IDisposable
             foreach (var package in job.Request.Packages) desired[package.Id] = package;
         // Send only differences. Already confirmed content is represented by
         // its manifest ID and never needs to be uploaded or published again.
-        Dictionary<string, ContentManifest> confirmed = repository.Catalog.Select(ContentPackRules.ParseDocument<ContentManifest>).ToDictionary(m => m.Id);
-        // Packages are grouped by pack key. A row counts as unchanged when any manifest in its
-        // group already exists in the confirmed catalog, and it then shows that confirmed ID
-        // instead of the desired one.
-        List<BatchRow> rows = desired.Values.GroupBy(ContentPackRules.Key).Select(g =>
-        {
-            ContentManifest d = g.First(), current = g.FirstOrDefault(m => confirmed.ContainsKey(m.Id));
-            bool same = current is not null;
-            return new BatchRow(d.Kind+"/"+d.Key,d.Name,d.Version,same ? current.Id : d.Id,d.Kind,d.Level,d.Level is "Member"or"MemberOnly",d.Version,
-                same?"Unverändert":"Bereitstellen",current?.Id??"Server entscheidet",d.ContentFiles.Count(),d.ContentFiles.Sum(f=>f.Size),d.RemovalPaths.Count());
-        }).ToList();
+        Dictionary<string, ContentManifest> confirmed = repository.Catalog.Select(VerifyManifest).ToDictionary(m => m.Id);
+        // Packages are grouped by pack key; BatchRowOf builds one row from each group.
+        List<BatchRow> rows = desired.Values.GroupBy(ContentPackRules.Key).Select(g => BatchRowOf(g, editing, displayJob, baseline, confirmed, rolloutChoice)).ToList();
         // Multi-selection is captured by ID before the lists are replaced, because the new rows
         // are new instances and would otherwise lose their selection.
         var selectedIds = batchPackages.SelectedItems.Cast<BatchRow>().Concat(modPackages.SelectedItems.Cast<BatchRow>()).Concat(missionPackages.SelectedItems.Cast<BatchRow>()).Select(r=>r.Id).ToArray();
@@ -256,7 +247,7 @@ public sealed partial class AdminView : UserControl, IDisposable
                 batchSummary.Text = phase=="Completed"?"Gesamtstand veröffentlicht.":phase=="Reset"?"Entwurf zurückgesetzt.":BatchPhase(phase);
                 if (phase == "Uploading" && percent is not null) batchSummary.Text += " " + percent.Value.ToString("F1") + " %";
                 status.Text = batchActionFeedback.Text = batchSummary.Text;
-            }, OnPackageOutcome);
+            }, ReportTransferProgress);
             // A completed Continue clears the backoff even if the job then needs another pass.
             nextBatchAttempt = DateTimeOffset.MinValue; batchFailures = 0;
             BatchJob bound=await Task.Run(workflow.ReadBound, closing.Token);
@@ -265,7 +256,7 @@ public sealed partial class AdminView : UserControl, IDisposable
             if (bound?.Phase == "Approved")
             {
                 nextBatchAttempt=DateTimeOffset.MinValue;
-                await workflow.Continue(closing.Token, (phase,percent)=>{PublicationProgress?.Invoke(phase,percent);batchSummary.Text=BatchPhase(phase);progress.IsIndeterminate=percent is null;progress.Value=percent??0;},OnPackageOutcome);
+                await workflow.Continue(closing.Token, (phase,percent)=>{PublicationProgress?.Invoke(phase,percent);batchSummary.Text=BatchPhase(phase);progress.IsIndeterminate=percent is null;progress.Value=percent??0;},ReportTransferProgress);
                 bound = await Task.Run(workflow.ReadBound, closing.Token);
             }
             if(bound?.Phase=="Completed")

@@ -72,6 +72,14 @@ namespace GALREDOR.Admin
 		heading.SetResourceReference(FrameworkElement.StyleProperty,"JgPageHeading");
 		layout.Children.Add(heading);
 		var kind=new ComboBox{ItemsSource=new[]{"Livery","Mod","Mission"},SelectedItem=selected==null?"Livery":ContentPackRules.Kind(selected)};
+		// Each field is appended to the layout in call order; only the notice field is multi-line.
+		TextBox Field(string label,string value,int limit,bool multi=false)
+		{
+			layout.Children.Add(new TextBlock{Text=label,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,8,0,4)});
+			var box=Box(value);box.MaxLength=limit;box.AcceptsReturn=multi;box.TextWrapping=TextWrapping.Wrap;
+			if(multi){box.MinHeight=100;box.VerticalScrollBarVisibility=ScrollBarVisibility.Disabled;}
+			layout.Children.Add(box);return box;
+		}
 		if(selected!=null)
 		{
 			layout.Children.Add(new TextBlock{Text=package+" · Version "+selected.Version,FontSize=18,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,12)});

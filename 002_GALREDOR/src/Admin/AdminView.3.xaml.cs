@@ -18,7 +18,7 @@ public sealed partial class AdminView : UserControl, IDisposable
         await Publish();
         // The pending state is cleared only once the published id appears in the history, so a
         // failed publish keeps the upload for a retry.
-        if (repository?.History.Any(h => h.Id == id) == true)
+        if (repository?.History.Any(h => h.RequestId == id) == true)
         {
             preparedLivery = null;
             simpleUploadId = null;

@@ -194,7 +194,6 @@ public sealed partial class AdminView : UserControl, IDisposable
     FrameworkElement BuildHistoryPanel()
     {
         DockPanel panel = new() { LastChildFill = false };
-        historyMore.Click += async (_, _) => await RunSelectedRead(LoadMoreHistory);
         FrameworkElement content = PageScrolling.Table(releases, 40);
         DockPanel.SetDock(content, Dock.Top);
         panel.Children.Add(content);

@@ -234,6 +234,7 @@ public sealed partial class AdminView : UserControl, IDisposable{
                 case "Freigaben":await RefreshMembers();break;
                 case "Piloten-Rollout":await RefreshRollouts();break;
                 case "Diagnose":await LoadDiagnostics();break;
+                case "Verlauf":await RefreshHistorySummary();break;
             }
             // A superseded load must not push back the next refresh time of the current session.
             if(epoch!=loadingEpoch)return;

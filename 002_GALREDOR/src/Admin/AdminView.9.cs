@@ -7,9 +7,6 @@ namespace GALREDOR.Admin;
 
 public sealed partial class AdminView : UserControl, IDisposable
 {
-    // Stapel vollständig zurücksetzen.
-    async void ResetBatch() => await RequestBatchReset();
-
     // Quellen einer Importart über die Auswahl anfordern.
     async void ImportBatchSources(string kind) => await RequestImport(kind, () => PackageSourcePicker.Show(Window.GetWindow(this), kind));
 

@@ -38,7 +38,7 @@ namespace GALREDOR.Admin
                 ct.ThrowIfCancellationRequested(); var mode = importKind; var snapshot = repository; var keys = config.TrustedKeys;
                 batchSummary.Text = "Quellen werden geprüft und vorbereitet …";
                 var prepared = await Task.Run(() => paths.SelectMany(p => mode == "Mission" ? PublisherContentImport.Missions(p, importStorageRoot, snapshot, keys, ct) :
-                    Directory.Exists(p) ? PublisherContentImport.Folder(p, mode, snapshot, keys, ct, storageRoot: importStorageRoot) : PublisherContentImport.Zip(p, importStorageRoot, mode, snapshot, keys, ct)).Select(p => new PreparedContent { Source = p.Source, Manifest = p.Manifest, BaseRevision = p.BaseRevision }).ToArray(), ct);
+                    Directory.Exists(p) ? PublisherContentImport.Folder(p, mode, snapshot, keys, ct, staging: importStorageRoot) : PublisherContentImport.Zip(p, importStorageRoot, mode, snapshot, keys, ct)).Select(p => new PreparedContent { Source = p.Source, Manifest = p.Manifest, BaseRevision = p.BaseRevision }).ToArray(), ct);
                 // A manifest without a pack gets one derived from its own id, for example a
                 // manifest id "a1" gets pack id "pack-a1"; the kind is then set to the current
                 // import kind.
@@ -99,43 +99,6 @@ namespace GALREDOR.Admin
             // Only folders and existing .zip or .miz files are accepted; a single other entry
             // rejects the whole drop.
             return a.All(p => Directory.Exists(p) || (File.Exists(p) && (Path.GetExtension(p).Equals(".zip", StringComparison.OrdinalIgnoreCase) || Path.GetExtension(p).Equals(".miz", StringComparison.OrdinalIgnoreCase)))) ? a : null;
-        }
-        private async Task PrepareBatch(string[] paths)
-        {
-            await Refresh(); if (repository == null || config == null) throw new UnauthorizedAccessException();
-            if (DistributionWorkflow.Active(store.Read<DistributionJob>("distribution-job.json"))) throw new ImportProblem("Bitte zuerst den offenen Einzelauftrag abschließen.");
-            if (BatchWorkflow.Approved(Batch().ReadBound())) throw new ImportProblem("Der Gesamtauftrag ist bereits freigegeben. Zum Ändern zuerst zurücksetzen.");
-            if (paths.Length == 0 || paths.Length > ContentCapacity.MaximumPackages) throw new ImportProblem("Bitte mindestens eine Quelle auswählen; die Dateiliste muss in den verfügbaren Arbeitsspeicher passen.");
-            var snapshot = repository; var keys = config.TrustedKeys;
-            batchSummary.Text = "Quellen werden gelesen und geprüft …";
-            var prepared = await Task.Run(() => paths.Select(path => Directory.Exists(path) ? LiveryImport.Folder(path, snapshot, keys, closing.Token) : LiveryImport.Zip(path, importStorageRoot, snapshot, keys, closing.Token)).ToArray(), closing.Token);
-            closing.Token.ThrowIfCancellationRequested();
-            Batch().Add(snapshot, prepared);
-            RenderBatch(); status.Text = "Gesamtentwurf gespeichert. Noch nichts hochgeladen oder veröffentlicht.";
-        }
-        private async Task PrepareContentBatch(string[] paths, string mode)
-        {
-            mode = importKind; await Refresh(); if (repository == null || config == null) throw new UnauthorizedAccessException();
-            if (DistributionWorkflow.Active(store.Read<DistributionJob>("distribution-job.json"))) throw new ImportProblem("Bitte zuerst den offenen Einzelauftrag abschließen.");
-            if (BatchWorkflow.Approved(Batch().ReadBound())) throw new ImportProblem("Zum Ändern zuerst den freigegebenen Gesamtentwurf zurücksetzen.");
-            if (paths.Length == 0 || paths.Length > ContentCapacity.MaximumPackages) throw new ImportProblem("Bitte mindestens eine Quelle auswählen; die Dateiliste muss in den verfügbaren Arbeitsspeicher passen.");
-            var snapshot = repository; var keys = config.TrustedKeys;
-            batchSummary.Text = "Paketstruktur, Ziele und Dateien werden geprüft …";
-            PreparedContent[] prepared;
-            try
-            {
-                prepared = await Task.Run(() => paths.SelectMany(path => Directory.Exists(path) ? PublisherContentImport.Folder(path, mode, snapshot, keys, closing.Token, storageRoot: importStorageRoot) :
-                    PublisherContentImport.Zip(path, importStorageRoot, mode, snapshot, keys, closing.Token)).Select(p => new PreparedContent { Source = p.Source, Manifest = p.Manifest, BaseRevision = p.BaseRevision }).ToArray(), closing.Token);
-            }
-            catch (ContentImportProblem e) { throw new ImportProblem(e.Message); }
-            catch (Exception e) when (e is InvalidDataException || e is ArgumentException)
-            { throw new ImportProblem("Die Paketstruktur passt nicht zu den freigegebenen Zielen oder überschneidet sich mit einem vorhandenen Paket. Den Entwurf und die Paketstruktur prüfen."); }
-            catch (Exception e) when (e is IOException || e is System.ComponentModel.Win32Exception || e is UnauthorizedAccessException)
-            { throw new ImportProblem("Die Quelle konnte nicht vollständig und sicher gelesen werden. Gesperrte, veränderte oder verknüpfte Dateien bitte zuerst prüfen. Der vorhandene Entwurf bleibt erhalten."); }
-            // A manifest without a pack gets one derived from its own id, for example "a1" gives
-            // "pack-a1", and every pack takes the current import kind.
-            foreach (var p in prepared) { var m = p.Manifest; var pack = m.Pack ?? new ContentPack { Id = "pack-" + p.Manifest.Id, Name = p.Manifest.Name }; m.Pack = pack; p.Manifest.Pack.Kind = importKind; }
-            closing.Token.ThrowIfCancellationRequested(); Batch().Add(snapshot, prepared); RenderBatch(); status.Text = "Gemischter Gesamtentwurf gespeichert. Bitte Paketnamen und Ziele vor der Freigabe prüfen. Noch nichts veröffentlicht.";
         }
         private async Task RemoveBatchPackage()
         {

@@ -54,7 +54,7 @@ public sealed partial class AdminView : UserControl, IDisposable
     private int batchFailures;
     private CancellationTokenSource? batchCancellation;
     private BatchJob? displayedBatchJob;
-    private readonly PrivateState store = new();
+    private readonly PrivateState store;
     private OPSConfiguration? config;
     private DeviceClient? identity;
     private ServerApi? api;
@@ -109,7 +109,7 @@ public sealed partial class AdminView : UserControl, IDisposable
     private Task? featurePreload;
     private readonly SemaphoreSlim featureReadSlots = new(1, 1);
     private readonly Dictionary<string, MemberRow> featureRows = new(StringComparer.Ordinal);
-    private FeatureDefinition[]? featureDefinitions;
+    private FeatureDefinition[]? featureDefinitions = [];
     private Task? featureMatrixLoad;
     private long featureRowsVersion;
     private CancellationTokenSource? importCancellation;
@@ -140,7 +140,7 @@ public sealed partial class AdminView : UserControl, IDisposable
     private DateTimeOffset nextAdminAttempt = DateTimeOffset.MinValue;
     private bool publisherWaiting;
     private readonly Dictionary<string,string> memberNames = [];
-    private Dictionary<string, RolloutPilot>? memberRemovalRows;
+    private Dictionary<string, RolloutPilot>? memberRemovalRows = new(StringComparer.Ordinal);
     private readonly MenuItem removeMember = new() { Header = "Entfernen" };
     private bool removingMember;
     private ContentRights? manualRights;
@@ -154,11 +154,11 @@ public sealed partial class AdminView : UserControl, IDisposable
     private AppAssignmentPage? appAssignments;
     private const string RolloutId = "current";
     private Task<RolloutPage?>? currentRosterRead;
-    private List<DeviceStatusView>? reportedDevices;
+    private List<DeviceStatusView>? reportedDevices = [];
     private DateTimeOffset nextReportedDevices = DateTimeOffset.MinValue;
     private readonly Dictionary<string, SetupCache> rolloutSetup = new(StringComparer.Ordinal);
-    private ClientChanges? pendingServerChanges;
-    private Task? serverChangeRead;
+    private ClientChanges? pendingServerChanges = ClientChanges.None;
+    private Task? serverChangeRead = Task.CompletedTask;
     public event Action<string, double?>? PublicationProgress;
     public event Action<PublicationTransferProgress>? PublicationTransfer;
     public event Action<SignedDocument[]>? ContentCommitted;
@@ -192,6 +192,8 @@ public sealed partial class AdminView : UserControl, IDisposable
         var top = new StackPanel();
         DockPanel.SetDock(top, Dock.Top);
         root.Children.Add(top);
+        top.Children.Add(batchSummary);
+        top.Children.Add(storageIndicator);
         var out_ = new StackPanel
         {
             Margin = new Thickness(7, 10, 7, 0)
@@ -230,13 +232,13 @@ public sealed partial class AdminView : UserControl, IDisposable
             "JgDraftApplyButton");
         distributeButton.Click += async (_, _) =>
             await RunPublisherAction("Änderungen und Entwurf werden neu abgeglichen …",
-                () => ApplyBatchAsync());
+                () => PrimaryBatchAction());
         sizeGroup.Children.Add(distributeButton);
         // The reset button is created before UpdateBatchRemoval runs below, so that call can see
         // it.
         resetBatchButton = Button("Entwurf verwerfen", async (_, _) =>
         {
-            await ResetDraftAsync();
+            await RequestBatchReset();
         });
         sizeGroup.Children.Add(resetBatchButton);
         Grid.SetColumn(resetBatchButton, 2);
@@ -248,13 +250,10 @@ public sealed partial class AdminView : UserControl, IDisposable
             button.MinWidth=164;
         }
         UpdateBatchRemoval();
-        sections = new(){ RowDefinitions ={ new(){ Height=GridLength.Auto },
-            new(){ Height=GridLength.Auto },
-            new(){ Height=GridLength.Auto } } };
+        var sections = ContentSections([("Saved Games","Livery",batchPackages),
+            ("DCS Installation","Mod",modPackages),
+            ("Missions","Mission",missionPackages)]);
         root.Children.Add(sections);
-        Section("Saved Games","Livery",batchPackages,0);
-        Section("DCS Installation","Mod",modPackages,1);
-        Section("Missions","Mission",missionPackages,2);
         // The bottom panel is taken out of root and re-docked on an outer page so the action
         // buttons and feedback stay visible while only the package sections scroll.
         root.Children.Remove(out_);
@@ -270,19 +269,23 @@ public sealed partial class AdminView : UserControl, IDisposable
     /// The handler factory is kept only for building HTTP clients; a null value keeps the default
     /// handler.
     /// </summary>
-    public AdminView(Func<HttpMessageHandler>? testHandler = null)
+    public AdminView(string dataRoot, Func<HttpMessageHandler>? testHandler = null)
     {
-        publisherRetry = Button("Erneut laden", async (_, _) => { if (identity != null && !busy) await LoadAdmin(); });
-        historyMore = Button("Weitere laden", async (_, _) => await LoadPublicationHistory(false));
+        store = new PrivateState(dataRoot);
+        // Import staging sits inside the data root, so its parent holds the draft files and the
+        // distribution lock.
+        importStorageRoot = Path.Combine(Path.GetFullPath(dataRoot), "staging");
+        publisherRetry = Button("Erneut laden", async (_, _) => { if (identity != null && !busy) await PreloadAsync(); });
+        historyMore = Button("Weitere laden", async (_, _) => await RunSelectedRead(LoadMoreHistory));
         timer = new DispatcherTimer{Interval=TimeSpan.FromSeconds(15)};
         rolloutTimer = new DispatcherTimer{Interval=TimeSpan.FromSeconds(2)};
         this.testHandler=testHandler;
-        // The timer fires every 15 seconds, and the returned task is discarded, so DistributeBatch
-        // has to handle its own errors.
-        timer.Tick+=(_,_)=>_=DistributeBatch();
+        // The timer fires every 15 seconds; MaintainAdministration handles its own errors.
+        timer.Tick+=OnMaintenanceTick;
         // The rollout view is refreshed every 2 seconds on the UI thread.
-        rolloutTimer.Tick+=(_,_)=>TickRollout();
+        rolloutTimer.Tick+=OnRolloutTick;
         new RolloutBinding(this);
+        BuildLayout();
     }
     /// <summary>
     /// Handles clicks bubbling from package cards. Only buttons whose DataContext is a BatchRow are
@@ -488,7 +491,7 @@ public sealed partial class AdminView : UserControl, IDisposable
             return;
         if (importSelectionPending || batchActionPending || batchResetPending)
         {
-            SetImportFeedback(kind,"Der vorherige Auftrag läuft noch. Bitte dessen Abschluss abwarten.");
+            ReportImport(kind,"Der vorherige Auftrag läuft noch. Bitte dessen Abschluss abwarten.");
             return;
         }
         importSelectionPending=true;
@@ -505,17 +508,17 @@ public sealed partial class AdminView : UserControl, IDisposable
         {
             // Reports that arrive while the picker is open are already
             // queued and would otherwise replace this local notice.
-            SetImportFeedback(kind,"Dateiauswahl wird geöffnet …");
+            ReportImport(kind,"Dateiauswahl wird geöffnet …");
             await Dispatcher.Yield(DispatcherPriority.Background);
             if (importCancellation.IsCancellationRequested)
                 return;
             var paths = select();
             if (paths == null)
             {
-                SetImportFeedback(kind,"Auswahl abgebrochen. Der vorhandene Entwurf bleibt erhalten.");
+                ReportImport(kind,"Auswahl abgebrochen. Der vorhandene Entwurf bleibt erhalten.");
                 return;
             }
-            SetImportFeedback(kind,busy
+            ReportImport(kind,busy
                 ? "Auswahl übernommen. Der laufende Abgleich wird abgeschlossen; danach werden die Quellen vorbereitet …"
                 : "Quellen werden vorbereitet …");
             while(busy && runningOperation!=null)await runningOperation.Task;
@@ -527,18 +530,18 @@ public sealed partial class AdminView : UserControl, IDisposable
             // explains why, so it is shown instead of starting preparation.
             if (!tabs.IsEnabled)
             {
-                SetImportFeedback(kind,status.Text);
+                ReportImport(kind,status.Text);
                 return;
             }
             // After a reset request the status text no longer describes this import, so it is not
             // copied into the import feedback.
-            await Run(() => PrepareSources(paths)); if(!batchResetPending)SetImportFeedback(kind,status.Text);
+            await Run(() => PrepareImport(kind, paths)); if(!batchResetPending)ReportImport(kind,status.Text);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
             DiagnosticTrace.Write(DiagnosticWorkflow.Organize,
                 DiagnosticAction.SearchSources, exception);
-            SetImportFeedback(kind,exception is ImportProblem problem
+            ReportImport(kind,exception is ImportProblem problem
                 ? problem.Message
                 : "Die Dateiauswahl konnte nicht geöffnet werden. Bitte erneut versuchen; der vorhandene Entwurf bleibt erhalten.");
         }

@@ -135,7 +135,7 @@ public sealed partial class AdminView : System.Windows.Controls.UserControl, IDi
         tabs.IsEnabled = true;
         if (legacyImportTab != null) legacyImportTab.Visibility = DistributionWorkflow.Active(store.Read<DistributionJob>("distribution-job.json")) ? Visibility.Visible : Visibility.Collapsed;
     }
-    private string DraftDisplayFingerprint() => lx("distribution-batch.json") + ":" + lx("distribution-batch-rollout.json");
+    private string DraftDisplayFingerprint() => HashImportFile("distribution-batch.json") + ":" + HashImportFile("distribution-batch-rollout.json");
     private async Task<List<DeviceStatusView>> ReadDevices()
     {
         var devices = new List<DeviceStatusView>(); var offset = 0;
@@ -217,7 +217,12 @@ public sealed partial class AdminView : System.Windows.Controls.UserControl, IDi
         var done = draft.Blobs.Sum(b => b.Offset);
         var weights = pending.Request.Manifest.Files.GroupBy(f => f.Blob).ToDictionary(g => g.Key, g => g.Count());
         var fileCount = weights.Values.Sum();
+        // Files count as uploaded once their blob is complete, each blob weighted by the files
+        // that share it.
+        (int, int) CountUploadedFiles() => (draft.Blobs.Where(b => b.Complete).Sum(b => weights[b.Hash]), fileCount);
         var meter = new PublicationTransferMeter(null) { FileCounts = CountUploadedFiles };
+        // Each confirmed chunk is reported as a transfer sample, like the workflow uploads do.
+        void WaitForServer(int bytes) => ReportTransferProgress(meter.Sample(done, total, bytes));
         try
         {
         PublicationProgress?.Invoke("Uploading", total == 0 ? 100 : 100.0 * done / total);

@@ -22,8 +22,6 @@ using System.Windows.Forms;
 using System.Windows.Threading;
 using GALREDOR.Protocol;
 using GALREDOR.Infrastructure;
-using ClientHttp = GALREDOR.ClientTransport.ClientHttp;
-using ClientAccessGuard = GALREDOR.ClientTransport.ClientAccessGuard;
 namespace GALREDOR.Admin;
 using System;
 using System.Collections;
@@ -37,6 +35,11 @@ using SysFile = System.IO.File;
 using SysBinaryWriter = System.IO.BinaryWriter;
 internal sealed class RolloutSetupHint {
     internal string Text = "";
+    internal string Symbol = "";
+    internal string? Detail;
+    internal RolloutSetupHint() { }
+    /// <summary>A hint taken from the device's setup state, with its glyph and optional detail.</summary>
+    internal RolloutSetupHint(string symbol, string text, string? detail = null) { Symbol = symbol; Text = text; Detail = detail; }
     internal long ObservedUtc;
     internal string OPSVersion = "";
     internal string DeviceId = "";

@@ -47,7 +47,7 @@ public sealed class BrandLockup : FrameworkElement {
         // shadow.
         AddVisualChild(shadowGroup);
         AddVisualChild(lettering);
-        LayoutUpdated += (_, _) => shadowGroup.Opacity = ShadowSettings.Opacity(this);
+        LayoutUpdated += (_, _) => shadowGroup.Opacity = ShadowSettings.Opacity(this, ShadowSettings.BrandFactor);
     }
 
     /// <summary>

@@ -118,7 +118,7 @@ namespace GALREDOR.Presentation
             DependencyObject hostParent = VisualTreeHelper.GetParent(Host);
             for (DependencyObject current = source; current != null && current != hostParent; current = VisualTreeHelper.GetParent(current))
                 if (current is UIElement element) nestedOpacity *= element.Opacity;
-            halo.Opacity = nestedOpacity * ShadowSettings.Opacity(source);
+            halo.Opacity = nestedOpacity * ShadowSettings.Opacity(source, ShadowSettings.TextFactor);
             GlyphCount = runs.Count;
             if (runs.Count == 0) { halo.Opacity = 0; return; }
             // Skips all drawing when the DPI and every run's glyph data, transform and clip match

@@ -51,3 +51,22 @@ public sealed class DistributionJob
     public DraftRequest Request { get; set; } = new();
     public Publication? Receipt { get; set; }
 }
+/// <summary>
+/// Rollout choices changed after approval, keyed by pack; stored as distribution-batch-rollout.json.
+/// </summary>
+public sealed class BatchRolloutIntent
+{
+    public string Id { get; set; } = "";
+    public string Origin { get; set; } = "";
+    public string Subject { get; set; } = "";
+    public Dictionary<string, bool> Choices { get; set; } = new();
+}
+/// <summary>
+/// A reset requested while the approved batch uploads; stored as distribution-batch-reset.json.
+/// </summary>
+public sealed class BatchResetIntent
+{
+    public string Id { get; set; } = "";
+    public string Origin { get; set; } = "";
+    public string Subject { get; set; } = "";
+}

@@ -1,0 +1,24 @@
+// Out of the build (see GALREDOR.Admin.csproj): repeats moved out of AdminView.2.cs.
+// Grid() was never called and hid the WPF Grid type; the 13-argument BatchRow form of the batch
+// rows is replaced by BatchRowOf (AdminView.9.cs).
+using System.Windows;
+using System.Windows.Controls;
+using GALREDOR.Protocol;
+
+namespace GALREDOR.Admin;
+
+public sealed partial class AdminView
+{
+    static DataGrid Grid() => new() { IsReadOnly = true, AutoGenerateColumns = true, CanUserAddRows = false, Margin = new Thickness(4) };
+
+    void RenderBatchRowsRepeat(Dictionary<string, ContentManifest> desired, Dictionary<string, ContentManifest> confirmed)
+    {
+        List<BatchRow> rows = desired.Values.GroupBy(ContentPackRules.Key).Select(g =>
+        {
+            ContentManifest d = g.First(), current = g.FirstOrDefault(m => confirmed.ContainsKey(m.Id));
+            bool same = current is not null;
+            return new BatchRow(d.Kind+"/"+d.Key,d.Name,d.Version,same ? current.Id : d.Id,d.Kind,d.Level,d.Level is "Member"or"MemberOnly",d.Version,
+                same?"Unverändert":"Bereitstellen",current?.Id??"Server entscheidet",d.ContentFiles.Count(),d.ContentFiles.Sum(f=>f.Size),d.RemovalPaths.Count());
+        }).ToList();
+    }
+}

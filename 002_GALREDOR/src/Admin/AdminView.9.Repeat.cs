@@ -1,0 +1,12 @@
+// Out of the build (see GALREDOR.Admin.csproj): the async void ResetBatch moved out of
+// AdminView.9.cs. It stood twice with the Task version in AdminView.Batch.cs, which
+// RequestBatchReset awaits; this one would call back into RequestBatchReset.
+using System.Windows.Controls;
+
+namespace GALREDOR.Admin;
+
+public sealed partial class AdminView : UserControl, IDisposable
+{
+    // Stapel vollständig zurücksetzen.
+    async void ResetBatch() => await RequestBatchReset();
+}

@@ -1,0 +1,12 @@
+namespace GALREDOR.Backup;
+
+public static class LocalBackupStore
+{
+    /// <summary>
+    /// Vault ids are 64 lowercase hex characters, as BackupFormat.Id checks.
+    /// </summary>
+    public static void RequireId(string value)
+    {
+        if (!BackupFormat.Id(value)) throw new ArgumentException("Invalid local backup id");
+    }
+}
