@@ -4,7 +4,6 @@ using System.Text;
 using GALREDOR.Infrastructure;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
-using GALREDOR.Hardware;
 namespace GALREDOR.Backup;
 
 public sealed class BackupCoordinator
@@ -210,7 +209,7 @@ public sealed class BackupCoordinator
                     if(backup&&admission==BackupAdmission.RequiresServerValidation&&fingerprint!=State.Fingerprint&&!queued.Any(q=>q.Entry.Document.Area==null&&q.Entry.Fingerprint==fingerprint))
                         Enqueue(document,fingerprint,day,++sequence);
                     var capture=Wire.RandomId();
-                    if(settings)foreach(var area in Enum.GetValues<DcsSettingsArea>().Where(AreaEnabled)){
+                    if(settings)foreach(var area in Enum.GetValues<DcsSettingsArea>().Distinct().Where(AreaEnabled)){
                         var selected=DcsSettingsAreas.Select(document,area);selected.CaptureId=capture;
                         var coverage=BackupFormat.Validate(selected);
                         var state=State.Areas.TryGetValue(area,out var known)?known:new BackupAreaState();

@@ -1,7 +1,6 @@
-namespace GALREDOR.Hardware;
+namespace GALREDOR.Backup;
 
 using System.Runtime.InteropServices;
-using GALREDOR.Backup;
 using Microsoft.Win32;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using System.IO;
 using GALREDOR.Protocol;
 
 namespace GALREDOR.Desktop;

@@ -1,3 +1,4 @@
+using System.IO;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 

@@ -137,7 +137,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     case "RemoveLocal": await ChangeLocalCore(work.Target, work.Value, true); break;
                     case "Import": await ImportLocalCore(work); break;
                     case "Clean":
-                        await StartCleanQueued(work.Value);
+                        await SwitchMode(work.Value);
                         break;
                     case "Refresh":
                         contentMaintenance?.RequestRun();

@@ -162,7 +162,7 @@ public partial class MainWindow : Window,INotifyPropertyChanged
       LocalContent().RequireNoOverlap(manifests.Where(m=>m.Source=="ops"));
     profileNames??=new(new ProtectedLocalState(Path.Combine(dataRoot,"telemetry")));
     rolloutProgress=new(plan,
-      targets.Select(t=>new RolloutTargetProfile{Profile=profileNames.ForPath(t.Path),Kind=t.Kind.ToString()}),
+      targets.Select(t=>new RolloutTargetProfile{Profile=profileNames.ForPath(t.Path),Kind=t.Kind==DcsPathKind.Installation?"DcsInstallation":"SavedGames"}),
       expanded);
     BeginDownload(manifests.Where(m=>m.Source=="ops").ToArray());
     LegacyContentBridge bridge=new(stateRoot,database,configuration,
