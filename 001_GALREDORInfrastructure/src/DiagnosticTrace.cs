@@ -195,15 +195,15 @@ public sealed class FailureContext {
 				context.SocketError = (int)socket.SocketErrorCode;
 				context.Cause = socket.SocketErrorCode is System.Net.Sockets.SocketError.HostNotFound
 					or System.Net.Sockets.SocketError.TryAgain
-					? FailureCause.Dns : FailureCause.Connection;
+					? FailureCause.DnsResolution : FailureCause.Socket;
 			} else if (current is AuthenticationException) { context.Cause = FailureCause.Tls; }
 			else if (current is System.Net.WebException web) {
 				context.WebStatus = (int)web.Status;
 				context.Cause = web.Status == System.Net.WebExceptionStatus.NameResolutionFailure
-					? FailureCause.Dns : web.Status is System.Net.WebExceptionStatus.TrustFailure
+					? FailureCause.DnsResolution : web.Status is System.Net.WebExceptionStatus.TrustFailure
 						or System.Net.WebExceptionStatus.SecureChannelFailure ? FailureCause.Tls
 					: web.Status == System.Net.WebExceptionStatus.Timeout ? FailureCause.Timeout
-					: FailureCause.Connection;
+					: FailureCause.Socket;
 			} else if (current is TimeoutException) context.Cause = FailureCause.Timeout;
 			else if (current is OperationCanceledException cancel) {
 				context.Cause = FailureCause.Cancelled;

@@ -208,9 +208,9 @@ public sealed class BackupCoordinator
                     var fingerprint=Fingerprint(document);
                     if(backup&&admission==BackupAdmission.RequiresServerValidation&&fingerprint!=State.Fingerprint&&!queued.Any(q=>q.Entry.Document.Area==null&&q.Entry.Fingerprint==fingerprint))
                         Enqueue(document,fingerprint,day,++sequence);
-                    var capture=Wire.RandomId();
+                    var captureId=Wire.RandomId();
                     if(settings)foreach(var area in Enum.GetValues<DcsSettingsArea>().Distinct().Where(AreaEnabled)){
-                        var selected=DcsSettingsAreas.Select(document,area);selected.CaptureId=capture;
+                        var selected=DcsSettingsAreas.Select(document,area);selected.CaptureId=captureId;
                         var coverage=BackupFormat.Validate(selected);
                         var state=State.Areas.TryGetValue(area,out var known)?known:new BackupAreaState();
                         var areaFingerprint=AreaFingerprint(selected);

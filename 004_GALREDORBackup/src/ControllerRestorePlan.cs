@@ -18,7 +18,7 @@ public static class ControllerRestorePlan
     /// Matches a trailing "{GUID}" at the very end of a file name, with an optional ".diff.lua"
     /// after it, for example "Stick {01234567-89AB-CDEF-0123-456789ABCDEF}.diff.lua".
     /// </summary>
-    static readonly Regex Suffix = new(
+    internal static readonly Regex Suffix = new(
         @"\{([A-Fa-f0-9]{8}-[A-Fa-f0-9]{4}-[A-Fa-f0-9]{4}-[A-Fa-f0-9]{4}-[A-Fa-f0-9]{12})\}(?:\.diff\.lua)?\z",
         RegexOptions.CultureInvariant);
 
@@ -132,9 +132,9 @@ public static class ControllerRestorePlan
         // When nothing was renamed the original bytes are returned, keeping the file byte-for-byte
         // the same.
         if (!changed) return content;
-        // The result is rewritten in canonical form, as "return ..." or "name = ...", which is why
-        // unchanged files skip this step.
-        return Encoding.UTF8.GetBytes((document.Variable == "" ? "return " : document.Variable
-            + " = ") + document.Value.WithFields(fields).Canonical() + "\n");
+        // The result is rewritten in canonical form, as "return ..." or "local name = ... return
+        // name" (DCS reads the returned value), which is why unchanged files skip this step.
+        return Encoding.UTF8.GetBytes(document.Variable == "" ? "return " + document.Value.WithFields(fields).Canonical() + "\n"
+            : "local " + document.Variable + " = " + document.Value.WithFields(fields).Canonical() + "\nreturn " + document.Variable + "\n");
     }
 }

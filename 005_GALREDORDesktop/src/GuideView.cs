@@ -23,6 +23,22 @@ internal sealed class GuideView : UserControl, IDisposable
  internal int DisplayedTopics{get;private set;}
  internal ComboBox Chapters{get;}
  internal RichTextBox Reader{get;}
+ internal GuideView(bool requiresAdmin)
+ {
+  RequiresAdmin=requiresAdmin;
+  // Code-built layout: the chapter choice above a read-only reader that fills the rest.
+  Chapters=new ComboBox{Margin=new(0,0,0,16),HorizontalAlignment=System.Windows.HorizontalAlignment.Left,MinWidth=260};
+  Reader=new RichTextBox{IsReadOnly=true,IsDocumentEnabled=true,BorderThickness=new(0),Background=System.Windows.Media.Brushes.Transparent,
+   VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Document=new System.Windows.Documents.FlowDocument()};
+  Chapters.SelectionChanged+=OnChaptersSelectionChanged;
+  Reader.SizeChanged+=OnReaderSizeChanged;
+  Reader.Loaded+=OnReaderLoaded;
+  var layout=new DockPanel{LastChildFill=true};
+  DockPanel.SetDock(Chapters,Dock.Top);
+  layout.Children.Add(Chapters);
+  layout.Children.Add(Reader);
+  Content=layout;
+ }
  internal ScrollViewer Scroller=>FindScroll(Reader)??throw new InvalidOperationException("Help reader template not ready");
  internal Task LoadAsync(byte[] bytes)
  {

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using GALREDOR.Infrastructure;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
@@ -38,7 +39,7 @@ public partial class MainWindow
             ModSyncState queue = synchronization.InspectQueue();
             // The queue snapshot is taken on the calling thread and passed in, so the background
             // preparation works from one fixed list.
-            await Task.Run(() => synchronization.PreparePositionReassignment(issue.Package.PackageRoot, selected, queue, out _), closing.Token);
+            await Task.Run(new MoveScope { selected = selected, queue = queue, issueScope = new IssueScope { window = this, issue = issue } }.Apply, closing.Token);
             // Recovery resumes first and locations are checked afterwards, so the blocked flag
             // read below reflects the new assignment.
             await ResumeContentRecovery(closing.Token);

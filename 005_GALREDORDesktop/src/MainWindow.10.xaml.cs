@@ -100,10 +100,9 @@ public partial class MainWindow : Window
             remover.ApplicationProgress = ContentApplication;
             OfficialRemovalStatus("Ausgeschaltete Geschwaderinhalte werden entfernt …");
             var all = new List<ContentManifest>(displayedManifests);
-            // Applying an empty selection against every displayed manifest removes all of their
-            // installed files.
-            var removed = await Task.Run(() => remover.ApplyPackages(all,
-                new string[0], verifyDownloads: false, simulate: false), ct);
+            // Removing every displayed package takes back all of their installed files; the result
+            // lists the files kept because they were changed or are not OPS files.
+            var removed = await Task.Run(() => remover.RecoverRemovePackages(all.Select(m => m.Id).ToArray(), ct: ct), ct);
             ContentPhase(ContentOperationPhase.RemovingPayloads,
                 "Paketdaten werden gelöscht.");
             using var payloadCancellation = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -112,8 +111,8 @@ public partial class MainWindow : Window
             if (removeAll)
                 officialPayloadRemovalCancellation = payloadCancellation;
             var payloadToken = payloadCancellation.Token;
-            var removedPayloads = await Task.Run(() => remover.RemoveVeafDistributions(
-                payloadToken), ct);
+            var removedPayloads = await Task.Run(() => remover.DiscardRemovedPayloads(
+                m => all.Any(a => a.Id == m.Id), payloadToken), ct);
             var updated = Wire.Decode<ModuleConfiguration>(Wire.Encode(moduleConfiguration));
             // Clear the pending flags only if no new removal request arrived while awaiting; a
             // later toggle bumps officialRemovalRevision and must survive this run.
@@ -134,7 +133,7 @@ public partial class MainWindow : Window
             lastConfirmedStatus = null;
             restoredContentDisplay = null;
             readiness.Invalidate();
-            OfficialRemovalStatus(removed.Length + removedPayloads.Length == 0
+            OfficialRemovalStatus(removed.Count == 0
                 ? "Geschwaderinhalte entfernt."
                 : "Geschwaderinhalte entfernt. Veränderte oder fremde Dateien bleiben erhalten.");
             FinishContentTiming("Completed");

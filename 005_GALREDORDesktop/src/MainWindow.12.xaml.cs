@@ -301,7 +301,7 @@ public partial class MainWindow : Window
         if (!journeyHealthInspected && installed && configuration != null && supportDiagnostics != null)
         {
             journeyHealthInspected = true;
-            string install = installDirectory.Parent!.FullName, keys = configuration.TrustedKeys;
+            string install = installDirectory.Parent!.FullName; var keys = configuration.TrustedKeys;
             _ = Task.Run(() => supportDiagnostics.InspectAsync(install, keys, closing.Token));
         }
         var snapshot = new UpdateHealthSnapshot

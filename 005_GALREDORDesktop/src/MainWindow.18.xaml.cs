@@ -169,13 +169,13 @@ async Task SwitchMode(bool restore)
         {
             if (!await LoadActionPlan()) return;
             var plan = displayedContentPlan;
-            ContentManifest[] manifests = plan.Packages.ActivationOrder.Select(p => p.Manifest).ToArray();
+            ContentManifest[] manifests = plan.Packages.ActivationOrder.Select(p => plan.Packages.ReadManifest(p.Id)).ToArray();
             var disabledIds = ManagedModIds(manifests);
             IEnumerable<string> keep = DefaultSelection(manifests).Except(disabledIds)
                 .Concat(manifests.Where(m => ContentPackRules.Kind(m) != "Mod").Select(m => m.Id));
             // Refuses to turn mods off when an active livery or mission package still requires a
             // mod that would no longer be kept.
-            if (plan.Packages.ForActivation(keep).Any(p => ContentPackRules.Kind(p.Manifest) != "Mod" && p.Manifest.Dependencies.Any(id => !keep.Contains(id))))
+            if (plan.Packages.ForActivation(keep).Any(p => ContentPackRules.Kind(plan.Packages.ReadManifest(p.Id)) != "Mod" && plan.Packages.ReadManifest(p.Id).Dependencies.Any(id => !keep.Contains(id))))
             { Status = "Ein aktives Livery- oder Missionspaket benötigt diese Mods. Bitte zuerst das abhängige Paket deaktivieren."; durableHandled = true; return; }
 
             // Only packages currently Active or about to Activate are remembered, so restore
@@ -189,11 +189,11 @@ async Task SwitchMode(bool restore)
         foreach (var item in manager.List().Where(p => IsInstallationPackage(p) && contentPolicy.RestoreLocal.Contains(p.Id))) manager.Request(item.Id, false, false);
         await Task.Run(() => manager.Reconcile(), closing.Token);
         await ApplyPolicyChange();
-        HashSet<string> modIds = ManagedModIds(displayedManifests);
+        HashSet<string> modIds = ManagedModIds(displayedManifests).ToHashSet();
         // Turning mods off counts as done only when nothing is queued, no installed binding still
         // holds a managed mod ID, and every installation package is Inactive or Error; otherwise
         // the switch reports failure and restore stays available.
-        if (synchronization == null || synchronization.InspectQueue().Pending != null || synchronization.InspectInstalled(CancellationToken.None)?.Packages.Any(binding => binding.Ids.Any(modIds.Contains)) == true || manager.List().Any(p => IsInstallationPackage(p) && p.Phase is not "Inactive" and not "Error")) throw new IOException("Die Rücknahme der Mods ist noch nicht abgeschlossen.");
+        if (synchronization == null || synchronization.InspectQueue().Pending != null || synchronization.InspectInstalled(CancellationToken.None)?.Packages.Any(binding => modIds.Contains(binding.PackageId)) == true || manager.List().Any(p => IsInstallationPackage(p) && p.Phase is not "Inactive" and not "Error")) throw new IOException("Die Rücknahme der Mods ist noch nicht abgeschlossen.");
         closing.Token.ThrowIfCancellationRequested();
         durableHandled = true;
         Status = "Mods sind deaktiviert. Liveries und Missionen bleiben verfügbar.";

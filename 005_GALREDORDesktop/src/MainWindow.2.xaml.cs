@@ -65,11 +65,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         long bytes = 0; foreach (var point in selected.Select(p => p.Point!).GroupBy(p => p.Id, StringComparer.Ordinal).Select(p => p.First()))
         {
             var d = await backups.LoadForRestore(point.Id, closing.Token);
-            bytes += d.Parts.Sum(p => p.Bytes); if (bytes > 134_217_728) throw new InvalidDataException("Restore selection data limit");
+            bytes += d.Parts.Sum(p => p.Content.LongLength); if (bytes > 134_217_728) throw new InvalidDataException("Restore selection data limit");
             documents.Add(point.Id, d);
         }
         foreach (var choice in selected)
-            if (!documents[choice.Point!.Id].Parts.Any(p => p.Serial == 1 && p.Value.ValueKind != System.Text.Json.JsonValueKind.Null))
+            if (!documents[choice.Point!.Id].Parts.Any(p => p.Content.Length > 0))
             { BackupMessage($"Für {DcsSettingsAreas.Name(choice.Area)} enthält dieser Stand keine Einstellungen."); return; }
         // The profile is read again after the awaits; if it changed during loading, the preview is
         // discarded rather than applied to a different profile.

@@ -155,7 +155,7 @@ namespace GALREDOR.Desktop
         /// Saves are chained through durableAdmissionTail, so each one waits for the save before it
         /// and items reach disk in the order they were queued, even when calls overlap.
         /// </summary>
-        Task SaveQueuedInput(UserWork work) { var previous = durableAdmissionTail; return durableAdmissionTail = Save(); async Task Save() { if (previous is not null) await previous; work.Save(); } }
+        Task SaveQueuedInput(UserWork work) { var previous = durableAdmissionTail; return durableAdmissionTail = Save(); async Task Save() { if (previous is not null) await previous; await (await WorkQueue()).Add(work); } }
 
         async Task QueueChange(string kind, string target = "", bool value = false, string extra = "", bool process = true)
         {

@@ -578,7 +578,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             long end = Stopwatch.GetTimestamp();
             long started = Interlocked.Read(ref lifecycleUiTick);
             double delay = pending ? (end - started) * 1000.0 / frequency : Interlocked.Read(ref lifecycleUiDelay);
-            LifecycleDiagnostics.Write(LifecycleEvent.ForegroundStallSample, foregroundDelayMilliseconds: delay);
+            LifecycleDiagnostics.Write(LifecycleEvent.ForegroundStallSample, uiDelay: delay);
             // The 0→1 exchange allows only one outstanding probe, so a stalled UI thread does not
             // accumulate queued probes.
             if (Interlocked.CompareExchange(ref lifecycleProbePending, 1, 0) != 0)
@@ -612,8 +612,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         LifecycleDiagnostics.Write(
             LifecycleEvent.WindowState,
             visible: IsVisible,
-            shownInTaskbar: ShowInTaskbar,
-            trayVisible: trayIcon?.Visible == true,
+            taskbar: ShowInTaskbar,
+            tray: trayIcon?.Visible == true,
             windowState: (int)WindowState);
     }
     private nint LifecycleMessage(nint hwnd, int message, nint wParam, nint lParam, ref bool handled)
@@ -624,7 +624,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             LifecycleDiagnostics.Write(
                 LifecycleEvent.ShellCreated,
-                trayVisible: trayIcon?.Visible == true);
+                tray: trayIcon?.Visible == true);
             if (trayIcon is not null)
             {
                 trayHealthTimer.Start();

@@ -49,7 +49,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             readiness.End("content");
             SetSyncState("Error", "content_conflict");
             readiness.Problem("content", "Zuordnung prüfen",
-                "Ein registrierter Ordner fehlt oder wurde verändert. Wähle unten eine neue Position oder entferne das betroffene Paket.");
+                "Ein registrierter Ordner fehlt oder wurde verändert. Wähle unten eine neue Position oder entferne das betroffene Paket.", "");
         }
         else readiness.Clear("content");
         RefreshReadiness();
@@ -80,7 +80,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (synchronization is null || configuration is null) return true;
         await BackupInstallationReceipt(ct);
         if (CanManageContent && OfficialContentEnabled && ModmanagementEnabled)
-            await Task.Run(() => new Infrastructure.ContentPreservation().ReconcileVerified(), ct);
+            await Task.Run(() => synchronization.ReconfirmTargetIdentities(ct), ct);
         var queue = synchronization.InspectQueue();
         // An empty active group or one the engine reports as retired leaves nothing to recover, so
         // any stale block is lifted and syncing may proceed.
@@ -94,7 +94,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (!CanManageContent || !OfficialContentEnabled || !ModmanagementEnabled
             || contentPolicy.PauseInstallation || contentPolicy.PauseSavedGames)
             return false;
-        try { await Task.Run(() => RecoveryEngine().Recover(queue.ActiveGroup, ct), ct); }
+        try { await Task.Run(() => RecoveryEngine().Recover(queue.ActiveGroup), ct); }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
             // Independent repairs are prepared before rethrowing so unrelated packages can still
@@ -124,9 +124,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     foreach (var oldPath in orphans.Select(i => i.RegisteredTarget).Distinct(
                         StringComparer.OrdinalIgnoreCase))
                     {
-                        if (await Task.Run(() => contentTransitions.ReconcileOrphan(oldPath, plan.Primary.PackageId, plan.Packages.ActivationOrder.Count,
-                            selectedForOrphan, ct, ChecksumPath(), ChecksumPath())
-                            == ContentTransitionOutcome.Recovered, ct))
+                        if (await Task.Run(() =>
+                            {
+                                // A registered profile that was renamed is reassigned to its new path.
+                                using var store = new StateStore(Path.Combine(dataRoot, "state", "ops.db"));
+                                return RecoveryEngine().TryReassignRenamedProfile(store, queue.ActiveGroup, oldPath, ct);
+                            }, ct))
                         {
                             await ResumeContentRecovery(ct);
                         }
@@ -149,7 +152,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             {
                 try
                 {
-                    if (await Task.Run(() => contentTransitions.RemoveResumableFiles(), ct))
+                    if (await Task.Run(() => synchronization.CanResumeMissingContent(ct), ct))
                     {
                         if (contentRecoveryBlocked) ClearRecoveryNotice();
                         // Cached status and restored display are dropped so the next check

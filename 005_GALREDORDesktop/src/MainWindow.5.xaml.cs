@@ -158,7 +158,7 @@ public partial class MainWindow
         }
         // The attempt is saved immediately so the failure state survives a restart; a save failure
         // is only recorded.
-        try { SaveContentAttempt(forceNow: true); }
+        try { SaveContentAttempt(failed: true); }
         catch (Exception ex) when (IsIdentityFailure(ex)) { RecordFailure("content-status-save-failed", ex); }
         RefreshAccountPresentation();
     }

@@ -315,11 +315,7 @@ public partial class MainWindow
         // The install root is the parent of the base directory, for example …\GALREDOR for
         // …\GALREDOR\app\. If there is no parent, the base directory is used.
         string install = Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar))?.FullName ?? AppDomain.CurrentDomain.BaseDirectory;
-        supportStorageWork = Task.Run(async () =>
-        {
-            var activity = await LessonBoundary.ReadActivityAsync(closing.Token);
-            supportStorage?.Publish(() => DiagnosticUploadPolicy.Prepare(supportDiagnostics, activity, install, dataRoot));
-        });
+        supportStorageWork = Task.Run(() => EnsureSupportStorageAsync(install));
     }
     void StopStorageDiagnostics()
     {

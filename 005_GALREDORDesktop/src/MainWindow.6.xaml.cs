@@ -55,11 +55,11 @@ public partial class MainWindow : Window,INotifyPropertyChanged
 
     string stateRoot=Path.Combine(dataRoot,"content-state");
     string database=Path.Combine(dataRoot,"state","ops.db");
-    // Migration and legacy-orphan handling run before the synchronization object is rebuilt, so it
-    // never reads state in the old layout.
+    // Interrupted legacy livery handoffs are recovered before the synchronization object is
+    // rebuilt, so it never reads state in the old layout.
     await Task.Run(()=>{
-      Migrate(dataRoot);
-      ContentRetention.MigrateLegacyOrphans(stateRoot,database);
+      var transactions=new ModGroupTransactions(stateRoot,configuration!.TrustedKeys,CreateContentGuard());
+      foreach(var handoff in transactions.PendingLegacyLiveryHandoffs())transactions.RecoverLegacyLiveryHandoff(handoff);
     },ct);
     if(!await ResumeManagementWithdrawal(ct)){EndContentProgress();return;}
     activeWork="content";
@@ -97,8 +97,8 @@ public partial class MainWindow : Window,INotifyPropertyChanged
     if(!IsFlightRunning()&&!contentPolicy.PauseInstallation&&!contentPolicy.PauseSavedGames&&(queue.Pending==null||queue.Pending.Mode=="Targets"))
     {
       contentOperationProgress?.Describe("Pakete werden auf die erkannten DCS-Ziele übertragen.");
-      if(await Task.Run(()=>synchronization.ReconcileTargets(targets,ct),ct))
-        await Task.Run(()=>synchronization.AdvanceGroup(ct),ct);
+      if(await Task.Run(()=>synchronization.PrepareTargetChange(ct),ct))
+        await Task.Run(()=>synchronization.ApplyPending(ct),ct);
       queue=synchronization.InspectQueue();
     }
     // The accepted snapshot is verified against its stored keys before it is used, both as the
@@ -114,7 +114,7 @@ public partial class MainWindow : Window,INotifyPropertyChanged
     {
       contentOperationProgress?.Describe("Unterbrochene Änderungen werden sicher abgeschlossen.");
       if(IsFlightRunning()){AwaitContentDcsExit();return;}
-      await Task.Run(()=>synchronization.AdvanceGroup(ct),ct);
+      await Task.Run(()=>synchronization.ApplyPending(ct),ct);
       queue=synchronization.InspectQueue();
     }
     // A failed operation, or an explicit retry that brings a new selection or policy, replaces the
@@ -122,7 +122,7 @@ public partial class MainWindow : Window,INotifyPropertyChanged
     if(queue.Pending!=null&&(queue.Pending.Phase=="Failed"||explicitContentRetry&&(requestedModSelection!=null||policyChange)))
     {
       if(IsFlightRunning()){AwaitContentDcsExit();return;}
-      await Task.Run(()=>synchronization.PrepareForReplacement(queue),ct);
+      await Task.Run(()=>synchronization.Retry(),ct);
       queue=synchronization.InspectQueue();
     }
     if(queue.Pending?.Phase=="Failed")throw new IOException("Previous content operation needs a verified retry");
@@ -136,20 +136,20 @@ public partial class MainWindow : Window,INotifyPropertyChanged
       :await content.ContentPlanAsync(ct,retained?.Revision??0,retained?.SnapshotHash);
     ConfigureContentGoal(plan);
     displayedContentPlan=plan;
-    ContentManifest[] manifests=plan.Packages.ActivationOrder.Select(p=>p.Manifest).ToArray();
+    ContentManifest[] manifests=plan.Packages.ActivationOrder.Select(p=>plan.Packages.ReadManifest(p.Id)).ToArray();
     // Packages that were inactive under the previous plan and still appear in the new one are
     // marked removed in the policy, so they are not reinstalled automatically.
     if(retained!=null)
     {
-      ContentManifest[] previous=retained.Packages.ActivationOrder.Select(p=>p.Manifest).ToArray();
-      HashSet<string> disabled=SelectionPreferences().Disabled;
-      string[] inactivePacks=previous.Where(manifest=>!ContentOperationRules.Active(manifest,disabled))
+      ContentManifest[] previous=retained.Packages.ActivationOrder.Select(p=>retained.Packages.ReadManifest(p.Id)).ToArray();
+      HashSet<string> disabled=SelectionPreferences().Disabled.ToHashSet();
+      string[] inactivePacks=previous.Where(manifest=>disabled.Contains(ContentPackRules.Key(manifest))||disabled.Contains("package:"+manifest.Id))
         .Select(ContentPackRules.Key).ToArray();
       ContentManifest[] vanished=manifests.Where(m=>inactivePacks.Contains(ContentPackRules.Key(m)))
         .ToArray();
       if(vanished.Length>0){contentPolicy.Remove(vanished);SavePolicy();}
     }
-    ShowCatalog(manifests.Select(m=>m.Document).ToArray(),manifests);
+    ShowCatalog(manifests.Select(m=>plan.ReadPackageDocument(m.Id)).ToArray(),manifests);
 
     HashSet<string> available=new(manifests.Where(m=>!contentPolicy.Removed(m)).Select(static m=>m.Id),StringComparer.OrdinalIgnoreCase);
     // The selection is filtered to packages that exist and are not removed, then de-duplicated
@@ -159,21 +159,21 @@ public partial class MainWindow : Window,INotifyPropertyChanged
     string[] expanded=SelectContentPackages(plan,manifests,selected,pausedMods);
     ObserveContentChanges(targets,manifests);
     if(Directory.Exists(Path.Combine(dataRoot,"local-content")))
-      LocalContent().RequireNoOverlap(manifests.Where(m=>m.Source=="ops"));
+      LocalContent().RequireNoOverlap(manifests.Where(m=>expanded.Contains(m.Id)));
     profileNames??=new(new ProtectedLocalState(Path.Combine(dataRoot,"telemetry")));
     rolloutProgress=new(plan,
       targets.Select(t=>new RolloutTargetProfile{Profile=profileNames.ForPath(t.Path),Kind=t.Kind==DcsPathKind.Installation?"DcsInstallation":"SavedGames"}),
       expanded);
-    BeginDownload(manifests.Where(m=>m.Source=="ops").ToArray());
+    BeginDownload(manifests.Where(m=>expanded.Contains(m.Id)||moduleConfiguration.AllowsOfficial(m)&&!pausedMods.Contains(m.Id)&&!contentPolicy.Removed(m)&&m.Type=="Mod").ToArray());
     LegacyContentBridge bridge=new(stateRoot,database,configuration,
-      ()=>IsFlightRunning(),
+      ContentWorkAllowed,
       new DeferredContentGuard(CreateContentGuard))
     {
       PreparationRequired=WorkStarted
     };
     // A false result means preparation has to wait for the simulator to exit, so the pass stops in
     // the waiting state before any selection is shown as queued.
-    if(!await Task.Run(()=>bridge.PrepareAsync(ct),ct))
+    if(!await bridge.EnsureSharedAsync(plan.ReadDocument(),content!,!IsFlightRunning(),ct))
     {
       AwaitContentDcsExit();
       return;
@@ -187,7 +187,7 @@ public partial class MainWindow : Window,INotifyPropertyChanged
 
     try
     {
-      await Task.Run(()=>bridge.PrepareOfficialAsync(ct),ct);
+      await synchronization.PrepareAsync(plan.ReadDocument(),expanded,content!,ct);
     }
     catch(ContentRepairWaitingException)
     {
@@ -200,11 +200,10 @@ public partial class MainWindow : Window,INotifyPropertyChanged
       // Permissions are checked again for each package, so a change in rights made during the loop
       // stops further writes.
       if(!CanManageContent||!OfficialContentEnabled)throw new UnauthorizedAccessException();
-      if(!await Task.Run(()=>bridge.OfficialCurrent(manifest),ct))
+      if(!await Task.Run(()=>content!.IsPrepared(manifest,ct),ct))
       {
         WorkStarted(manifest);
-        DcsCandidate target=targets.FirstOrDefault(t=>t.Kind==(manifest.Target=="DcsInstallation"?DcsPathKind.Installation:DcsPathKind.SavedGames));
-        await Task.Run(()=>bridge.ApplyOfficialTargetAsync(manifest,target,ct),ct);
+        await Task.Run(()=>content!.PrepareAsync(manifest,(string)null,ct),ct);
       }
       rolloutProgress.Verified(manifest.Id);
       workProgress?.Verified(manifest);
@@ -224,15 +223,17 @@ public partial class MainWindow : Window,INotifyPropertyChanged
         SetSyncState("Installing","");
         RefreshReadiness();
       }
-      await Task.Run(()=>synchronization.AdvanceGroup(ct),ct);
+      await Task.Run(()=>synchronization.ApplyPending(ct),ct);
       appliedObservation=true;
     }
     // At this point the queue must be empty; anything still pending means the group did not
     // complete, and success must not be reported.
     if(synchronization.InspectQueue().Pending!=null)
       throw new IOException("Content operation has not completed");
-    ModGroupJournal completedGroup=await Task.Run(()=>ModGroupJournal.Load(
-      synchronization.GroupJournalPath),ct);
+    // After applied changes the completed observation is taken; otherwise the installed state is
+    // inspected directly.
+    ModGroupJournal completedGroup=await Task.Run(()=>appliedObservation
+      ?synchronization.TakeCompletedObservation(ct):synchronization.InspectInstalled(ct),ct);
     profileNames??=new(new ProtectedLocalState(Path.Combine(dataRoot,"telemetry")));
     VerifiedContentPlan installedPlan=completedGroup==null
       ?null
@@ -240,8 +241,9 @@ public partial class MainWindow : Window,INotifyPropertyChanged
         completedGroup.Keys);
     verifiedContent=completedGroup==null
       ?[]
-      :completedGroup.Packages.Select(p=>p.Content).ToArray();
-    foreach(string package in verifiedContent.Select(static c=>c.Package)
+      :completedGroup.Packages.Select(b=>{var m=installedPlan.Packages.ReadManifest(b.PackageId);
+        return new InstalledContent{Id=m.Id,Version=m.Version,Profile=profileNames.ForPath(b.TargetRoot)};}).ToArray();
+    foreach(string package in verifiedContent.Select(static c=>c.Id)
       .Distinct(StringComparer.OrdinalIgnoreCase))
       rolloutProgress.Verified(package);
     // Single throws if a row has no matching manifest or more than one, so every displayed row
@@ -273,8 +275,7 @@ public partial class MainWindow : Window,INotifyPropertyChanged
     // failures are only recorded and do not change the result.
     try
     {
-      await Task.Run(()=>ContentRetention.ApprovedStageRetention(stateRoot,
-        database,targets.Select(t=>t.Path)),ct);
+      await Task.Run(()=>synchronization.MaintainCompletedStaging(ct),ct);
     }
     catch(Exception exception) when(exception is IOException
       or UnauthorizedAccessException or System.ComponentModel.Win32Exception)

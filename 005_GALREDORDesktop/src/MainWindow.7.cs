@@ -154,7 +154,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 var info=new ProcessStartInfo(runner.Executable,"--apply-managed "+QuoteUpdatePath(install)+" "+QuoteUpdatePath(dataRoot)+" " +Environment.ProcessId){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=install};
                 LifecycleDiagnostics.Link(info);
                 using(var child=Process.Start(info)??throw new IOException("Helper did not start"))
-                    LifecycleDiagnostics.Write(LifecycleEvent.HelperStarted,LifecycleReason.Update,child.Id,version:offeredUpdate?.Version);
+                    LifecycleDiagnostics.Write(LifecycleEvent.HelperStarted,LifecycleReason.Update,child.Id,targetVersion:offeredUpdate?.Version);
                 Application.Current.Shutdown();
                 // Ownership of the fence passes to handoffFence only after Shutdown is requested,
                 // so the finally block leaves it held while the process exits.

@@ -94,7 +94,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             var state = DcsSessionState().Read<DcsSessionTracking>("dcs-session.json");
             // A stored session from another tracking version is ignored so older file layouts are
             // never interpreted with the current fields.
-            if (state != null && state.TargetProfileVersion == DcsSessionTracking.CurrentVersion) observedDcsSession = state;
+            if (state != null && state.Schema == 1) observedDcsSession = state;
             RefreshActivePaths();
         }
         catch (Exception ex) when (!(ex is OutOfMemoryException)) { }

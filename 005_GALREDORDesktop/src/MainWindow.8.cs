@@ -295,49 +295,6 @@ private sealed partial class ar
         }
     }
 
-    private sealed class IssueScope
-    {
-        public MainWindow window;
-        public ContentLocationIssue issue;
-        public Func<DcsCandidate,bool> matchesRegistered;
-
-        internal bool IsRegistered(DcsCandidate t)
-        {
-            return t.Path.Equals(issue.RegisteredTarget,StringComparison.OrdinalIgnoreCase);
-        }
-    }
-
-    private sealed class MoveScope
-    {
-        public string selected;
-        public ModSyncState queue;
-        public MainWindow.IssueScope issueScope;
-
-        internal void Apply()
-        {
-            // The recovery engine is given the selection as an installation root only when it
-            // looks like a plausible installation; otherwise it gets null.
-            var transactions=issueScope.window.RecoveryEngine(DcsDiscovery.IsPlausible(selected,DcsPathKind.Installation)
-                ? selected:null);
-            using(var store=new StateStore(Path.Combine(issueScope.window.dataRoot,"state","ops.db")))
-            {
-                var candidates=store.GetTargets(true);
-                // Single throws when the registered target isn't among the stored targets, or is
-                // listed twice ignoring case.
-                var expected=candidates.Single(t=>t.Path.Equals(issueScope.issue.RegisteredTarget,
-                    StringComparison.OrdinalIgnoreCase));
-                // If the selection is a plausible folder of the same kind as the registered
-                // target, the whole target is reassigned; otherwise the selection is treated as
-                // the new place of this one package.
-                if(DcsDiscovery.IsPlausible(selected,expected.Kind))
-                    transactions.ReassignMovedTarget(store,queue.ActiveGroup,
-                        issueScope.issue.RegisteredTarget,selected,issueScope.window.closing.Token);
-                else
-                    transactions.RestoreMovedPackage(queue.ActiveGroup,issueScope.issue.PackageId,
-                        selected,issueScope.window.closing.Token);
-            }
-        }
-    }
 
     private sealed class SyncScope
     {

@@ -176,8 +176,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private bool startingUserRequest;
     private bool storageDiagnosticsStopped;
     private System.Drawing.Icon? trayImage;
-    private int updateCheckAttempts;
-    private bool automaticDiagnosticsStopping;
+    private long updateCheckAttempts;
+    private int automaticDiagnosticsStopping;
     private int backupFailures;
     private long completedUpdateCheckUtc;
     private Func<OPSConfiguration, string, Func<CancellationToken, Task<string>>, ContentClient>? contentFactory;

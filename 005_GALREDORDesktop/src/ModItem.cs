@@ -5,6 +5,8 @@ public sealed class ModItem : LiveryItem
 {
     private bool selected;
     public bool Selected => selected;
+    /// <summary>Ids of the catalog entries this row stands for.</summary>
+    public string[] Catalog { get; set; } = [];
     /// <summary>
     /// A removed mod always offers activation, whatever its selection.
     /// </summary>

@@ -48,7 +48,7 @@ public sealed class DeviceClient : IDisposable
     }
 
     public bool HasDevice => current.Session.DeviceId != "";
-    public string DeviceId => current.Session.DeviceId;
+    private string DeviceId => current.Session.DeviceId;
     public bool LastRenewalSucceeded { get; private set; }
     public long RenewalRevision { get; private set; }
     /// <summary>An unlocked session whose offline window has passed reads as GraceExpired.</summary>
@@ -195,6 +195,7 @@ public sealed class DeviceClient : IDisposable
     /// <summary>
     /// Renews the lease with a fresh device proof. Transport failures do not throw: they leave
     /// LastRenewalSucceeded false with the evidence and retry time in AuthorizationDiagnostics.
+    /// A clock running ahead of the server and a rejected lease are thrown.
     /// </summary>
     public Task RenewAsync(CancellationToken ct) => RenewAsync(ct, force: false);
     private async Task RenewAsync(CancellationToken ct, bool force)
@@ -240,7 +241,9 @@ public sealed class DeviceClient : IDisposable
             StoreLease(device, grant.Lease);
             Succeeded();
         }
-        catch (Exception error) when (!ct.IsCancellationRequested && error is HttpRequestException or IOException or TimeoutException or OperationCanceledException or JsonException)
+        // A clock running ahead is thrown like other faults, so callers can tell it from lost connectivity.
+        catch (Exception error) when (!ct.IsCancellationRequested && error is not DeviceClockSkewException
+            && error is HttpRequestException or IOException or TimeoutException or OperationCanceledException or JsonException)
         {
             // Past the offline window the membership counts as unconfirmed until a renewal succeeds.
             var state = current;
@@ -250,7 +253,7 @@ public sealed class DeviceClient : IDisposable
         }
         catch (Exception error) when (error is not OutOfMemoryException)
         {
-            Failed(error is LeaseValidationException ? "LeaseRejected" : "Failed", error, started);
+            Failed(error is LeaseValidationException ? "LeaseRejected" : error is DeviceClockSkewException ? "ClockAhead" : "Failed", error, started);
             throw;
         }
     }

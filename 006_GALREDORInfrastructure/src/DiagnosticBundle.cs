@@ -5,7 +5,6 @@ namespace GALREDOR.Infrastructure;
 /// <summary>The diagnostics.json entry of a diagnostic package: the context and the selected events.</summary>
 public sealed class DiagnosticBundle
 {
-    public int Schema { get; set; } = 1;
     public long CreatedUtc { get; set; } = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
     public DiagnosticContext Context { get; set; } = new();
     public List<DiagnosticRecord> Events { get; set; } = [];

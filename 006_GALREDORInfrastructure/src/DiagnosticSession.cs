@@ -74,7 +74,7 @@ public sealed class DiagnosticSession : IDisposable
         try
         {
             using var session = TryOpen(dataRoot, UpdatePhase(installation));
-            DiagnosticTrace.Write(workflow, DiagnosticAction.Failed, error, DiagnosticLevel.Error);
+            DiagnosticTrace.Write(workflow, DiagnosticAction.Failed, error);
         }
         catch (Exception reporting) when (reporting is not OutOfMemoryException) { }
     }

@@ -36,8 +36,9 @@ public sealed class LocalContentManager
     /// <summary>Visible records as a copy; changing them changes nothing stored.</summary>
     public IReadOnlyList<LocalContentRecord> List()
     {
+        // The index is replaced atomically, so a read without the gate sees one consistent state and
+        // never waits for running work.
         if (!Directory.Exists(roots)) return [];
-        using var gate = new OverlayGate(roots);
         return [.. ReadIndex().Packages.Where(p => !p.Hidden).Select(Copy)];
     }
 
@@ -77,9 +78,9 @@ public sealed class LocalContentManager
         if (packages.Count == 0 || packages.Any(p => p.Manifest.Target != mode))
             throw new ContentImportProblem("Das Paket passt nicht zum gewählten Zielbereich.");
         var manifests = packages.Select(p => p.Manifest).ToArray();
-        RequireFree(manifests, official, "einem offiziellen Paket");
+        RequireFree(manifests, official, "ein offizielles Paket");
         foreach (var other in index.Packages.Where(p => p.Id != id && !p.Hidden))
-            RequireFree(manifests, other.Sources.Select(s => s.Manifest), "dem persönlichen Paket „" + other.Name + "“");
+            RequireFree(manifests, other.Sources.Select(s => s.Manifest), "das persönliche Paket „" + other.Name + "“");
         // The verified files are copied into the record's own storage, so activation and repair
         // never depend on the chosen source staying in place.
         var stored = new List<ImportedContentPackage>();
@@ -142,7 +143,7 @@ public sealed class LocalContentManager
     {
         var manifests = official.ToArray();
         foreach (var record in List().Where(p => p.Phase != "Inactive"))
-            RequireFree(record.Sources.Select(s => s.Manifest), manifests, "dem persönlichen Paket „" + record.Name + "“");
+            RequireFree(manifests, record.Sources.Select(s => s.Manifest), "das persönliche Paket „" + record.Name + "“");
     }
 
     /// <summary>True when a personal package is bound, or moving, to one of these targets.</summary>
@@ -221,7 +222,7 @@ public sealed class LocalContentManager
     void Apply(LocalContentRecord record, ContentManifest[] official, LocalContentIndex index, CancellationToken ct)
     {
         var manifests = record.Sources.Select(s => s.Manifest).ToArray();
-        RequireFree(manifests, official, "einem offiziellen Paket");
+        RequireFree(manifests, official, "ein offizielles Paket");
         using var rsa = SigningKey();
         var keys = Keys(rsa);
         var plan = VerifiedContentPlan.Verify(record.Snapshot, keys);

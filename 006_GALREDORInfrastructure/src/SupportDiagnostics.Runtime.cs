@@ -17,7 +17,7 @@ namespace GALREDOR.Infrastructure;
 /// </summary>
 public sealed class SupportDiagnostics
 {
-    public const string FileName = "support-history.json";
+    const string FileName = "support-history.json";
     const int Sessions = 8, Samples = 180, Failures = 64, FailureGroups = 32, Requests = 128, FailedRequests = 64,
         MaintenanceRuns = 64, Timings = 32, ChainDepth = 8, FrameLimit = 12, HistoryBytes = 4 << 20, RetentionSeconds = 14 * 86400;
     readonly string directory;
@@ -69,10 +69,15 @@ public sealed class SupportDiagnostics
             .OrderByDescending(s => s.StartedUtc).Take(Sessions - 1).ToList();
     }
 
-    /// <summary>This session first, then the earlier ones; all entries are copies.</summary>
+    /// <summary>
+    /// This session first, then the earlier ones, with the lifecycle history of the same data folder
+    /// (the folder is "&lt;data&gt;/logs/support"); all entries are copies.
+    /// </summary>
     public SupportArchive Snapshot(bool closed = false, SupportOperation? operation = null)
     {
         var report = performance?.Invoke();
+        var lifecycle = LifecycleDiagnostics.Read(Path.GetDirectoryName(Path.GetDirectoryName(directory))!);
+        var budget = HistoryBytes - Wire.Encode(lifecycle).Length;
         lock (gate)
         {
             if (operation is not null) current.Current = operation;
@@ -85,8 +90,9 @@ public sealed class SupportDiagnostics
             var sessions = new List<SupportReport> { current };
             sessions.AddRange(history);
             var bytes = Wire.Encode(new SupportArchive { Sessions = sessions });
-            while (bytes.Length > HistoryBytes && sessions.Count > 1) { sessions.RemoveAt(sessions.Count - 1); bytes = Wire.Encode(new SupportArchive { Sessions = sessions }); }
+            while (bytes.Length > budget && sessions.Count > 1) { sessions.RemoveAt(sessions.Count - 1); bytes = Wire.Encode(new SupportArchive { Sessions = sessions }); }
             var archive = Wire.DecodeMetadata<SupportArchive>(bytes)!;
+            archive.Lifecycle = lifecycle;
             archive.Sessions[0].JourneySummary = SupportJourneys.Summarize(archive.Sessions);
             return archive;
         }
