@@ -102,7 +102,13 @@ public partial class MainWindow : Window
             var all = new List<ContentManifest>(displayedManifests);
             // Removing every displayed package takes back all of their installed files; the result
             // lists the files kept because they were changed or are not OPS files.
-            var removed = await Task.Run(() => remover.RecoverRemovePackages(all.Select(m => m.Id).ToArray(), ct: ct), ct);
+            var removed = await Task.Run(() =>
+            {
+                // Only packages of the installed group can be removed; with none there is nothing to take back.
+                var installed = remover.ReadRecoveryPlan();
+                var ids = all.Select(m => m.Id).Where(id => installed?.Packages.ActivationOrder.Any(p => p.Id == id) == true).ToArray();
+                return ids.Length == 0 ? Array.Empty<string>() : remover.RecoverRemovePackages(ids, ct: ct);
+            }, ct);
             ContentPhase(ContentOperationPhase.RemovingPayloads,
                 "Paketdaten werden gelöscht.");
             using var payloadCancellation = CancellationTokenSource.CreateLinkedTokenSource(ct);

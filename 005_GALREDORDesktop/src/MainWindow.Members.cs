@@ -41,7 +41,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     /// <summary>
     /// A revoked membership revokes official access: the official packages are then removed by the
-    /// official removal. Access that returns ends the revocation; a pending removal still finishes.
+    /// official removal. Access that returns withdraws that removal and stops its payload deletion.
     /// </summary>
     private void ObserveOfficialAccess()
     {
@@ -51,10 +51,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             var updated = Wire.Decode<ModuleConfiguration>(Wire.Encode(moduleConfiguration))!;
             updated.OfficialAccessRevoked = revoked;
-            if (revoked) updated.OfficialAccessRemovalPending = true;
+            updated.OfficialAccessRemovalPending = revoked;
             new ProtectedLocalState(Path.Combine(dataRoot, "preferences")).Write("areas.json", updated);
             moduleConfiguration = updated;
             officialRemovalRevision++;
+            if (!revoked) officialPayloadRemovalCancellation?.Cancel();
             contentMaintenance?.RequestRun();
         }
         catch (Exception ex) when (IsIdentityFailure(ex)) { RecordFailure("official-access-state-failed", ex); }

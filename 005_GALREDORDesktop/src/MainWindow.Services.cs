@@ -139,6 +139,40 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         contentMaintenance?.RequestRun();
     }
 
+    /// <summary>
+    /// Switch of an official category or a backup area (CheckBox, DataContext OfficialAreaSetting).
+    /// Switching a category off marks its installed packages for the official removal.
+    /// </summary>
+    private async void ChangeOfficialArea(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is not OfficialAreaSetting area || !area.CanChange) return;
+        bool enabled = (sender as System.Windows.Controls.Primitives.ToggleButton)?.IsChecked == true;
+        if (enabled == area.Enabled) return;
+        var setting = ModuleSettings.FirstOrDefault(m => m.Name == (OfficialAreas.Contains(area) ? "Modmanagement" : "Backup & Recovery"));
+        if (setting is not null) setting.Saving = true;
+        try
+        {
+            var updated = Wire.Decode<ModuleConfiguration>(Wire.Encode(moduleConfiguration))!;
+            if (OfficialAreas.Contains(area))
+            {
+                updated.SetOfficial(area.Category, enabled);
+                if (!enabled) { updated.OfficialRemovalPending = true; officialRemovalRevision++; }
+            }
+            else updated.SetBackupArea(area.Category, enabled);
+            await Task.Run(() => new ProtectedLocalState(Path.Combine(dataRoot, "preferences")).Write("areas.json", updated));
+            moduleConfiguration = updated;
+            ModuleStatus = "";
+        }
+        catch (Exception ex) when (IsIdentityFailure(ex))
+        {
+            RecordFailure("area-settings-write-failed", ex);
+            ModuleStatus = "Die Einstellung konnte nicht gespeichert werden. Bitte erneut versuchen.";
+        }
+        finally { if (setting is not null) setting.Saving = false; }
+        RefreshModuleChoices();
+        contentMaintenance?.RequestRun();
+    }
+
     public string ModuleStatus { get => moduleStatus; private set { moduleStatus = value; Changed(nameof(ModuleStatus)); } }
 
     /// <summary>Loaded handler: reads the installed launcher's autostart entry into the option.</summary>
