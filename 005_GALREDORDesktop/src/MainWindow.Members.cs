@@ -100,12 +100,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     }
 
     /// <summary>
-    /// The packages to keep active: allowed liveries and missions that are not removed, the selected
-    /// mods, and what they depend on. Paused packages are left out.
+    /// The packages to keep active: allowed liveries and missions that are neither removed nor
+    /// disabled, the selected mods, and what they depend on. Paused packages are left out.
     /// </summary>
     private string[] SelectContentPackages(VerifiedContentPlan plan, ContentManifest[] manifests, string[] selected, string[] paused)
     {
         var wanted = manifests.Where(m => moduleConfiguration.AllowsOfficial(m) && !contentPolicy.Removed(m) && !paused.Contains(m.Id)
+                && !contentPolicy.DisabledPackages.Contains(m.Id, StringComparer.OrdinalIgnoreCase)
                 && (m.Type != "Mod" || selected.Contains(m.Id, StringComparer.OrdinalIgnoreCase)))
             .Select(m => m.Id);
         return plan.Packages.ForActivation(wanted).Select(p => p.Id).Where(id => !paused.Contains(id)).ToArray();
