@@ -35,7 +35,7 @@ public static class Wire {
     /// The raw size check runs before parsing, and the JsonDocument pass runs before deserializing
     /// so duplicate keys fail instead of the serializer keeping only one of them.
     /// </summary>
-    static T? DecodeBounded<T>(byte[] bytes,int maximum) { if(bytes.Length>maximum)throw new InvalidDataException("Document exceeds available metadata resources.");using JsonDocument document=JsonDocument.Parse(bytes,new JsonDocumentOptions{MaxDepth=32});Unique(document.RootElement);T? value=JsonSerializer.Deserialize<T>(bytes,Options); return value!=null?value:throw new InvalidDataException("Empty document."); }
+    public static T? DecodeBounded<T>(byte[] bytes,int maximum) { if(bytes.Length>maximum)throw new InvalidDataException("Document exceeds available metadata resources.");using JsonDocument document=JsonDocument.Parse(bytes,new JsonDocumentOptions{MaxDepth=32});Unique(document.RootElement);T? value=JsonSerializer.Deserialize<T>(bytes,Options); return value!=null?value:throw new InvalidDataException("Empty document."); }
     /// <summary>
     /// Property names are compared ordinally, so names differing only in case count as distinct;
     /// nested objects inside arrays are checked too.

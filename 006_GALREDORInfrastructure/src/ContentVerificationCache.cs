@@ -99,15 +99,7 @@ internal sealed class ContentVerificationCache
     {
         public int Schema { get; set; } = 1;
         public string Context { get; set; } = "";
-        public Dictionary<string, Entry> Files { get; set; } = [];
-    }
-
-    internal sealed class Entry
-    {
-        public string Identity { get; set; } = "";
-        public long Size { get; set; }
-        public string Hash { get; set; } = "";
-        public string Stamp { get; set; } = "";
+        public Dictionary<string, OverlayHashCache.Entry> Files { get; set; } = [];
     }
 }
 

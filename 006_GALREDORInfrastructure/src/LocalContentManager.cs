@@ -52,7 +52,7 @@ public sealed class LocalContentManager
         AdministrationRules.Hash(id);
         if (!(kind == "Mod" && mode == "DcsInstallation" || kind is "Livery" or "Mission" && mode == "SavedGames"))
             throw new ContentImportProblem("Ungültige Paketart.");
-        using (NativeFiles.PinOrCreateAncestors(roots)) { }
+        NativeFiles.PinOrCreateAncestors(roots).Dispose();
         using var gate = new OverlayGate(roots);
         var index = ReadIndex();
         var record = index.Packages.SingleOrDefault(p => p.Id == id);
@@ -271,10 +271,10 @@ public sealed class LocalContentManager
             ReturnGroup(state, transactions, record.GroupId);
             current = Read(state, record.GroupId);
         }
-        if (current is { Phase: "Active" } && SameInstances(current.Packages, wanted)) { }
-        else if (current is { Phase: "Inactive", ActivationCompleted: true } && SameInstances(current.Packages, wanted))
+        // An active group on the same instances is kept as it is.
+        if (current is { Phase: "Inactive", ActivationCompleted: true } && SameInstances(current.Packages, wanted))
             transactions.Reactivate(registry, record.GroupId);
-        else
+        else if (current is not { Phase: "Active" } || !SameInstances(current.Packages, wanted))
         {
             if (current is { Phase: "Active" }) ReturnGroup(state, transactions, record.GroupId);
             // Group ids are single-use: the first group takes the record id, later ones a fresh id.

@@ -4,10 +4,14 @@ using System.Text;
 
 namespace GALREDOR.Infrastructure;
 
+/// <summary>Another operation holds a local gate this one needs; the caller retries later.</summary>
+public sealed class LocalOperationBusyException() : IOException("Another local operation is in progress"), IDiagnosticDeferred;
+
 /// <summary>
 /// Machine-wide named gate. The mutex name is the prefix plus a hash of the uppercased normalized
 /// root (or of a directory identity), so every process working on the same place serializes.
-/// Held until Dispose, on the thread that took it.
+/// Held until Dispose, on the thread that took it; a gate still held elsewhere after two seconds
+/// is reported as busy.
 /// </summary>
 sealed class LocalOperationGate : IDisposable
 {
@@ -22,8 +26,8 @@ sealed class LocalOperationGate : IDisposable
         mutex = new Mutex(false, name);
         // An abandoned mutex still grants ownership; the work it guarded is durable and recovered
         // by its own journals.
-        try { mutex.WaitOne(); } catch (AbandonedMutexException) { }
-        held = true;
+        try { held = mutex.WaitOne(TimeSpan.FromSeconds(2)); } catch (AbandonedMutexException) { held = true; }
+        if (!held) { mutex.Dispose(); throw new LocalOperationBusyException(); }
     }
 
     /// <summary>Keys the gate by a pinned directory identity instead of a path spelling.</summary>

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using GALREDOR.Core;
 using GALREDOR.Protocol;
@@ -144,27 +143,9 @@ public static class BackupFormat
     public const int ChunkBytes = 256 * 1024, MaxChunks = 768, MaxEncodedBytes = MaxChunks * ChunkBytes;
     /// <summary>
     /// Wire.Decode caps types it does not count as content at 4 MiB; backup documents and their
-    /// payloads are bounded by MaxEncodedBytes instead, with the same duplicate-key check.
+    /// payloads are bounded by MaxEncodedBytes instead.
     /// </summary>
-    internal static T Decode<T>(byte[] bytes) where T : class
-    {
-        if (bytes.Length > MaxEncodedBytes) throw new InvalidDataException("Backup document limit");
-        using (var json = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = 32 })) Unique(json.RootElement);
-        return JsonSerializer.Deserialize<T>(bytes, Wire.Options) ?? throw new InvalidDataException("Empty document.");
-        static void Unique(JsonElement element)
-        {
-            if (element.ValueKind == JsonValueKind.Object)
-            {
-                var names = new HashSet<string>(StringComparer.Ordinal);
-                foreach (var property in element.EnumerateObject())
-                {
-                    if (!names.Add(property.Name)) throw new InvalidDataException("Duplicate JSON property.");
-                    Unique(property.Value);
-                }
-            }
-            if (element.ValueKind == JsonValueKind.Array) foreach (var child in element.EnumerateArray()) Unique(child);
-        }
-    }
+    internal static T Decode<T>(byte[] bytes) where T : class => Wire.DecodeBounded<T>(bytes, MaxEncodedBytes)!;
     /// <summary>
     /// A candidate is declined if it is worse than the reference on any one measure: fewer files,
     /// contexts, commands, bindings, controllers or settings, or more issues.

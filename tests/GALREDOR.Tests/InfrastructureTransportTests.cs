@@ -12,7 +12,7 @@ namespace GALREDOR.Tests;
 internal sealed class MemoryState : IPrivateState
 {
     readonly Dictionary<string, byte[]> files = new();
-    public T? Read<T>(string name) where T : class => files.TryGetValue(name, out var b) ? Wire.Decode<T>(b) : null;
+    public T Read<T>(string name) where T : class => files.TryGetValue(name, out var b) ? Wire.Decode<T>(b)! : null!;
     public void Write<T>(string name, T value) => files[name] = Wire.Encode(value);
 }
 
@@ -101,7 +101,7 @@ public class InfrastructureTransportTests
         {
             var handler = new FlakyHandler(Socket(SocketError.HostNotFound), Socket(SocketError.ConnectionRefused));
             using var api = new ServerApi(Config(server), _ => Task.FromResult("token"), handler);
-            var answer = await api.Send<FeatureAssignment>("GET", "/api/v1/client/features", null, default);
+            var answer = await api.Send<FeatureAssignment>("GET", "/api/v1/client/features", null!, default);
             Assert.Equal(4, answer.Revision);
             Assert.Equal(3, handler.Calls);
             var attempts = Assert.Single(seen).Attempts!;
