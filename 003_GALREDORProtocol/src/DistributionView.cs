@@ -9,10 +9,11 @@ namespace GALREDOR.Protocol;
 public enum DiagnosticLevel { Debug, Minimal = Debug, Information, Normal = Information, Info = Information, Informational = Information, ActionProgress = Information, Warning, Maximum = Warning, Error }
 public interface ILocalDiagnosticFailure { LocalFailureEvidence Evidence { get; } }
 /// <summary>
-/// Bit flags combine; All sets every defined bit, 1 through 512. The other names are aliases,
-/// placed before their bit because flag formatting takes the last name of a value.
+/// Bit flags combine; All sets every defined bit, 1 through 128. The other names are aliases,
+/// placed before their bit because flag formatting takes the last name of a value; device and
+/// rollout changes arrive as Status, the bit only the admin view reads.
 /// </summary>
-[Flags] public enum ClientChanges { None=0,Authorization=1,Profile=Features,Features=2,AdministrationData=Application,Releases=Application,Application=4,LessonContent=Content,Repository=Content,Content=8,Status=16,Diagnostics=32,PasswordCredential=Passwords,Passwords=64,LessonReport=Backups,Backups=128,Devices=256,Rollouts=512,All=1023 }
+[Flags] public enum ClientChanges { None=0,Authorization=1,Profile=Features,Features=2,AdministrationData=Application,Releases=Application,Application=4,LessonContent=Content,Repository=Content,Content=8,Devices=Status,Rollouts=Status,Status=16,Diagnostics=32,PasswordCredential=Passwords,Passwords=64,LessonReport=Backups,Backups=128,All=255 }
 /// <summary>
 /// Values start at 1, so a default of zero never names a failure.
 /// </summary>

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using GALREDOR.Infrastructure;
-using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 using System.Text.RegularExpressions;
 

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using GALREDOR.Infrastructure;
-using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 namespace GALREDOR.Backup;
 

@@ -5,7 +5,7 @@ using GALREDOR.Protocol;
 namespace GALREDOR.Desktop;
 
 // File owner: diagnostic packages waiting for upload. Each package is stored as <id>.zip (id = SHA-256 of
-// the bytes) with <id>.json naming its owner and creation time, so a package is sent only for its owner.
+// the bytes) with <id>.json holding its PendingDiagnosticPackage record, so a package is sent only for its owner.
 public sealed class DiagnosticPackageQueue
 {
     private readonly string directory;
@@ -22,20 +22,21 @@ public sealed class DiagnosticPackageQueue
             Directory.CreateDirectory(directory);
             // The payload is written before its record, so a listed record always has its bytes.
             File.WriteAllBytes(Path.Combine(directory, id + ".zip"), bytes);
-            File.WriteAllBytes(Path.Combine(directory, id + ".json"), Wire.Encode(new Entry { Id = id, Owner = owner, Created = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }));
+            File.WriteAllBytes(Path.Combine(directory, id + ".json"), Wire.Encode(new PendingDiagnosticPackage { Id = id, Sha256 = id, Owner = owner, CreatedMilliseconds = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }));
         }
     }
 
-    /// <summary>The oldest package of this owner, or null.</summary>
-    internal (Entry Entry, byte[] Bytes)? Next(string owner)
+    /// <summary>The oldest package of this owner with its payload, or null.</summary>
+    internal PendingDiagnosticPackage? Next(string owner)
     {
         lock (gate)
         {
             if (!Directory.Exists(directory)) return null;
-            var entry = Directory.GetFiles(directory, "*.json").Select(p => Wire.Decode<Entry>(File.ReadAllBytes(p)))
+            var entry = Directory.GetFiles(directory, "*.json").Select(p => Wire.Decode<PendingDiagnosticPackage>(File.ReadAllBytes(p)))
                 .Where(e => e is not null && e.Owner == owner && File.Exists(Path.Combine(directory, e.Id + ".zip")))
-                .OrderBy(e => e!.Created).FirstOrDefault();
-            return entry is null ? null : (entry, File.ReadAllBytes(Path.Combine(directory, entry.Id + ".zip")));
+                .OrderBy(e => e!.CreatedMilliseconds).FirstOrDefault();
+            if (entry is not null) entry.Payload = File.ReadAllBytes(Path.Combine(directory, entry.Id + ".zip"));
+            return entry;
         }
     }
 
@@ -46,13 +47,6 @@ public sealed class DiagnosticPackageQueue
             File.Delete(Path.Combine(directory, id + ".json"));
             File.Delete(Path.Combine(directory, id + ".zip"));
         }
-    }
-
-    internal sealed class Entry
-    {
-        public string Id { get; set; } = "";
-        public string Owner { get; set; } = "";
-        public long Created { get; set; }
     }
 }
 
@@ -79,9 +73,9 @@ public sealed class DiagnosticPackageUploader
         bool sent = false;
         while (!ct.IsCancellationRequested && queue.Next(owner) is { } next)
         {
-            var receipt = await upload(next.Entry.Id, next.Entry.Created, next.Bytes, ct);
-            if (receipt.Id != next.Entry.Id && !receipt.Superseded) return sent;
-            queue.Remove(next.Entry.Id);
+            var receipt = await upload(next.Id, next.CreatedMilliseconds, next.Payload, ct);
+            if (receipt.Id != next.Id && !receipt.Superseded) return sent;
+            queue.Remove(next.Id);
             sent = true;
         }
         return sent;

@@ -220,9 +220,9 @@ public partial class MainWindow : Window
             {
                 if (e.PropertyName == nameof(ModItem.Selected))
                 {
-                    // The selection is rebuilt only from ModPacks, so livery and mission rows
-                    // never add entries to the disabled list.
-                    SaveSelection(displayedManifests, [.. ModPacks
+                    // The selection is rebuilt only from the mod rows, which already hold the
+                    // change, so livery and mission rows never add entries to the disabled list.
+                    SaveSelection(displayedManifests, [.. Mods
                         .Where(m => m.Selected).Select(m => m.Id)]);
                     RefreshReadiness();
                 }
@@ -243,6 +243,7 @@ public partial class MainWindow : Window
                 packSubscriptions[child] = OnChildChanged;
             }
             row.Catalog = ids;
+            row.SetSelected(children.OfType<ModItem>().Any(c => c.Selected));
             if (ModuleConfiguration.OfficialCategory(first) == "Livery")
                 LiveryPacks.Add(row);
             else if (ModuleConfiguration.OfficialCategory(first) == "Mission")

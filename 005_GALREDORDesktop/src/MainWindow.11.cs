@@ -6,7 +6,6 @@ using GALREDOR.Protocol;
 using System.IO.Compression;
 using System.Windows;
 using Forms = System.Windows.Forms;
-using GALREDOR.Infrastructure;
 namespace GALREDOR.Desktop;
 
 public partial class MainWindow : Window

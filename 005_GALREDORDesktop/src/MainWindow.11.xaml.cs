@@ -1,6 +1,5 @@
 using GALREDOR.Backup;
 using GALREDOR.Infrastructure;
-using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 using System;
 using System.Collections.Generic;

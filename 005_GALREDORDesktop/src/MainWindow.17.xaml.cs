@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Windows;
 using GALREDOR.Admin;
 using GALREDOR.Infrastructure;
-using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 using Microsoft.Data.Sqlite;
 namespace GALREDOR.Desktop;

@@ -69,7 +69,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             documents.Add(point.Id, d);
         }
         foreach (var choice in selected)
-            if (!documents[choice.Point!.Id].Parts.Any(p => p.Content.Length > 0))
+            if (!documents[choice.Point!.Id].Parts.Any(p => DcsSettingsAreas.Area(p) == choice.Area))
             { BackupMessage($"Für {DcsSettingsAreas.Name(choice.Area)} enthält dieser Stand keine Einstellungen."); return; }
         // The profile is read again after the awaits; if it changed during loading, the preview is
         // discarded rather than applied to a different profile.

@@ -1,7 +1,6 @@
 using GALREDOR.Admin;
 using GALREDOR.Backup;
 using GALREDOR.Infrastructure;
-using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using GALREDOR.App;
 using GALREDOR.Backup;
 using GALREDOR.Backup.Format;
 using GALREDOR.Infrastructure;
-using GALREDOR.Infrastructure;
 using GALREDOR.Presentation;
 using GALREDOR.Protocol;
 using System.ComponentModel;

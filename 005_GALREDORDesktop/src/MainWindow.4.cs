@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using GALREDOR.Backup;
 using GALREDOR.Infrastructure;
-using GALREDOR.Infrastructure;
 using GALREDOR.Presentation;
 using GALREDOR.Protocol;
 using System.ComponentModel;

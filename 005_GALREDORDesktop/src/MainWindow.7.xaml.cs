@@ -18,7 +18,6 @@ using Convert = System.Convert;
 using System.Net.Http;
 using GALREDOR.Protocol;
 using GALREDOR.Infrastructure;
-using GALREDOR.Infrastructure;
 
 namespace GALREDOR.Desktop;
 

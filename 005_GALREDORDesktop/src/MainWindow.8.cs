@@ -7,7 +7,6 @@ using GALREDOR.Backup;
 using GALREDOR.Desktop;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
-using GALREDOR.Infrastructure;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 

@@ -12,7 +12,6 @@ using Forms = System.Windows.Forms;
 using Drawing = System.Drawing;
 using GALREDOR.Backup;
 using GALREDOR.Infrastructure;
-using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 using Microsoft.Win32;
 using IOPath = System.IO.Path;

@@ -15,7 +15,6 @@ using System.Windows.Controls;
 using System.ComponentModel;
 using GALREDOR.Backup;
 using GALREDOR.Infrastructure;
-using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 namespace GALREDOR.Desktop;
 public partial class MainWindow : Window, INotifyPropertyChanged{

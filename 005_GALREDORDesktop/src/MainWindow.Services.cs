@@ -209,7 +209,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// <summary>The password timer syncs when a sync is due; a pushed change makes it due at once.</summary>
     private void InitializeMultiplayerPasswords()
     {
-        passwordRoot = Path.Combine(dataRoot, "passwords");
+        passwordRoot = Path.Combine(dataRoot, "multiplayer");
         passwordTimer.Tick += async (_, _) =>
         {
             if (!passwordBusy && DateTimeOffset.UtcNow >= passwordNextSync && BackupAllowed()) await UpdatePasswords();

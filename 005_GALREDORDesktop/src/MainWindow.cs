@@ -18,7 +18,6 @@ using System.Windows.Media;
 using GALREDOR.Backup;
 using GALREDOR.Admin;
 using GALREDOR.Infrastructure;
-using GALREDOR.Infrastructure;
 using GALREDOR.Presentation;
 using GALREDOR.Protocol;
 using Microsoft.Data.Sqlite;

@@ -91,7 +91,7 @@ public sealed partial class ModGroupTransactions
    journal.Phase="Restoring";Save(journal);checkpoint?.Invoke("GroupRestoring");
    ReportApplication("ReturnPrevious",0,prepared.Count);
    for(int i=0;i<prepared.Count;i++){prepared[i].Apply();ReportApplication("ReturnPrevious",i+1,prepared.Count);}
-   journal.DeactivationCompleted=requested;journal.Phase="Inactive";Save(journal);checkpoint?.Invoke("GroupInactive");
+   journal.DeactivationCompleted=journal.ActivationCompleted;journal.Phase="Inactive";Save(journal);checkpoint?.Invoke("GroupInactive");
   }
  }
  private List<PreparedOverlay> PrepareGroupRestore(ModGroupJournal journal,VerifiedContentPlan plan,OverlayPins held)

@@ -14,7 +14,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using GALREDOR.Infrastructure;
-using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;
 namespace GALREDOR.Admin
 {

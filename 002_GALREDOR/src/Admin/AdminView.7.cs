@@ -78,6 +78,8 @@ public sealed partial class AdminView : UserControl, IDisposable
             {
                 var setup = await api.Send<DeviceSetupView>("GET", "/api/v1/admin/members/" + Uri.EscapeDataString(pilot.Subject) + "/devices/" + Uri.EscapeDataString(device.DeviceId) + "/setup", null, closing.Token);
                 var hint = setup.Mode == "Update" ? new RolloutSetupHint(Symbols.UpdateDownload, "Update: alte Version zuerst entfernen") : setup.Mode == "AccessRequired" ? new RolloutSetupHint(Symbols.Warning, "Mitgliedszugriff im OPS Launcher anfordern") : setup.Mode == "Blocker" && setup.Problem?.Kind == "OldInstallation" ? new RolloutSetupHint(Symbols.RingHazard, "Alte Installation muss entfernt werden", setup.Problem.Detail) : setup.Mode == "Blocker" && setup.Problem?.Kind == "AdministratorInstall" ? new RolloutSetupHint(Symbols.Admin, "Als Benutzerinstallation ohne Administratorrechte neu installieren", setup.Problem.Detail) : setup.Mode == "Install" ? new RolloutSetupHint(Symbols.Activating, "Installation muss abgeschlossen werden") : new RolloutSetupHint(Symbols.Warning, "Setup-Auftrag prüfen");
+                // The row shows a hint only for the device and version it was read for (Matches).
+                hint.DeviceId = device.DeviceId; hint.OPSVersion = device.OPSVersion; hint.ObservedUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 // Hints are cached for five minutes, so a device is queried at most once in that
                 // window.
                 rolloutSetup[key] = new SetupCache { Next = DateTimeOffset.UtcNow.AddMinutes(5), Hint = hint };
