@@ -18,8 +18,8 @@ public enum PerformanceChannel
 
 /// <summary>
 /// Named timing points recorded by the performance trace; Download steps split one transfer into
-/// its phases. The report names steps by ToString, which searches the names binarily once there
-/// are more than 32: each alias stands where that search leaves the original name in front.
+/// its phases. The report names steps by ToString; each alias stands where its value still reads
+/// as the original name.
 /// </summary>
 public enum PerformanceStep
 {

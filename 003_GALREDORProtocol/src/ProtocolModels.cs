@@ -20,7 +20,7 @@ public sealed class DiagnosticPackagePage
 public sealed class DiagnosticProfile
 {
     public string Id { get; set; } = "";
-    /// <summary>SavedGames or Installation, the DcsPathKind name.</summary>
+    /// <summary>SavedGames or DcsInstallation.</summary>
     public string Kind { get; set; } = "SavedGames";
     public bool Managed { get; set; }
 }

@@ -157,11 +157,10 @@ static class AttachedRestoreFilter
                     // omitted rather than written empty.
                     if (entries.Count == 0) continue;
                     // An empty variable name means the file was a bare "return" expression, and
-                    // that form is kept; a named table is written as DCS writes it, "local name =
-                    // ... return name", since DCS reads the returned value.
-                    payload.Content = Encoding.UTF8.GetBytes(luaDocument.Variable == "" ? "return " +
-                        luaDocument.Value.WithFields(entries).Canonical() + "\n" : "local " + luaDocument.Variable + " = " +
-                        luaDocument.Value.WithFields(entries).Canonical() + "\nreturn " + luaDocument.Variable + "\n");
+                    // that form is kept.
+                    payload.Content = Encoding.UTF8.GetBytes((luaDocument.Variable == "" ? "return " :
+                        luaDocument.Variable + " = ") + luaDocument.Value.WithFields(entries)
+                        .Canonical() + "\n");
                 }
             }
             if (payload.Path.StartsWith("options/", StringComparison.Ordinal))

@@ -233,7 +233,7 @@ public sealed class ConfigurationCapture {
         return true;
     }
 
-    private static byte[] ReadAll(FileStream input,
+    internal static byte[] ReadAll(FileStream input,
         CancellationToken cancellation) {
         using MemoryStream output = new();
         byte[] buffer = new byte[65536];

@@ -132,9 +132,9 @@ public static class ControllerRestorePlan
         // When nothing was renamed the original bytes are returned, keeping the file byte-for-byte
         // the same.
         if (!changed) return content;
-        // The result is rewritten in canonical form, as "return ..." or "local name = ... return
-        // name" (DCS reads the returned value), which is why unchanged files skip this step.
-        return Encoding.UTF8.GetBytes(document.Variable == "" ? "return " + document.Value.WithFields(fields).Canonical() + "\n"
-            : "local " + document.Variable + " = " + document.Value.WithFields(fields).Canonical() + "\nreturn " + document.Variable + "\n");
+        // The result is rewritten in canonical form, as "return ..." or "name = ...", which is why
+        // unchanged files skip this step.
+        return Encoding.UTF8.GetBytes((document.Variable == "" ? "return " : document.Variable
+            + " = ") + document.Value.WithFields(fields).Canonical() + "\n");
     }
 }

@@ -3,7 +3,7 @@ namespace GALREDOR.Backup;
 public static class LocalBackupStore
 {
     /// <summary>
-    /// Vault ids are 64 lowercase hex characters, as BackupFormat.Id checks.
+    /// Scope ids are 64 lowercase hex characters, as BackupFormat.Id checks.
     /// </summary>
     public static void RequireId(string value)
     {

@@ -5,7 +5,8 @@ using GALREDOR.Protocol;
 namespace GALREDOR.Desktop;
 
 // File owner: diagnostic packages waiting for upload. Each package is stored as <id>.zip (id = SHA-256 of
-// the bytes) with <id>.json holding its PendingDiagnosticPackage record, so a package is sent only for its owner.
+// the bytes) with <id>.pending holding its PendingDiagnosticPackage record, so a package is sent only for its
+// owner. The automatic diagnostic state shares the folder under its own name.
 public sealed class DiagnosticPackageQueue
 {
     private readonly string directory;
@@ -22,7 +23,7 @@ public sealed class DiagnosticPackageQueue
             Directory.CreateDirectory(directory);
             // The payload is written before its record, so a listed record always has its bytes.
             File.WriteAllBytes(Path.Combine(directory, id + ".zip"), bytes);
-            File.WriteAllBytes(Path.Combine(directory, id + ".json"), Wire.Encode(new PendingDiagnosticPackage { Id = id, Sha256 = id, Owner = owner, CreatedMilliseconds = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }));
+            File.WriteAllBytes(Path.Combine(directory, id + ".pending"), Wire.Encode(new PendingDiagnosticPackage { Id = id, Sha256 = id, Owner = owner, CreatedMilliseconds = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }));
         }
     }
 
@@ -32,7 +33,7 @@ public sealed class DiagnosticPackageQueue
         lock (gate)
         {
             if (!Directory.Exists(directory)) return null;
-            var entry = Directory.GetFiles(directory, "*.json").Select(p => Wire.Decode<PendingDiagnosticPackage>(File.ReadAllBytes(p)))
+            var entry = Directory.GetFiles(directory, "*.pending").Select(p => Wire.Decode<PendingDiagnosticPackage>(File.ReadAllBytes(p)))
                 .Where(e => e is not null && e.Owner == owner && File.Exists(Path.Combine(directory, e.Id + ".zip")))
                 .OrderBy(e => e!.CreatedMilliseconds).FirstOrDefault();
             if (entry is not null) entry.Payload = File.ReadAllBytes(Path.Combine(directory, entry.Id + ".zip"));
@@ -44,7 +45,7 @@ public sealed class DiagnosticPackageQueue
     {
         lock (gate)
         {
-            File.Delete(Path.Combine(directory, id + ".json"));
+            File.Delete(Path.Combine(directory, id + ".pending"));
             File.Delete(Path.Combine(directory, id + ".zip"));
         }
     }
@@ -56,6 +57,9 @@ public sealed class DiagnosticPackageUploader
 {
     private readonly DiagnosticPackageQueue queue;
     private readonly Func<string, long, byte[], CancellationToken, Task<DiagnosticPackageReceipt>> upload;
+    private readonly SemaphoreSlim gate = new(1, 1);
+    private DateTimeOffset next;
+    private int failures;
 
     public DiagnosticPackageUploader(DiagnosticPackageQueue queue, Func<string, long, byte[], CancellationToken, Task<DiagnosticPackageReceipt>> upload)
     {
@@ -67,17 +71,33 @@ public sealed class DiagnosticPackageUploader
         : this(queue, async (id, created, bytes, ct) => Wire.Decode<DiagnosticPackageReceipt>(
             await api.Bytes("POST", "/api/v1/client/diagnostic-packages/" + id + "?created=" + created, bytes, ct))!) { }
 
-    /// <summary>True when at least one package was stored on the server; a failure leaves the rest queued.</summary>
+    /// <summary>
+    /// True when at least one package was stored on the server; false while another send runs or
+    /// during the backoff. A failure leaves the rest queued and delays the next try (10 s doubling
+    /// up to 300 s, as in DiagnosticReporter).
+    /// </summary>
     public async Task<bool> TrySend(string owner, DateTimeOffset now, CancellationToken ct)
     {
-        bool sent = false;
-        while (!ct.IsCancellationRequested && queue.Next(owner) is { } next)
+        if (!await gate.WaitAsync(0, ct).ConfigureAwait(false)) return false;
+        try
         {
-            var receipt = await upload(next.Id, next.CreatedMilliseconds, next.Payload, ct);
-            if (receipt.Id != next.Id && !receipt.Superseded) return sent;
-            queue.Remove(next.Id);
-            sent = true;
+            if (now < next) return false;
+            bool sent = false;
+            while (!ct.IsCancellationRequested && queue.Next(owner) is { } package)
+            {
+                var receipt = await upload(package.Id, package.CreatedMilliseconds, package.Payload, ct);
+                if (receipt.Id != package.Id && !receipt.Superseded) throw new InvalidDataException("Diagnostic package receipt mismatch");
+                queue.Remove(package.Id);
+                sent = true;
+            }
+            failures = 0;
+            return sent;
         }
-        return sent;
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            next = now.AddSeconds(Math.Min(300, 5 * Math.Pow(2, Math.Min(++failures, 6))));
+            throw;
+        }
+        finally { gate.Release(); }
     }
 }

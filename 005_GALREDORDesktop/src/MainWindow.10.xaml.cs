@@ -67,7 +67,7 @@ public partial class MainWindow : Window
         };
         bool finishingRecordedRemoval = false;
         var remover = new ContentSynchronization(contentRoot, Path.Combine(dataRoot, "state", "ops.db"),
-            removalConfiguration, () => IsFlightRunning(),
+            removalConfiguration, () => !IsFlightRunning(),
             CreateContentGuard());
         // Files may be in use while the simulator runs, so removal is postponed until it ends.
         if (IsFlightRunning())
@@ -104,7 +104,8 @@ public partial class MainWindow : Window
             // lists the files kept because they were changed or are not OPS files.
             var removed = await Task.Run(() =>
             {
-                // Only packages of the installed group can be removed; with none there is nothing to take back.
+                // Only packages of the installed group can be removed; with none there is nothing
+                // to take back.
                 var installed = remover.ReadRecoveryPlan();
                 var ids = all.Select(m => m.Id).Where(id => installed?.Packages.ActivationOrder.Any(p => p.Id == id) == true).ToArray();
                 return ids.Length == 0 ? Array.Empty<string>() : remover.RecoverRemovePackages(ids, ct: ct);

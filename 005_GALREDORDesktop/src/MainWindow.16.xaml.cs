@@ -176,7 +176,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 ?? throw new IOException("Missing installed startup lease");
             var identity = lease.InstallationId;
             // The file-service enrollment runs off the UI thread; it grants the current Windows
-            // user access to the DCS content folders of this installation.
+            // user access to the DCS installations found on this PC.
             var granted = await Task.Run(() => FileServiceRegistration.Configure(installRoot, dataRoot, identity));
             if (!granted)
             {

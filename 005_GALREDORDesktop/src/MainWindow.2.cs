@@ -350,7 +350,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         readiness.Begin(
             "content",
             integrityProgressHeading is null or "" ? withdrawingContent ? "Zurückgenommene Inhalte werden entfernt" : ContentPhaseHeading(progress.Phase) : integrityProgressHeading,
-            $"{detail} · Laufzeit {TransferProgressText.Duration(elapsed)}{contentTiming?.Detail()}{preparationEstimate.Detail()}",
+            $"{detail} · Laufzeit {TransferProgressText.Duration(elapsed)}{contentTiming?.Detail()}",
             progress.Percent);
     }
     string ContentPhaseHeading(ContentOperationPhase phase) => "Inhalte werden aktualisiert";

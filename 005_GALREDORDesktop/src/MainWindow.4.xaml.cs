@@ -119,9 +119,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 if (plan is not null)
                 {
                     var selectedForOrphan = contentPolicy.Targets(ManagedTargets());
-                    // Each registered path is reconciled once, compared case-insensitively to
-                    // match Windows paths, even when several issues point at it.
-                    foreach (var oldPath in orphans.Select(i => i.RegisteredTarget).Distinct(
+                    // Each registered path of a selected Saved Games target is reconciled once,
+                    // compared case-insensitively to match Windows paths, even when several issues
+                    // point at it.
+                    foreach (var oldPath in orphans.Select(i => i.RegisteredTarget).Where(p => selectedForOrphan.Any(t =>
+                        t.Kind == DcsPathKind.SavedGames && t.Path.Equals(p, StringComparison.OrdinalIgnoreCase))).Distinct(
                         StringComparer.OrdinalIgnoreCase))
                     {
                         if (await Task.Run(() =>

@@ -203,7 +203,9 @@ public partial class MainWindow : Window,INotifyPropertyChanged
       if(!await Task.Run(()=>content!.IsPrepared(manifest,ct),ct))
       {
         WorkStarted(manifest);
-        await Task.Run(()=>content!.PrepareAsync(manifest,(string)null,ct),ct);
+        // Files already installed under the manifest's target are reused instead of downloaded.
+        DcsCandidate target=targets.FirstOrDefault(t=>(t.Kind==DcsPathKind.Installation?"DcsInstallation":"SavedGames")==manifest.Target);
+        await Task.Run(()=>content!.PrepareAsync(manifest,target is null?null:SafePaths.Resolve(target.Path,manifest.Root),ct),ct);
       }
       rolloutProgress.Verified(manifest.Id);
       workProgress?.Verified(manifest);

@@ -76,11 +76,20 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         Changed(nameof(AdministrationVisibility));
     }
 
-    /// <summary>The official removal reports through the maintenance status and the content readiness.</summary>
+    /// <summary>
+    /// The official removal reports through the maintenance status and the content readiness: a
+    /// waiting removal as a blocker; a running one clears it and, when quiet, shows as the content
+    /// work that the removal ends itself.
+    /// </summary>
     private void OfficialRemovalStatus(string text)
     {
         MaintenanceStatus = text;
-        readiness.Waiting("content", "Geschwaderinhalte werden entfernt", text);
+        if (!officialRemovalBusy) readiness.Waiting("content", "Geschwaderinhalte werden entfernt", text);
+        else
+        {
+            readiness.Clear("content");
+            if (quietOfficialRemoval) readiness.Begin("content", "Geschwaderinhalte werden entfernt", text);
+        }
         RefreshReadiness();
     }
 

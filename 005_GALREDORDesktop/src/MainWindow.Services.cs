@@ -20,30 +20,32 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         Loaded -= InitializeIdentity;
         identityInitializing = true;
+        string? unavailable = null;
         try
         {
             var connection = Path.Combine(dataRoot, "connection.json");
             if (File.Exists(connection))
             {
                 var read = await Task.Run(() => PublicConnectionDefaults.Read(connection));
-                read.Validate();
                 configuration = read;
                 identity = new DeviceClient(new ProtectedLocalState(Path.Combine(dataRoot, "identity")), read);
             }
-            else IdentityStatus = "Die Serververbindung ist noch nicht eingerichtet.";
+            else unavailable = "Die Serververbindung ist noch nicht eingerichtet.";
         }
         catch (Exception ex) when (IsIdentityFailure(ex))
         {
             configuration = null;
             identity = null;
             RecordFailure("identity-initialization-failed", ex);
-            IdentityStatus = "Die Serververbindung konnte nicht gelesen werden. Bitte erstelle ein Diagnosepaket.";
+            unavailable = "Die Serververbindung konnte nicht gelesen werden. Bitte erstelle ein Diagnosepaket.";
         }
         finally { identityInitializing = false; }
         InitializeMaintenance();
         InitializeTelemetry();
         InitializeFeatureAccess();
         ShowAccess();
+        // ShowAccess asks for a sign-in; without a connection that is not the cause to show.
+        if (unavailable is not null) IdentityStatus = unavailable;
         identityTimer.Tick += IdentityTick;
         identityTimer.Start();
         // The first pass runs at once instead of after the first timer interval.

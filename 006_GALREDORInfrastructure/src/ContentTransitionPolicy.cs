@@ -1,4 +1,3 @@
-using System.IO;
 namespace GALREDOR.Infrastructure;
 
 /// <summary>
@@ -16,10 +15,10 @@ internal sealed class ContentTransitionPolicy(ContentTransitionKind kind)
     public bool SharedContent => kind is ContentTransitionKind.ContentVersion or ContentTransitionKind.ContentSelection or ContentTransitionKind.ContentRelocation;
 
     /// <summary>
-    /// Group schema: 5 shared content, 4 instances, 3 an empty selection, 2 an empty group and 1 a
-    /// plain mod group.
+    /// Group schema: 5 shared content, 3 an empty selection, 2 an empty group, 4 instances and 1 a
+    /// plain mod group. An empty instance candidate is bound plainly, so it takes 3 or 2.
     /// </summary>
-    public int CandidateSchema(int count) => SharedContent ? 5 : Instances ? 4 : count == 0 ? (Selection ? 3 : 2) : 1;
+    public int CandidateSchema(int count) => SharedContent ? 5 : count == 0 ? (Selection ? 3 : 2) : Instances ? 4 : 1;
 
     /// <summary>
     /// Switch schema: 4 migration, 5 relocation, 6 selection, 7 instance relocation, 8 shared

@@ -1,4 +1,3 @@
-using System.IO;
 using GALREDOR.Protocol;
 
 namespace GALREDOR.Infrastructure;
@@ -22,7 +21,6 @@ internal sealed class ContentWithdrawalReservation
 /// <summary>"content-workspace.state": a prepared repair of one package's stage, backup and target identities.</summary>
 internal sealed class ContentWorkspaceRecovery
 {
-    public int Schema { get; set; } = 1;
     public string Phase { get; set; } = "Prepared";
     public ModGroupBinding Binding { get; set; } = new();
     public ModOverlayJournal Before { get; set; } = new();

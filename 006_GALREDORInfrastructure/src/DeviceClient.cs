@@ -213,8 +213,8 @@ public sealed class DeviceClient : IDisposable
     private async Task RenewCore(CancellationToken ct)
     {
         var session = current.Session; var device = session.DeviceId;
-        // Signed-out, revoked and refused devices need a new sign-in; there is nothing to renew.
-        if (device == "" || session.Locked && session.LockReason is "SignedOut" or "MembershipRevoked" or "InvalidProof")
+        // Signed-out and refused devices need a new sign-in; there is nothing to renew.
+        if (device == "" || session.Locked && session.LockReason is "SignedOut" or "InvalidProof")
         {
             LastRenewalSucceeded = false;
             lock (gate) evidence = new AuthorizationEvidence { Outcome = session.Locked ? session.LockReason : "SignInRequired", Phase = "None" };
@@ -230,8 +230,9 @@ public sealed class DeviceClient : IDisposable
             try { grant = await PostAsync<DeviceGrant>(Path(device, "renew"), proof, ct).ConfigureAwait(false); }
             catch (RemoteRequestException refused) when (refused.Status is 401 or 403)
             {
-                // The server no longer accepts this device key.
-                Save(new DeviceSession { Lease = session.Lease, DeviceId = device, LastSeenUtc = session.LastSeenUtc, Locked = true, LockReason = "InvalidProof" });
+                // The server no longer accepts this device key; without a lease it is simply forgotten.
+                Save(session.Lease is null ? new DeviceSession()
+                    : new DeviceSession { Lease = session.Lease, DeviceId = device, LastSeenUtc = session.LastSeenUtc, Locked = true, LockReason = "InvalidProof" });
                 Failed("InvalidProof", refused, started);
                 return;
             }

@@ -84,7 +84,8 @@ public sealed class DiagnosticSession : IDisposable
     {
         try
         {
-            var phase = new ProtectedLocalState(Path.Combine(installation, "bootstrap-state")).Read<UpdateState>("app-update.state")?.Phase;
+            var phase = new ApplicationUpdater(Path.Combine(installation, "bootstrap-state"), installation, Path.Combine(installation, "updates"),
+                new ApplicationProcessGuard(Array.Empty<string>()), new Dictionary<string, PublicKey>()).Inspect()?.Phase;
             return phase switch { "Prepared" or "Applying" or "Healthy" or "RolledBack" => phase, "AwaitingHealth" => "Applying", _ => "Unknown" };
         }
         catch (Exception error) when (error is not OutOfMemoryException) { return "Unknown"; }

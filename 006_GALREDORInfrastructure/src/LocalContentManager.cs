@@ -271,7 +271,7 @@ public sealed class LocalContentManager
             ReturnGroup(state, transactions, record.GroupId);
             current = Read(state, record.GroupId);
         }
-        // An active group on the same instances is kept as it is.
+        // A finished group on the same instances is reactivated, or kept as it is when active.
         if (current is { Phase: "Inactive", ActivationCompleted: true } && SameInstances(current.Packages, wanted))
             transactions.Reactivate(registry, record.GroupId);
         else if (current is not { Phase: "Active" } || !SameInstances(current.Packages, wanted))

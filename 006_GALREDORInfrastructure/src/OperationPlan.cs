@@ -8,4 +8,4 @@ public enum ContentOperationPhase { Inspect, Checking = Inspect, Repair, Downloa
 /// Kinds of content transition, split by instance and content scope.
 /// </summary>
 enum ContentTransitionKind { Version, Migration, Relocation, Selection, InstanceRelocation, InstanceVersion, InstanceSelection, ContentVersion, ContentSelection, ContentRelocation }
-public enum DcsPathKind { Installation, Root = Installation, ExistingInstallation = Installation, PrivateFolder = Installation, VirtualStore = Installation, SavedGames, FutureInstallation = SavedGames, Profile = SavedGames, SavedGamesTrack = SavedGames }
+public enum DcsPathKind { Installation, Root = Installation, ExistingInstallation = Installation, PrivateFolder = Installation, VirtualStore = Installation, SavedGames, FutureInstallation = SavedGames, SavedGamesTrack = SavedGames }

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using GALREDOR.Admin;
-using GALREDOR.Core;
 using GALREDOR.Protocol;
 
 namespace GALREDOR.Infrastructure;

@@ -556,7 +556,7 @@ static class Program {
     /// </summary>
     static ApplicationProcessGuard SetupGuard(string? data = null) =>
         new(DcsDiscovery.SearchWindows()
-            .Candidates.Where(c => c.Kind == DcsPathKind.Installation)
+            .Candidates.Where(c => c.Kind == DcsPathKind.Root)
             .SelectMany(c => new[] { Path.Combine(c.Path, "bin", "DCS.exe"), Path.Combine(c.Path, "bin-mt", "DCS.exe") })
             .Where(File.Exists), data is null ? null : Path.Combine(data, "state", "ops.db"));
     static int RecoverBundle(string[] args)
@@ -832,7 +832,7 @@ static class Program {
             using var process = start();
             started = true;
             if (!process.WaitForExit(30000)) {
-                record(UpdateDiagnosticResult.Timeout); process.Kill();
+                record(UpdateDiagnosticResult.TimedOut); process.Kill();
                 if (!process.WaitForExit(5000)) throw new IOException("Update probe did not exit");
                 return false;
             }
@@ -846,19 +846,19 @@ static class Program {
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or
                                        System.Security.Cryptography.CryptographicException or
                                        System.Text.Json.JsonException) {
-                record(UpdateDiagnosticResult.ReceiptUnreadable, ex);
+                record(UpdateDiagnosticResult.ReceiptVerificationFailed, ex);
                 return false;
             }
             var result = UpdateDiagnostics.Receipt(health, protocol, update.HealthNonce,
                                                    process.Id, process.ExitCode);
             record(result);
-            return result == UpdateDiagnosticResult.Passed;
+            return result == UpdateDiagnosticResult.Accepted;
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            // StartFailed means the process never started; Failed means it started and then
+            // LaunchFailed means the process never started; Failed means it started and then
             // something went wrong.
-            record(started ? UpdateDiagnosticResult.Failed : UpdateDiagnosticResult.StartFailed, ex);
+            record(started ? UpdateDiagnosticResult.Failed : UpdateDiagnosticResult.LaunchFailed, ex);
             return false;
         }
     }

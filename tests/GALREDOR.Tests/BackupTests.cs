@@ -228,7 +228,7 @@ public class BackupTests
         Assert.Equal(Context + "joystick/" + renamed + ".diff.lua", ControllerRestorePlan.Target(Context + "joystick/" + Stick + ".diff.lua", mapping));
         Assert.Equal(Context + "keyboard/Keyboard.diff.lua", ControllerRestorePlan.Target(Context + "keyboard/Keyboard.diff.lua", mapping));
         var modifiers = Text(ControllerRestorePlan.References(Context + "modifiers.lua", Bytes(Modifiers), mapping));
-        Assert.StartsWith("local modifiers = {", modifiers);
+        Assert.StartsWith("modifiers = {", modifiers);
         Assert.Contains("[\"device\"]=\"" + renamed + "\"", modifiers);
         Assert.Contains("[\"device\"]=\"" + Throttle + "\"", modifiers);
         var disabled = Bytes("return { [\"" + Stick + "\"] = true }");
@@ -265,8 +265,8 @@ public class BackupTests
             Assert.Equal(["Audiogerät: Speakers (Realtek)", "Nicht angeschlossene Eingabegeräte", "Nicht verfügbare Bildschirmauflösung", Throttle + ".diff.lua"], preview.SkippedDevices);
             Assert.Equal(["Tacview"], preview.SkippedApplications);
             string Content(string path) => Text(preview.Document.Parts.Single(p => p.Path == path).Content);
-            Assert.Equal("local modifiers = {[\"JOY_BTN3\"]={[\"device\"]=\"" + renamed + "\",[\"key\"]=\"JOY_BTN3\",[\"switch\"]=false},"
-                + "[\"RAlt\"]={[\"device\"]=\"Keyboard\",[\"key\"]=\"RAlt\",[\"switch\"]=false}}\nreturn modifiers\n", Content(Context + "modifiers.lua"));
+            Assert.Equal("modifiers = {[\"JOY_BTN3\"]={[\"device\"]=\"" + renamed + "\",[\"key\"]=\"JOY_BTN3\",[\"switch\"]=false},"
+                + "[\"RAlt\"]={[\"device\"]=\"Keyboard\",[\"key\"]=\"RAlt\",[\"switch\"]=false}}\n", Content(Context + "modifiers.lua"));
             Assert.Equal("return {[\"graphics\"]={[\"multiMonitorSetup\"]=\"Two screens\",[\"visibRange\"]=\"High\"}}\n", Content("options/graphics.lua"));
             Assert.Equal("return {[\"sound\"]={[\"volume\"]=80}}\n", Content("options/sound.lua"));
             Assert.Equal("return {[\"plugins\"]={[\"Ka-50\"]={[\"Ka50RudderTrimmer\"]=true}}}\n", Content("options/plugins.lua"));

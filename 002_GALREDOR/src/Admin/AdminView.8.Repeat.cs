@@ -2,7 +2,7 @@
 // PublicationHistory stood twice with RenderHistory (AdminView.5.cs), which works on the paged
 // history. The section wiring below (own file dialog, AddImported, FailImportWork, statusPanel,
 // categories) stood twice with ImportBatchSources, BatchDropped and BatchSelectionChanged
-// (AdminView.9.cs), which ContentSections now uses.
+// (AdminView.9.cs), which ContentSections uses.
 using System;
 using System.IO;
 using System.Linq;

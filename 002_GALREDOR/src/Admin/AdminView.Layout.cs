@@ -84,11 +84,11 @@ public sealed partial class AdminView : UserControl, IDisposable
         actions.Children.Add(Button("Rechte und Hinweise …", async (_, _) => await Run(EditManualRights)));
         actions.Children.Add(Button("Entwurf hochladen", async (_, _) => await Run(NewDraft)));
         actions.Children.Add(Button("Upload fortsetzen", async (_, _) => await Run(Resume)));
-        actions.Children.Add(Button("Veröffentlichen", async (_, _) => await Run(Publish)));
+        actions.Children.Add(Button("Veröffentlichen", async (_, _) => await Run(async () => { await Publish(); RenderCatalog(); })));
         form.Children.Add(actions);
         form.Children.Add(Label("Veröffentlichter Stand"));
         form.Children.Add(CardTable(catalogGrid));
-        form.Children.Add(Button("Auswahl zurückziehen", async (_, _) => await Run(Withdraw)));
+        form.Children.Add(Button("Auswahl zurückziehen", async (_, _) => await Run(async () => { await Withdraw(); RenderCatalog(); })));
         catalogGrid.IsVisibleChanged += (_, _) => { if (catalogGrid.IsVisible) RenderCatalog(); };
         return new TabItem { Header = "Manuell", Content = PageScrolling.Create(form) };
     }
