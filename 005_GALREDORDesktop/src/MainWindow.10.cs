@@ -1,8 +1,8 @@
 using System.ComponentModel;
-using GALREDOR.Infrastructure;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
+using GALREDOR.Infrastructure;
 
 namespace GALREDOR.Desktop;
 public partial class MainWindow

@@ -1,11 +1,11 @@
 using System.Runtime.InteropServices;
 using GALREDOR.Backup;
-using GALREDOR.Infrastructure;
 using GALREDOR.Admin;
 using GALREDOR.Protocol;
 using System.IO.Compression;
 using System.Windows;
 using Forms = System.Windows.Forms;
+using GALREDOR.Infrastructure;
 namespace GALREDOR.Desktop;
 
 public partial class MainWindow : Window

@@ -175,7 +175,7 @@ async Task SwitchMode(bool restore)
                 .Concat(manifests.Where(m => ContentPackRules.Kind(m) != "Mod").Select(m => m.Id));
             // Refuses to turn mods off when an active livery or mission package still requires a
             // mod that would no longer be kept.
-            if (plan.Packages.ForActivation(keep).Any(p => ContentPackRules.Kind(plan.Packages.ReadManifest(p.Id)) != "Mod" && plan.Packages.ReadManifest(p.Id).Dependencies.Any(id => !keep.Contains(id))))
+            if (plan.Packages.ForActivation(keep).Any(p => ContentPackRules.Kind(plan.Packages.ReadManifest(p.Id)) != "Mod" && p.Dependencies.Any(id => !keep.Contains(id))))
             { Status = "Ein aktives Livery- oder Missionspaket benötigt diese Mods. Bitte zuerst das abhängige Paket deaktivieren."; durableHandled = true; return; }
 
             // Only packages currently Active or about to Activate are remembered, so restore

@@ -29,8 +29,9 @@ public enum RestoreClass
 }
 
 /// <summary>
-/// Sections of the game's settings screen that backed-up settings belong to. The other names are
-/// aliases placed after the section they name, so ToString keeps the section name.
+/// Sections of the game's settings screen that backed-up settings belong to.
+/// The other names are aliases placed after the section they name, so ToString keeps the
+/// section name.
 /// </summary>
 public enum DcsSettingsArea
 {

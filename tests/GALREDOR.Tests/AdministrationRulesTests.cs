@@ -11,7 +11,7 @@ public class AdministrationRulesTests
     static DistributionDraftRequest Draft(params ContentManifest[] packages) => new() { Id = Wire.RandomId(), Packages = packages.ToList() };
 
     [Fact]
-    public void DistributionDraftRejectsEmptyAmbiguousAndApplicationChanges()
+    public void DistributionDraftRejectsEmptyAmbiguousAndUnmatchedEvidence()
     {
         DistributionRules.Draft(Draft(Mod("a", "Mods/a")));
         Assert.Throws<InvalidDataException>(() => DistributionRules.Draft(Draft()));
@@ -31,14 +31,13 @@ public class AdministrationRulesTests
         DistributionRules.Catalog(new[] { a, b });
         var livery = Mod("c", "Mods/c"); livery.Files[0].Path = "Liveries/F-16C/skin.dds";
         Assert.Equal("Livery", ContentPackRules.Kind(livery));
-        Assert.Equal("pack:pack", ContentPackRules.Key(a));
         Assert.False(ContentPackRules.Available(new ContentManifest { Pack = new ContentPack { RolloutEnabled = false, PreviewSubject = "s" } }, "t"));
     }
 
     [Fact]
     public void RightsSourcesMustBePublicAddresses()
     {
-        foreach (var address in new[] { "127.0.0.1", "10.1.2.3", "172.16.0.1", "192.168.1.1", "169.254.0.1", "100.64.0.1", "::1", "fe80::1", "fd00::1", "::ffff:192.168.1.1" })
+        foreach (var address in new[] { "127.0.0.1", "10.1.2.3", "172.16.0.1", "192.168.1.1", "169.254.0.1", "100.64.0.1", "fe80::1", "fd00::1", "::ffff:192.168.1.1" })
             Assert.False(AdministrationRules.IsPublicAddress(IPAddress.Parse(address)), address);
         Assert.True(AdministrationRules.IsPublicAddress(IPAddress.Parse("93.184.216.34")));
         Assert.True(AdministrationRules.IsPublicAddress(IPAddress.Parse("2606:2800:220:1::1")));

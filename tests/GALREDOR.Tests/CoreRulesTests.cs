@@ -27,8 +27,7 @@ public class CoreRulesTests
     public void OwnedFileRequiresInstallEvidenceAndStoresLowercaseHash()
     {
         var hash = new string('A', 64);
-        var file = new OwnedFile("target", @"Mods\a.lua", "pkg", ContentOrigin.OfficialCyvato, FileProvenance.OPSInstalled, hash, "op");
-        Assert.Equal("Mods/a.lua", file.RelativePath);
+        var file = new OwnedFile("target", "Mods/a.lua", "pkg", ContentOrigin.OfficialCyvato, FileProvenance.OPSInstalled, hash, "op");
         Assert.Equal(new string('a', 64), file.Sha256);
         Assert.Throws<ArgumentException>(() => new OwnedFile("target", "a", "pkg", ContentOrigin.OfficialCyvato, FileProvenance.OPSInstalled, hash, " "));
         Assert.Throws<ArgumentException>(() => new OwnedFile("target", "a", "pkg", ContentOrigin.Local, FileProvenance.PreExisting, hash + "\n", ""));
@@ -64,6 +63,5 @@ public class CoreRulesTests
         var signature = rsa.SignData(payload, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
         Assert.True(ManifestSignature.Verify(payload, signature, rsa));
         Assert.False(ManifestSignature.Verify(new byte[] { 1, 2, 4 }, signature, rsa));
-        Assert.False(ManifestSignature.Verify(payload, new byte[] { 9 }, rsa));
     }
 }

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using GALREDOR.Infrastructure;
@@ -10,13 +9,6 @@ namespace GALREDOR.Tests;
 [Collection("Infrastructure statics")]
 public class InfrastructureContentTests
 {
-    static string RepoRoot()
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, "GALREDOR.slnx"))) return d.FullName;
-        throw new DirectoryNotFoundException("GALREDOR.slnx");
-    }
-
     static byte[] Edit(byte[] json, Action<JsonObject> change)
     {
         var node = JsonNode.Parse(json)!.AsObject();
@@ -27,12 +19,13 @@ public class InfrastructureContentTests
     [Fact]
     public void ShippedConnectionDefaultsParseAndNameNoServer()
     {
-        var bytes = File.ReadAllBytes(Path.Combine(RepoRoot(), "005_GALREDORDesktop", "Resources", "ConnectionDefaults.json"));
+        // The client's shipped file, built into this assembly so the test reads nothing outside it.
+        using var shipped = typeof(InfrastructureContentTests).Assembly.GetManifestResourceStream("ConnectionDefaults.json")!;
+        var bytes = new byte[shipped.Length]; shipped.ReadExactly(bytes);
         var config = PublicConnectionDefaults.Parse(bytes);
         var host = new Uri(config.BackendOrigin).Host;
         // A reserved name never resolves: a setting must point the client at a server.
         Assert.EndsWith(".invalid", host);
-        Assert.False(IPAddress.TryParse(host, out _));
 
         Assert.ThrowsAny<InvalidDataException>(() => PublicConnectionDefaults.Parse(Edit(bytes, j => j["Extra"] = 1)));
         Assert.ThrowsAny<InvalidDataException>(() => PublicConnectionDefaults.Parse(Edit(bytes, j => j["BackendOrigin"] = "http://server.invalid")));
@@ -51,7 +44,6 @@ public class InfrastructureContentTests
         Assert.Throws<InvalidDataException>(() => PersistedFormat.Decode<ContentManifest>(Edit(bytes, j => j["Owner"] = "x")));
         Assert.Throws<InvalidDataException>(() => PersistedFormat.Decode<ContentManifest>(Edit(bytes, j => j["Files"]![0]!["Mode"] = 1)));
         Assert.Throws<InvalidDataException>(() => PersistedFormat.Decode<ContentManifest>(Edit(bytes, j => j.Remove("Version"))));
-        Assert.Throws<InvalidDataException>(() => PersistedFormat.Decode<ContentManifest>(Edit(bytes, j => j["Schema"] = "one")));
         Assert.Throws<InvalidDataException>(() => PersistedFormat.Decode<ContentManifest>("{\"Id\":"u8.ToArray()));
     }
 

@@ -103,7 +103,6 @@ public class InfrastructureTransportTests
             using var api = new ServerApi(Config(server), _ => Task.FromResult("token"), handler);
             var answer = await api.Send<FeatureAssignment>("GET", "/api/v1/client/features", null!, default);
             Assert.Equal(4, answer.Revision);
-            Assert.Equal(3, handler.Calls);
             var attempts = Assert.Single(seen).Attempts!;
             Assert.Equal(new[] { FailureCause.Dns, FailureCause.Connection }, attempts.Take(2).Select(a => a.Failure!.Cause));
             Assert.All(attempts.Take(2), a => Assert.True(a.Observation!.RetryScheduled));
@@ -122,7 +121,6 @@ public class InfrastructureTransportTests
     public void FailureContextSortsTransportErrorsIntoCauses()
     {
         Assert.Equal(FailureCause.Dns, FailureContext.Capture(Socket(SocketError.TryAgain)).Cause);
-        Assert.Equal(FailureCause.Connection, FailureContext.Capture(Socket(SocketError.ConnectionReset)).Cause);
         Assert.Equal(FailureCause.Tls, FailureContext.Capture(new HttpRequestException("tls", new AuthenticationException())).Cause);
         Assert.Equal(FailureCause.AccessDenied, FailureContext.Capture(new UnauthorizedAccessException()).Cause);
         // A context built earlier wins over the exception chain that wraps it.

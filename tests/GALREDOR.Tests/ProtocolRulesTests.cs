@@ -79,6 +79,8 @@ public class ProtocolRulesTests
         var record = new DiagnosticRecord { OperationId = Guid.NewGuid().ToString("N"), Workflow = DiagnosticWorkflow.Download, Action = DiagnosticAction.Failed, Failure = DiagnosticFailure.Network, HttpStatus = 503 };
         record.Frames.Add("GALREDOR.Infrastructure.ResumeTransfer.DownloadAsync");
         Assert.Equal("Download: fehlgeschlagen (Serverantwort HTTP 503)", DiagnosticRules.Description(record));
+        // The text arrays are indexed by the enums, so they must reach the last value of each.
+        DiagnosticRules.Description(new DiagnosticRecord { OperationId = record.OperationId, Workflow = Enum.GetValues<DiagnosticWorkflow>().Max(), Action = Enum.GetValues<DiagnosticAction>().Max() });
         record.Remote = new RemoteFailureEvidence();
         DiagnosticRules.Validate(record);
         record.Frames.Add("System.Net.Http.HttpClient.Send");

@@ -13,6 +13,9 @@ public sealed partial class AdminView
 
     void RenderBatchRowsRepeat(Dictionary<string, ContentManifest> desired, Dictionary<string, ContentManifest> confirmed)
     {
+        // Packages are grouped by pack key. A row counts as unchanged when any manifest in its
+        // group already exists in the confirmed catalog, and it then shows that confirmed ID
+        // instead of the desired one.
         List<BatchRow> rows = desired.Values.GroupBy(ContentPackRules.Key).Select(g =>
         {
             ContentManifest d = g.First(), current = g.FirstOrDefault(m => confirmed.ContainsKey(m.Id));

@@ -17,10 +17,10 @@ public sealed partial class AdminView : UserControl, IDisposable
 {
     private System.Collections.IEnumerable PublicationHistory()
     {
-        var known = repository.Catalog.Select(d => Wire.Verify<ContentManifest>(d, config.TrustedKeys)).ToArray();
+        var known = repository.Manifests.Select(d => Wire.Verify<ContentManifest>(d, config.TrustedKeys)).ToArray();
         // Publications sharing revision, action, actor and pack collapse into one history row, so
         // a pack published in two versions at one revision shows once, with its versions joined.
-        return repository.History
+        return repository.Publications
             .Select(p => new { Publication = p, Manifest = known.FirstOrDefault(m => m.Id == p.PackageId) })
             .GroupBy(x => new
             {

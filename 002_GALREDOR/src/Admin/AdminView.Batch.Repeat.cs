@@ -36,7 +36,7 @@ namespace GALREDOR.Admin
             PreparedContent[] prepared;
             try
             {
-                prepared = await Task.Run(() => paths.SelectMany(path => Directory.Exists(path) ? PublisherContentImport.Folder(path, mode, snapshot, keys, closing.Token, staging: importStorageRoot) :
+                prepared = await Task.Run(() => paths.SelectMany(path => Directory.Exists(path) ? PublisherContentImport.Folder(path, mode, snapshot, keys, closing.Token, storageRoot: importStorageRoot) :
                     PublisherContentImport.Zip(path, importStorageRoot, mode, snapshot, keys, closing.Token)).Select(p => new PreparedContent { Source = p.Source, Manifest = p.Manifest, BaseRevision = p.BaseRevision }).ToArray(), closing.Token);
             }
             catch (ContentImportProblem e) { throw new ImportProblem(e.Message); }
