@@ -99,15 +99,16 @@ public partial class MainWindow : Window
             ContentPhase(ContentOperationPhase.Removing, "Geschwaderdateien werden entfernt.");
             remover.ApplicationProgress = ContentApplication;
             OfficialRemovalStatus("Ausgeschaltete Geschwaderinhalte werden entfernt …");
-            var all = new List<ContentManifest>(displayedManifests);
-            // Removing every displayed package takes back all of their installed files; the result
-            // lists the files kept because they were changed or are not OPS files.
+            string[] ids = [];
+            // Removing every package of the installed plan (not only those shown in this session)
+            // takes back all of their installed files; the result lists the files kept because
+            // they were changed or are not OPS files.
             var removed = await Task.Run(() =>
             {
                 // Only packages of the installed group can be removed; with none there is nothing
                 // to take back.
                 var installed = remover.ReadRecoveryPlan();
-                var ids = all.Select(m => m.Id).Where(id => installed?.Packages.ActivationOrder.Any(p => p.Id == id) == true).ToArray();
+                ids = installed?.Packages.ActivationOrder.Select(p => p.Id).ToArray() ?? [];
                 return ids.Length == 0 ? Array.Empty<string>() : remover.RecoverRemovePackages(ids, ct: ct);
             }, ct);
             ContentPhase(ContentOperationPhase.RemovingPayloads,
@@ -119,7 +120,7 @@ public partial class MainWindow : Window
                 officialPayloadRemovalCancellation = payloadCancellation;
             var payloadToken = payloadCancellation.Token;
             var removedPayloads = await Task.Run(() => remover.DiscardRemovedPayloads(
-                m => all.Any(a => a.Id == m.Id), payloadToken), ct);
+                m => ids.Contains(m.Id), payloadToken), ct);
             var updated = Wire.Decode<ModuleConfiguration>(Wire.Encode(moduleConfiguration));
             // Clear the pending flags only if no new removal request arrived while awaiting; a
             // later toggle bumps officialRemovalRevision and must survive this run.
@@ -217,17 +218,6 @@ public partial class MainWindow : Window
             var children = ContentRows.Where(r =>
                 ids.Contains(r.Id) || ids.Any(i => r.Id.StartsWith(i + " / ")))
                 .ToArray();
-            void OnChildChanged(object? sender, PropertyChangedEventArgs e)
-            {
-                if (e.PropertyName == nameof(ModItem.Selected))
-                {
-                    // The selection is rebuilt only from the mod rows, which already hold the
-                    // change, so livery and mission rows never add entries to the disabled list.
-                    SaveSelection(displayedManifests, [.. Mods
-                        .Where(m => m.Selected).Select(m => m.Id)]);
-                    RefreshReadiness();
-                }
-            }
             var row = new ModItem {
                 Id = first.Id,
                 Name = ContentPackRules.Name(first),
@@ -238,13 +228,23 @@ public partial class MainWindow : Window
                     .Select(m => m.Target == "SavedGames" ? "Saved Games" : "DCS-Installation")
                     .Distinct())
             };
+            // The pack row shows its children: the state of the first child with the weakest
+            // signal, and selected while any child is. The selection is saved only where the
+            // member changes it (ChangeModSelectionCore, SetOfficialActivationCore), never here.
+            void OnChildChanged(object? sender, PropertyChangedEventArgs e)
+            {
+                if (children.MinBy(c => c.Signal == "Red" ? 0 : c.Ready ? 2 : 1) is { } shown)
+                    row.SetState(shown.State, shown.Signal);
+                row.SetSelected(children.OfType<ModItem>().Any(c => c.Selected));
+                if (e.PropertyName == nameof(ModItem.Selected)) RefreshReadiness();
+            }
             foreach (var child in children)
             {
                 child.PropertyChanged += OnChildChanged;
                 packSubscriptions[child] = OnChildChanged;
             }
             row.Catalog = ids;
-            row.SetSelected(children.OfType<ModItem>().Any(c => c.Selected));
+            OnChildChanged(row, new(nameof(LiveryItem.State)));
             if (ModuleConfiguration.OfficialCategory(first) == "Livery")
                 LiveryPacks.Add(row);
             else if (ModuleConfiguration.OfficialCategory(first) == "Mission")

@@ -47,7 +47,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         var release = ApplicationUpdater.Validate(document, configuration!.TrustedKeys!);
         var installRoot = current.Parent.FullName;
         var evidence = new ProtectedLocalState(Path.Combine(installRoot, "bootstrap-state"))
-            .Read<PackageEvidence>(PackageStaging.Key(installRoot, "galredor-app") + ".package");
+            .Read<PackageEvidence>(PackageStaging.Key(installRoot, "cyvato-ops-app") + ".package");
         // The installed version comes from the bootstrap's protected state, not from this
         // assembly. If that state is missing or unparsable, the check throws instead of guessing a
         // baseline.
@@ -111,7 +111,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             var release = ApplicationUpdater.Validate(document, configuration!.TrustedKeys!);
             var installRoot = current.Parent.FullName;
             var evidence = new ProtectedLocalState(Path.Combine(installRoot, "bootstrap-state"))
-                .Read<PackageEvidence>(PackageStaging.Key(installRoot, "galredor-app") + ".package");
+                .Read<PackageEvidence>(PackageStaging.Key(installRoot, "cyvato-ops-app") + ".package");
             if (evidence is null || !Version.TryParse(evidence.Version, out var baseline))
                 throw new InvalidDataException("Missing installed app evidence");
             readiness.Clear("update");

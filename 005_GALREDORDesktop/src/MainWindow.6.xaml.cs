@@ -194,7 +194,7 @@ public partial class MainWindow : Window,INotifyPropertyChanged
       AwaitContentDcsExit();
       return;
     }
-    foreach(ContentManifest manifest in manifests.Where(m=>!contentPolicy.Removed(m)))
+    foreach(ContentManifest manifest in manifests.Where(m=>expanded.Contains(m.Id)||moduleConfiguration.AllowsOfficial(m)&&m.Type=="Mod"&&!pausedMods.Contains(m.Id)&&!contentPolicy.Removed(m)))
     {
       ct.ThrowIfCancellationRequested();
       // Permissions are checked again for each package, so a change in rights made during the loop
@@ -250,12 +250,12 @@ public partial class MainWindow : Window,INotifyPropertyChanged
       rolloutProgress.Verified(package);
     // Single throws if a row has no matching manifest or more than one, so every displayed row
     // must come from this plan.
-    foreach(LiveryItem row in Liveries)row.SetState(contentPolicy.Removed(manifests.Single(m=>ContentPackRules.Kind(m)=="Livery"&&m.Id==row.Id))?"Entfernt":"Bereit","Green");
+    foreach(LiveryItem row in Liveries)row.SetState(contentPolicy.Removed(manifests.Single(m=>m.Id==row.Id))?"Entfernt":"Bereit","Green");
     foreach(ModItem row in Mods)
       row.SetState(
         pausedMods.Contains(row.Id)
           ?"Mods deaktiviert"
-          :contentPolicy.Removed(manifests.Single(m=>ContentPackRules.Kind(m)=="Mod"&&m.Id==row.Id))
+          :contentPolicy.Removed(manifests.Single(m=>m.Id==row.Id))
             ?"Entfernt"
             :row.Selected?"Bereit · aktiv":"Bereit · deaktiviert",
         "Green");

@@ -40,6 +40,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             unavailable = "Die Serververbindung konnte nicht gelesen werden. Bitte erstelle ein Diagnosepaket.";
         }
         finally { identityInitializing = false; }
+        // With the identity (and its stored lease) set up, the last confirmed content display and
+        // then a stored recovery block are shown before the first maintenance pass.
+        RestoreConfirmedDisplay();
+        LoadRecoveryNotice();
         InitializeMaintenance();
         InitializeTelemetry();
         InitializeFeatureAccess();
