@@ -234,7 +234,7 @@ public sealed class ApplicationInstallationLease : IDisposable
             // The personal tree is held read-only for the rest of the method. RequireUnchanged is
             // repeated around every write and checkpoint so that changes made during a pause are
             // caught.
-            var tree=new ReadOnlyTree(dataRoot,migrationPins);
+            var tree=new ReadOnlyTree(dataRoot,migrationPins,omitBinding:true);
 
             var migrationReport=new InstallationMigrationReport();
 

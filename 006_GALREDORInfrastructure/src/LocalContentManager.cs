@@ -166,7 +166,7 @@ public sealed class LocalContentManager
         {
             Return(record);
             record.Phase = "Inactive";
-            if (removeRecords) { DropSources(record); index.Packages.Remove(record); }
+            if (removeRecords) { Retire(record); DropSources(record); index.Packages.Remove(record); }
             WriteIndex(index);
         }
     }
@@ -337,6 +337,34 @@ public sealed class LocalContentManager
         if (group is null || group.Phase == "Inactive") return;
         if (group.Phase == "Active") transactions.Deactivate(groupId);
         else transactions.Recover(groupId);
+    }
+
+    /// <summary>
+    /// Withdraws the record's returned groups and retires their journals, overlays and staging, so
+    /// no mod state stays in its folder. An interrupted pass resumes its own operation.
+    /// </summary>
+    void Retire(LocalContentRecord record)
+    {
+        var child = ChildRoot(record.Id);
+        if (!Directory.Exists(child)) return;
+        var state = new ProtectedLocalState(child);
+        using var rsa = SigningKey();
+        var transactions = new ModGroupTransactions(child, Keys(rsa), game);
+        var operation = state.ReadAll<ModRetirementJournal>(".modretire").FirstOrDefault(r => r.Phase != "Completed")?.Operation;
+        if (operation is null)
+        {
+            if (!state.ReadAll<ModGroupJournal>(".modgroup").Any()) return;
+            operation = state.ReadAll<ModWithdrawalJournal>(".modwithdraw").FirstOrDefault()?.Operation;
+            if (operation is null)
+            {
+                // The uninstall scope takes every group; the second preview names the targets they span.
+                operation = Wire.RandomId();
+                var targets = transactions.PreviewWithdrawal([], "Uninstall").RequiredTargets;
+                transactions.QueueWithdrawal(operation, transactions.PreviewWithdrawal(targets, "Uninstall"), true);
+            }
+            transactions.ContinueWithdrawal(operation);
+        }
+        transactions.RetireWithdrawnState(operation);
     }
 
     static ModGroupJournal Read(ProtectedLocalState state, string groupId) =>

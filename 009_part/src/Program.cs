@@ -462,13 +462,13 @@ static class Program {
             if (File.Exists(Path.Combine(install, "installation-binding", "binding.state")) &&
                 OPSUninstall.HasConfirmedRemovalForSetup(install, d)) return (int)InstallationSetupKind.ContinueInterruptedRemoval;
             // A setup state file, or a binding without pending adoption, means an earlier setup
-            // was interrupted. The package pair must be usable as its candidate, otherwise the
-            // data binding is reported as incompatible.
+            // may have been interrupted. The package pair must be usable as its candidate; when
+            // nothing is left to recover, the plain inspection result is returned.
             if (File.Exists(Path.Combine(install, "setup-state", "setup.state")) ||
                 (File.Exists(Path.Combine(install, "installation-binding", "binding.state")) &&
                  !File.Exists(Path.Combine(install, "installation-binding", "adoption.state"))))
                 return ApplicationSetupTransaction.InspectCandidate(install, d, app, helper)
-                    ? (int)InstallationSetupKind.RecoverCandidate : (int)InstallationSetupKind.DataBindingIncompatible;
+                    ? (int)InstallationSetupKind.RecoverCandidate : (int)InstallationSetupInspection.Inspect(install, d);
             var kind = InstallationSetupInspection.Inspect(args[1], args[2]);
             // An incompatible binding is still reported as recoverable when the supplied packages
             // fit as a candidate.
