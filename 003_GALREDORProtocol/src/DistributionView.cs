@@ -4,7 +4,7 @@ namespace GALREDOR.Protocol;
 
 /// <summary>
 /// Other vocabularies are aliases of these four: Minimal is Debug, Normal Information, Maximum
-/// Warning (the lowest level the journal delivers).
+/// Warning (the level the journal delivers).
 /// </summary>
 public enum DiagnosticLevel { Debug, Minimal = Debug, Information, Normal = Information, Info = Information, Informational = Information, ActionProgress = Information, Warning, Maximum = Warning, Error }
 public interface ILocalDiagnosticFailure { LocalFailureEvidence Evidence { get; } }

@@ -201,6 +201,8 @@ public sealed class BackupCoordinator
                     _=>Status};
                 if(!RecoveryRequired){
                     var document=Document(snapshot,now);document.ProfileLabel=DisplayLabel(Path.GetFileName(profile));document.DeviceLabel=DisplayLabel(Environment.MachineName);document.Controllers=hardware().ToList();
+                    // Parts of an area switched off stay out of the whole-profile point too.
+                    document.Parts.RemoveAll(p=>!AreaEnabled(DcsSettingsAreas.Area(p)));
                     BackupFormat.Validate(document);
                     var day=BackupRetention.Day(DateTimeOffset.FromUnixTimeSeconds(document.CapturedUtc));
                     var queued=Queue();var sequence=queued.Select(q=>q.Entry.Sequence).DefaultIfEmpty(0).Max();

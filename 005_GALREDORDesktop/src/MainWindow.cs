@@ -445,6 +445,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         backupUndo.IsEnabled = backups.State.Undo != "" && string.CompareOrdinal(
             backups.State.UndoDay, BackupRetention.OldestDay(DateTimeOffset.UtcNow)) >= 0;
         backupUndo.Visibility = backupUndo.IsEnabled ? Visibility.Visible : Visibility.Collapsed;
+        // A run that paused names the way out in the coordinator's status.
+        if (backups.RecoveryRequired) BackupMessage(backups.Status);
     }
     private void RefreshBackupPoints(IEnumerable<BackupPoint> points)
     {

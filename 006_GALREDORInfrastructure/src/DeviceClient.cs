@@ -224,10 +224,13 @@ public sealed class DeviceClient : IDisposable
         lock (gate) { evidence.AttemptUtc = started; evidence.CompletedUtc = null; evidence.Phase = "Challenge"; }
         try
         {
-            var proof = await ProveAsync("Renew", device, ct).ConfigureAwait(false);
-            lock (gate) evidence.Phase = "Proof";
             DeviceGrant grant;
-            try { grant = await PostAsync<DeviceGrant>(Path(device, "renew"), proof, ct).ConfigureAwait(false); }
+            try
+            {
+                var proof = await ProveAsync("Renew", device, ct).ConfigureAwait(false);
+                lock (gate) evidence.Phase = "Proof";
+                grant = await PostAsync<DeviceGrant>(Path(device, "renew"), proof, ct).ConfigureAwait(false);
+            }
             catch (RemoteRequestException refused) when (refused.Status is 401 or 403)
             {
                 // The server no longer accepts this device key; without a lease it is simply forgotten.

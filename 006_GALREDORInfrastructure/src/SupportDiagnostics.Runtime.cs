@@ -264,12 +264,13 @@ public sealed class SupportDiagnostics
         }
     }
 
-    /// <summary>The previous report is kept beside the new one so the two can be compared.</summary>
+    /// <summary>The previous inventory's last report is kept beside the new one so the two can be compared.</summary>
     public void Storage(SupportStorageReport report)
     {
         lock (gate)
         {
-            current.PreviousStorage = current.Storage; current.Storage = report;
+            if (current.Storage?.InventoryId != report.InventoryId) current.PreviousStorage = current.Storage;
+            current.Storage = report;
             if (report.Finished) current.LastStorageFinishedUtc = report.SnapshotUtc;
         }
     }

@@ -19,6 +19,8 @@ public class InfrastructureDiagnosticsTests
         try
         {
             DiagnosticTrace.Run(DiagnosticWorkflow.Catalog, () => 1);
+            // Traced at Error as content preparation is: kept locally, not queued to the server.
+            DiagnosticTrace.Run(DiagnosticWorkflow.Update, () => 1, DiagnosticLevel.Error);
             Assert.Throws<JsonException>(() => DiagnosticTrace.Run(DiagnosticWorkflow.Download, () => JsonSerializer.Deserialize<int>("x")));
             Assert.Throws<OperationCanceledException>(() => DiagnosticTrace.Run<int>(DiagnosticWorkflow.Mod, () => throw new OperationCanceledException()));
         }
@@ -30,7 +32,7 @@ public class InfrastructureDiagnosticsTests
         var reporter = new DiagnosticReporter(journal, owner, (r, _) => { sent.Add(r); return Task.FromResult(new DiagnosticReceipt { Id = r.Id }); });
         var now = DateTimeOffset.UtcNow;
         while (await reporter.TrySend(now, default)) now = now.AddSeconds(10);
-        Assert.All(sent, r => Assert.True(r.Level >= DiagnosticLevel.Warning));
+        Assert.All(sent, r => Assert.Equal(DiagnosticLevel.Warning, r.Level));
         var failure = Assert.Single(sent, r => Mine.Contains(r.Workflow));
         Assert.Equal((DiagnosticWorkflow.Download, DiagnosticAction.Failed, DiagnosticFailure.Data), (failure.Workflow, failure.Action, failure.Failure));
         Assert.Contains("GALREDOR.Infrastructure.DiagnosticTrace.Run", failure.Frames);
@@ -60,6 +62,29 @@ public class InfrastructureDiagnosticsTests
         Assert.Empty(journal.Snapshot());
         state.Write(DiagnosticJournal.FileName, new DiagnosticJournalState { Entries = { new DiagnosticJournalEntry { RecordedUtc = clock + 301, Event = record } } });
         Assert.Throws<InvalidDataException>(() => journal.Snapshot());
+    }
+
+    [Fact]
+    public void PreviousStorageHoldsTheEarlierInventoryNotTheEarlierStep()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(root, "a.txt"), "a"); File.WriteAllText(Path.Combine(root, "b.txt"), "b");
+            var support = new SupportDiagnostics(Path.Combine(root, "logs", "support"), "1.0");
+            string Scan()
+            {
+                // Stepped as the client's storage scan steps it, then the finished snapshot.
+                using var storage = new SupportStorage(root, root);
+                while (!storage.Finished) support.Storage(storage.Advance(1, 100));
+                support.Storage(storage.Snapshot());
+                return storage.Snapshot().InventoryId;
+            }
+            var first = Scan(); Scan();
+            var previous = support.Snapshot().Sessions[0].PreviousStorage!;
+            Assert.Equal((first, true), (previous.InventoryId, previous.Finished));
+        }
+        finally { Directory.Delete(root, true); }
     }
 
     [Fact]

@@ -19,7 +19,7 @@ internal sealed class MemoryState : IPrivateState
 /// <summary>Stand-in for the GALREDOR server's device endpoints, answering through the test's own handler.</summary>
 internal sealed class FakeDeviceServer(RSA key) : HttpMessageHandler
 {
-    public bool Approved, Revoked, Expired;
+    public bool Approved, Revoked, Expired, Refused;
     public readonly List<string> Paths = new();
     PublicKey? device; string nonce = "", challengeId = ""; readonly string deviceId = Wire.RandomId();
 
@@ -34,7 +34,7 @@ internal sealed class FakeDeviceServer(RSA key) : HttpMessageHandler
             Verify(Wire.Decode<DeviceProof>(body!)!, "Enroll", device!.Fingerprint());
             reply = Approved ? new DeviceGrant { Status = "Authorized", DeviceId = deviceId, Lease = Lease() } : new DeviceGrant { Status = "Pending" };
         }
-        else if (path.EndsWith("/challenge")) reply = NewChallenge();
+        else if (path.EndsWith("/challenge")) { if (Refused) return new HttpResponseMessage(HttpStatusCode.Forbidden); reply = NewChallenge(); }
         else if (path.EndsWith("/renew"))
         {
             Verify(Wire.Decode<DeviceProof>(body!)!, "Renew", deviceId);
@@ -174,5 +174,18 @@ public class InfrastructureTransportTests
         Assert.Null(client.CurrentLease(DateTimeOffset.UtcNow));
         Assert.Equal("MembershipRevoked", client.LockReason);
         await Assert.ThrowsAsync<AuthorizationUnavailableException>(() => client.OnlineBearerAsync(default));
+    }
+
+    [Fact]
+    public async Task ADeviceRefusedAtTheChallengeIsSentBackToSignIn()
+    {
+        using var server = RSA.Create(2048);
+        var fake = new FakeDeviceServer(server) { Approved = true };
+        using var client = new DeviceClient(new MemoryState(), Config(server), fake);
+        Assert.True(await client.CompleteAsync(await client.BeginAsync(default), default));
+        fake.Refused = true;
+        await client.RenewAsync(default);
+        Assert.Equal("InvalidProof", client.LockReason);
+        Assert.Null(client.CurrentLease(DateTimeOffset.UtcNow));
     }
 }
