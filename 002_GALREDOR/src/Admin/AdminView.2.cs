@@ -116,7 +116,7 @@ public sealed partial class AdminView : UserControl, IDisposable
         ClearDiagnosticPilots();
         ClearDiagnostics();
         ClearRollouts();
-        storageIndicator.Text = "";
+        storageIndicator.Text = ""; storageIndicator.Visibility = Visibility.Collapsed;
         historyRows.Clear(); historyMore.IsEnabled = false; historyNextOffset = null;
         batchPackages.ItemsSource = modPackages.ItemsSource = missionPackages.ItemsSource = null;
         focusedBatchList = null; UpdateBatchRemoval();

@@ -83,6 +83,7 @@ namespace GALREDOR.Admin
 		{
 			layout.Children.Add(new TextBlock{Text=package+" · Version "+selected.Version,FontSize=18,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,12)});
 			layout.Children.Add(new TextBlock{Text="Installationsziel: "+(selected.Target=="DcsInstallation"?"DCS Installation":"Saved Games"),TextWrapping=TextWrapping.Wrap});
+			layout.Children.Add(new TextBlock{Text="Paketart",Margin=new Thickness(0,8,0,4)});layout.Children.Add(kind);
 		}
 		var packageName=selected==null?null:Field("Paketname",package,120);
 		if(packageName!=null)packageName.Name="PackageName";
@@ -237,6 +238,7 @@ namespace GALREDOR.Admin
 		// again with their results.
 		if(rolloutPage==null)RenderRollouts(page);
 		await FillRolloutContent(page);
+		await RefreshPlacementHints(page);
 		await FillRolloutSetup(page);
 		closing.Token.ThrowIfCancellationRequested();
 		if(!Current(epoch))return;

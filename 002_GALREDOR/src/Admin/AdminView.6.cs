@@ -299,14 +299,14 @@ public sealed partial class AdminView : UserControl, IDisposable{
         try{
             var status=await ReadAdmin<PublisherStorageStatus>("/api/v1/admin/storage");
             if(epoch!=loadingEpoch)return;
-            storageIndicator.Text=StorageSummary(status);
+            storageIndicator.Text=StorageSummary(status);storageIndicator.Visibility=Visibility.Visible;
             nextStorageLoad=DateTimeOffset.UtcNow.AddSeconds(60);
         }catch(Exception ex) when(ex is not OutOfMemoryException){
             if(closing.IsCancellationRequested||epoch!=loadingEpoch)return;
             if(ex is ServerApiException api&&api.Status is 401 or 403){Lock();AccessDenied?.Invoke(this,EventArgs.Empty);return;}
             // A failed storage read also waits 60 seconds, so errors do not cause a tight retry
             // loop.
-            storageIndicator.Text="Server: Speicherabfrage fehlgeschlagen";nextStorageLoad=DateTimeOffset.UtcNow.AddSeconds(60);
+            storageIndicator.Text="Server: Speicherabfrage fehlgeschlagen";storageIndicator.Visibility=Visibility.Visible;nextStorageLoad=DateTimeOffset.UtcNow.AddSeconds(60);
         }
     }
     static bool TransientPublisherFailure(Exception error)=>error is HttpRequestException or TaskCanceledException||

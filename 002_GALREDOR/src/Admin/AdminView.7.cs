@@ -200,6 +200,7 @@ public sealed partial class AdminView : UserControl, IDisposable
     {
         public string Id { get; set; } = "";
         public string Name { get; set; } = "";
+        public override string ToString() => Name;
     }
     sealed class MemberFeatureCell : System.ComponentModel.INotifyPropertyChanged
     {
