@@ -212,6 +212,12 @@ public static class PublisherContentImport
             }
             var parts=raw.Split('/');
             var offset=ContentSourceLayout.AnchorOffset(raw);
+            var aircraft=TankerLiveryImport.Aircraft(string.Join("/",parts.Skip(offset)));
+            if(aircraft!=null)
+            {
+                if(!groups.TryGetValue("SavedGames/"+TankerLiveryImport.Root(aircraft),out var t))groups.Add("SavedGames/"+TankerLiveryImport.Root(aircraft),t=new Route{Root=TankerLiveryImport.Root(aircraft),SourceRoot=string.Join("/",parts[..^1]),Target="SavedGames",Type="Livery",Tanker=true});
+                t.Files.Add(parts[^1]);continue;
+            }
             var sourceTarget=string.Equals(parts[offset],"SavedGames",StringComparison.OrdinalIgnoreCase)?"SavedGames":string.Equals(parts[offset],"DcsInstallation",StringComparison.OrdinalIgnoreCase)?"DcsInstallation":null;
             var effective=mode=="Mixed"?sourceTarget:mode=="Livery"?"SavedGames":mode=="Mod"?"DcsInstallation":mode;
             if((mode=="SavedGames"||mode=="DcsInstallation")&&sourceTarget!=null&&sourceTarget!=mode)throw Invalid("Der explizite Zielordner passt nicht zur ausgewählten Paketstruktur.");
