@@ -43,6 +43,18 @@ public partial class MainWindow : Window
         await SetOfficialActivation(livery.Id,false);
     }
 
+    void ShowPackageRights(object sender,RoutedEventArgs _)
+    {
+        if((sender as FrameworkElement)?.DataContext is LiveryItem package)ShowInformation("Rechte und Hinweise",PackageRightsText(package));
+    }
+
+    void ShowReleaseDocument(object sender,RoutedEventArgs _)
+    {
+        if((sender as FrameworkElement)?.DataContext is not string name)return;
+        using var text=new StreamReader(typeof(ReleaseInformation).Assembly.GetManifestResourceStream("GALREDOR.Information."+name)!);
+        ShowInformation(Path.GetFileNameWithoutExtension(name),text.ReadToEnd());
+    }
+
     async Task ReportDiagnosticPackage()
     {
         try
