@@ -212,10 +212,10 @@ public static class PublisherContentImport
             }
             var parts=raw.Split('/');
             var offset=ContentSourceLayout.AnchorOffset(raw);
-            var aircraft=TankerLiveryImport.Aircraft(string.Join("/",parts.Skip(offset)));
-            if(aircraft!=null)
+            if(TankerLiveryImport.Aircraft(string.Join("/",parts.Skip(offset))) is string aircraft)
             {
-                if(!groups.TryGetValue("SavedGames/"+TankerLiveryImport.Root(aircraft),out var t))groups.Add("SavedGames/"+TankerLiveryImport.Root(aircraft),t=new Route{Root=TankerLiveryImport.Root(aircraft),SourceRoot=string.Join("/",parts[..^1]),Target="SavedGames",Type="Livery",Tanker=true});
+                var tankerRoot=TankerLiveryImport.Root(aircraft);
+                if(!groups.TryGetValue("SavedGames/"+tankerRoot,out var t))groups.Add("SavedGames/"+tankerRoot,t=new Route{Root=tankerRoot,SourceRoot=string.Join("/",parts[..^1]),Target="SavedGames",Type="Livery",Tanker=true});
                 t.Files.Add(parts[^1]);continue;
             }
             var sourceTarget=string.Equals(parts[offset],"SavedGames",StringComparison.OrdinalIgnoreCase)?"SavedGames":string.Equals(parts[offset],"DcsInstallation",StringComparison.OrdinalIgnoreCase)?"DcsInstallation":null;
