@@ -149,7 +149,8 @@ public sealed class DiagnosticJournal
             // delivery behind FIFO, and eventually require a risky synchronous prune on every launch.
             // The local ring still retains them for user export and failure correlation.
             var entry = journal.Entries.FirstOrDefault(e => e.Owner == owner && !e.Acknowledged
-                && e.Event.Level == DiagnosticLevel.Warning && e.Event.Workflow != DiagnosticWorkflow.HttpResponse);
+                && (e.Event.Level == DiagnosticLevel.Warning || e.Event.Level == DiagnosticLevel.Error)
+                && e.Event.Workflow != DiagnosticWorkflow.HttpResponse);
             return entry == null ? null : Wire.Decode<DiagnosticRecord>(Wire.Encode(entry.Event));
         }
     }

@@ -19,7 +19,7 @@ public class InfrastructureDiagnosticsTests
         try
         {
             DiagnosticTrace.Run(DiagnosticWorkflow.Catalog, () => 1);
-            // Traced at Error as content preparation is: kept locally, not queued to the server.
+            // Traced at Error as content preparation is: queued to the server like warnings.
             DiagnosticTrace.Run(DiagnosticWorkflow.Update, () => 1, DiagnosticLevel.Error);
             Assert.Throws<JsonException>(() => DiagnosticTrace.Run(DiagnosticWorkflow.Download, () => JsonSerializer.Deserialize<int>("x")));
             Assert.Throws<OperationCanceledException>(() => DiagnosticTrace.Run<int>(DiagnosticWorkflow.Mod, () => throw new OperationCanceledException()));
@@ -32,7 +32,7 @@ public class InfrastructureDiagnosticsTests
         var reporter = new DiagnosticReporter(journal, owner, (r, _) => { sent.Add(r); return Task.FromResult(new DiagnosticReceipt { Id = r.Id }); });
         var now = DateTimeOffset.UtcNow;
         while (await reporter.TrySend(now, default)) now = now.AddSeconds(10);
-        Assert.All(sent, r => Assert.Equal(DiagnosticLevel.Warning, r.Level));
+        Assert.Equal(2, sent.Count(r => r.Workflow == DiagnosticWorkflow.Update && r.Level == DiagnosticLevel.Error));
         var failure = Assert.Single(sent, r => Mine.Contains(r.Workflow));
         Assert.Equal((DiagnosticWorkflow.Download, DiagnosticAction.Failed, DiagnosticFailure.Data), (failure.Workflow, failure.Action, failure.Failure));
         Assert.Contains("GALREDOR.Infrastructure.DiagnosticTrace.Run", failure.Frames);
