@@ -40,9 +40,9 @@ public sealed partial class AdminView : UserControl, IDisposable
             // Any validation failure throws InvalidDataException, which keeps the dialog open and
             // shows the message instead of closing.
             ContentRightsRules.Validate(rights); ContentRightsRules.Evidence(proof.Text.Trim()); var name = packageName?.Text.Trim() ?? package; if (packageName != null && (name.Length == 0 || name.Length > 120 || name.Any(char.IsControl))) throw new InvalidDataException();
-            // With no kind box the kind stays null; the null-forgiving access is reached only
-            // through the conditional cast of its selection.
-            result = new RightsEdit { Name = name, Rights = rights, Evidence = proof.Text.Trim(), Kind = (string?)kind!.SelectedItem }; window.DialogResult = true;
+            // With no kind box the kind stays null; the null-conditional access leaves it null
+            // instead of reading a selection.
+            result = new RightsEdit { Name = name, Rights = rights, Evidence = proof.Text.Trim(), Kind = (string?)kind?.SelectedItem }; window.DialogResult = true;
         } catch (InvalidDataException) { message.Text = "Eine Angabe ist zu lang oder enthält ungültige Zeichen."; } }; cancel.Click += (_, _) => window.DialogResult = false; window.PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) { window.DialogResult = false; e.Handled = true; } }; return window.ShowDialog() == true ? result : null;
     }
 }
