@@ -17,7 +17,7 @@ public sealed partial class AdminView : UserControl, IDisposable
         var now = DateTimeOffset.UtcNow;
         var fetched = 0;
         foreach (var pilot in page.Items)
-        foreach (var device in pilot.Devices.Where(d => d.State == "Unknown" && d.LastSeenUtc.HasValue && now.ToUnixTimeSeconds() - d.LastSeenUtc.Value <= 900).Take(1))
+        foreach (var device in pilot.Devices.Where(d => d.State == "Unknown" && d.LastSeenUtc.HasValue && now.ToUnixTimeSeconds() - d.LastSeenUtc.Value <= 900))
         {
             var key = SetupKey(pilot.Subject, device.DeviceId);
             if (!rolloutSetup.TryGetValue(key, out var cache)) { cache = new SetupCache(); rolloutSetup[key] = cache; }
