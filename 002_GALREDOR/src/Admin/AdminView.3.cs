@@ -98,8 +98,8 @@ diagnosticRows.Clear();
 }
 void RenderDiagnostics()
 {
-var selected=(diagnosticGrid.SelectedItem as DiagnosticRow)?.Report;
-var expanded=expandedDiagnosticRow?.Report;
+var selected=diagnosticGrid.SelectedItem as DiagnosticRow;
+var expanded=expandedDiagnosticRow;
 // While this flag is set, selection changes caused by reordering must not expand or collapse a
 // row.
 renderingDiagnostics=true;
@@ -124,10 +124,10 @@ else diagnosticRows.Insert(index,new DiagnosticRow {Report=report});
 index++;
 }
 while(diagnosticRows.Count>index)diagnosticRows.RemoveAt(diagnosticRows.Count-1);
-// Selection and expansion are restored by report reference, so a report that vanished from the
+// Selection and expansion are restored by row reference, so a report that vanished from the
 // filtered set simply loses them.
-diagnosticGrid.SelectedItem=diagnosticRows.FirstOrDefault(r=>ReferenceEquals(r.Report,selected));
-var expandedRow=diagnosticRows.FirstOrDefault(r=>ReferenceEquals(r.Report,expanded));
+diagnosticGrid.SelectedItem=diagnosticRows.FirstOrDefault(r=>ReferenceEquals(r,selected));
+var expandedRow=diagnosticRows.FirstOrDefault(r=>ReferenceEquals(r,expanded));
 if(!ReferenceEquals(expandedRow,expandedDiagnosticRow))ExpandDiagnostic(expandedRow);
 }
 finally{renderingDiagnostics=false;}
