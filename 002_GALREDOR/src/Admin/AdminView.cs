@@ -475,6 +475,7 @@ public sealed partial class AdminView : UserControl, IDisposable
             importCancellation.Dispose();
             importCancellation=null;
             importSelectionPending=false;
+            UpdateBatchRemoval();
             // Once the view is closing, status is no longer copied into the publisher feedback.
             if(!closing.IsCancellationRequested)
                 ReportPublisher(status.Text);
