@@ -85,7 +85,7 @@ public static class PackageSourcePicker {
         [PreserveSig] int OnControlActivating(ICustomize dialog, uint control);
     }
 
-    [ComImport, Guid("8016B7B3-3D49-4504-A0AA-2A37494E606F"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    [ComImport, Guid("E6FDD21A-163F-4975-9C8C-A69F1BA37034"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface ICustomize {
         void EnableOpenDropDown(uint control);
         void AddMenu(uint control, [MarshalAs(UnmanagedType.LPWStr)] string label);
