@@ -238,7 +238,7 @@ public static class SurfaceShadows
         // With no suitable panel, no shadow is drawn. The next layout pass tries again.
         if (panel == null) return;
         var host = panel.GetValue(HostProperty) as Canvas;
-        if (host == null)
+        if (host == null || VisualTreeHelper.GetParent(host) != panel)
         {
           // A zero-size canvas adds nothing to layout. Canvas does not clip its children by
           // default, so shadows can extend past it.
@@ -254,7 +254,8 @@ public static class SurfaceShadows
           // The lowest z-index draws the host behind every sibling in the panel.
           Panel.SetZIndex(host, int.MinValue);
           panel.SetValue(HostProperty, host);
-          panel.Children.Add(host);
+          if (panel is DockPanel { LastChildFill: true }) panel.Children.Insert(0, host);
+          else panel.Children.Add(host);
         }
         Shadow = new SurfaceShadow(source, host);
         host.Children.Add(Shadow);
