@@ -199,6 +199,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             SetupStatus = string.Empty;
             RecordFailure("path-discovery-operation", exception);
         }
+        catch (SqliteException exception)
+        {
+            SetupStatus = string.Empty;
+            RecordFailure("path-discovery-database", exception);
+        }
     }
 
     private IReadOnlyList<DcsCandidate> ManagedTargets()
