@@ -131,7 +131,7 @@ public partial class MainWindow : Window,INotifyPropertyChanged
     retained=queue.Accepted!=null?VerifiedContentPlan.Verify(queue.Accepted,queue.Keys!):null;
     // While an operation is pending, or when only the policy changed, the retained plan is reused
     // instead of fetching a new one, so the goal does not move under the pending work.
-    VerifiedContentPlan plan=queue.Pending!=null||policyChange&&retained!=null
+    VerifiedContentPlan plan=(queue.Pending!=null||policyChange)&&retained!=null
       ?retained
       :await content.ContentPlanAsync(ct,retained?.Revision??0,retained?.SnapshotHash);
     ConfigureContentGoal(plan);
