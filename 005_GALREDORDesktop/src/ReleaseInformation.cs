@@ -37,7 +37,7 @@ public static class ReleaseInformation
     {
         // Development and test launches have no release marker. Deployed binaries must match
         // their preserved generated evidence.
-        if (!File.Exists(Path.Combine(directory, "GALREDOR.autoupdate"))) return;
+        if (!File.Exists(Path.Combine(directory, "GALREDOR.information"))) return;
         var marker = File.ReadAllBytes(Path.Combine(directory, "GALREDOR.information"));
         if (!marker.SequenceEqual(ReleaseInformationContract.MarkerBytes))
             throw new InvalidDataException("Invalid release information marker");
