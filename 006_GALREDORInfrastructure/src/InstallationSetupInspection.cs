@@ -61,7 +61,8 @@ public static class InstallationSetupInspection {
         string ownedBinding = Path.Combine(installRoot, "installation-binding");
         // A pending adoption takes precedence over a plain binding; it is only resumable while the
         // program folder holds nothing but the binding.
-        if (File.Exists(Path.Combine(ownedBinding, "adoption.state"))) {
+        if (File.Exists(Path.Combine(ownedBinding, "adoption.state")) &&
+            PersistedFormat.ReadOwned<DataAdoption>(ownedBinding, "adoption.state", pins).Phase is not "Completed") {
             ApplicationInstallationLease.InspectDataAdoption(installRoot, dataRoot);
             if (!Directory.Exists(Path.Combine(installRoot, "app"))) {
                 RequireOnlyAssociation(installRoot);
