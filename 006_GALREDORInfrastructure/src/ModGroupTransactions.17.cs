@@ -125,11 +125,11 @@ public sealed partial class ModGroupTransactions
             // The loop stops when neither kept groups nor kept switches grow; sets only grow, so
             // it terminates.
             var before = keep.Count + keptVersions.Count;
-            // Operations bound by more than one live group are shared children; recomputed each
-            // pass over all groups.
-            var childOwners = groups.Where(g => g.Phase == "Active" || g.Phase == "Inactive")
-                .SelectMany(g => g.Packages).GroupBy(b => b.Operation).Where(g => g.Count() > 1)
-                .Select(g => g.Key).ToHashSet(StringComparer.Ordinal);
+            // Operations bound by kept groups are protected children; recomputed each pass as
+            // the kept set grows.
+            var childOwners = groups.Where(g => keep.Contains(g.GroupId))
+                .SelectMany(g => g.Packages).Select(b => b.Operation)
+                .ToHashSet(StringComparer.Ordinal);
             // Only schemas 11 through 14 carry retained deltas and replay entries checked here.
             foreach (var item in saved.Where(v => v.Schema >= 11 && v.Schema <= 14))
             {
@@ -206,7 +206,7 @@ public sealed partial class ModGroupTransactions
                 if (Wire.Hash(Wire.Encode(row.binding)) != Wire.Hash(Wire.Encode(binding)) ||
                     Wire.Hash(Wire.Encode(groupPlans[row.group.GroupId].Packages.ReadManifest(binding.PackageId))) != Wire.Hash(Wire.Encode(manifest)))
                     throw new IOException("Conflicting historical staging binding");
-            AddOrphanEvidence(saved, binding.Operation, rows.Select(r => r.group.GroupId).ToHashSet(StringComparer.Ordinal));
+            AddOrphanEvidence(orphans, binding.Operation, rows.Select(r => r.group.GroupId).ToHashSet(StringComparer.Ordinal));
             var stage = state.Read<PackageEvidence>(binding.Operation + ".stage") ?? throw new IOException("Missing historical staging evidence");
             var staging = SafePaths.Resolve(binding.WorkRoot, binding.Operation + "/new");
             // Staging is removed only if this system installed it at the expected path and it
