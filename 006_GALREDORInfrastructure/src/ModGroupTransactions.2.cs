@@ -192,9 +192,6 @@ public sealed partial class ModGroupTransactions
 
         foreach (var binding in moved)
         {
-            // recorded.Phase does not change inside the loop, so for a group that is not Active,
-            // nothing is pinned at all.
-            if (recorded.Phase != "Active") continue;
             ct.ThrowIfCancellationRequested();
             var manifest = recordedPlan.Packages.ReadManifest(binding.PackageId);
             var tx = ReadBoundChild(recorded, binding, recordedPlan);
