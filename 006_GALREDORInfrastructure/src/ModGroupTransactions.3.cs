@@ -99,7 +99,7 @@ public sealed partial class ModGroupTransactions
             state.Write("content-verification.cache", receipt);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or
-            InvalidOperationException or CryptographicException)
+            InvalidOperationException or CryptographicException or ArgumentException)
         {
         }
     }
