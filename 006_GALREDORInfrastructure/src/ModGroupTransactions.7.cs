@@ -28,7 +28,7 @@ public sealed partial class ModGroupTransactions
    // Restore uses.
    var roots=verifiedBindings.Select(b=>b.TargetRoot).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(p=>p,StringComparer.OrdinalIgnoreCase);
    // A target is refused while any non-Inactive overlay or unfinished group overlaps it.
-   foreach(var root in roots){held.Add(AcquireGate(root));RequireUnreserved(state,root,switchScope?.SwitchId);if(state.ReadAll<ModOverlayJournal>(".overlay").Any(j=>j.Phase!="Inactive"&&j.TargetRoot.Equals(root,StringComparison.OrdinalIgnoreCase)))throw new IOException("Resolve existing active overlays before starting a group");}
+   foreach(var root in roots){held.Add(AcquireGate(root));RequireUnreserved(state,root,switchScope?.SwitchId);if(state.ReadAll<ModOverlayJournal>(".overlay").Any(j=>j.Phase!="Inactive"&&ContentClient.Overlaps(j.TargetRoot.Replace('\\','/'),root.Replace('\\','/'))))throw new IOException("Resolve existing active overlays before starting a group");}
    held.Add(AcquireGame());
    // The confirmed target kind must equal the signed manifest target: Installation maps to
    // "DcsInstallation", anything else to "SavedGames".
