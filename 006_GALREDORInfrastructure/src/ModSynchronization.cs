@@ -144,7 +144,12 @@ public class ModSynchronization
             .SingleOrDefault(j=>j.Phase!="Completed");
         // An unfinished removal journal always wins. It is resumed with its own recorded
         // selection, and packageIds and locations are ignored.
-        if(pending!=null)return CompleteRecoveryRemoval(pending,ct);
+        if(pending!=null)
+        {
+            using IDisposable resumeGame=metadataOnly&&!pending.MetadataOnly?
+                this.game.Acquire():new MetadataRecoveryLease();
+            return CompleteRecoveryRemoval(pending,ct);
+        }
         if(queue.ActiveGroup==""||Engine(queue.Keys).IsRetiredGroupHeld(queue.ActiveGroup))
             return Array.Empty<string>();
         var active=Engine(queue.Keys).ReadRecoveryGroup(queue.ActiveGroup);
