@@ -185,11 +185,11 @@ public sealed class StateStore : IDisposable
     {
         using var c=connection.CreateCommand();
         c.CommandText="SELECT enabled FROM targets WHERE path=@path";
-        c.Parameters.AddWithValue("@path", Path.GetFullPath(path));
+        c.Parameters.AddWithValue("@path", Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar));
         object? v=c.ExecuteScalar();
         return v is null ? null : Convert.ToInt32(v)==1;
     }
-    public void SetManaged(string path,bool enabled) { using var c=connection.CreateCommand(); c.CommandText="UPDATE targets SET enabled=@enabled WHERE path=@path"; c.Parameters.AddWithValue("@enabled",enabled?1:0); c.Parameters.AddWithValue("@path",Path.GetFullPath(path)); if(c.ExecuteNonQuery()!=1) throw new InvalidOperationException("Target is not confirmed"); }
+    public void SetManaged(string path,bool enabled) { using var c=connection.CreateCommand(); c.CommandText="UPDATE targets SET enabled=@enabled WHERE path=@path"; c.Parameters.AddWithValue("@enabled",enabled?1:0); c.Parameters.AddWithValue("@path",Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar)); if(c.ExecuteNonQuery()!=1) throw new InvalidOperationException("Target is not confirmed"); }
     public IReadOnlyList<DcsCandidate> GetTargets(bool onlyManaged=false)
     {
         var result=new List<DcsCandidate>();
