@@ -80,8 +80,8 @@ public sealed class ContentClient : IDisposable
         var manifest = Wire.Verify<ContentManifest>(document, config.TrustedKeys);
         PackageStaging.Validate(manifest);
         // Only liveries under Liveries/ in SavedGames are accepted.
-        if (manifest.Type != "Livery" || manifest.Target != "SavedGames" || !manifest.Root.StartsWith("Liveries/", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Unsupported M1 content target");
-        if (manifest.Dependencies.Count > 0 || manifest.Conflicts.Count > 0) throw new InvalidDataException("Mod relationship resolution is outside M1 livery synchronization");
+        if (manifest.Type != "Livery" || manifest.Target != "SavedGames" || !manifest.Root.StartsWith("Liveries/", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Unsupported content target");
+        if (manifest.Dependencies.Count > 0 || manifest.Conflicts.Count > 0) throw new InvalidDataException("Mod relationship resolution is outside livery synchronization");
         ValidateBlobs(manifest);
         return manifest;
     }
