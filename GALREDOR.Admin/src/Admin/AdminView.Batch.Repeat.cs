@@ -1,5 +1,5 @@
 // Out of the build (see GALREDOR.Admin.csproj): two of the four source-preparation variants moved
-// out of AdminView.Batch.cs. The import path goes through PrepareImport (AdminView.9.cs), the only
+// out of AdminView.Batch.cs. The import path goes through PrepareImport (AdminView.BatchImportAndRows.cs), the only
 // one that sets importKind, and on to PrepareSources.
 using System;
 using System.IO;

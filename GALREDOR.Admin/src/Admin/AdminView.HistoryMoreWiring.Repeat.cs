@@ -1,5 +1,5 @@
 // Out of the build (see GALREDOR.Admin.csproj): BuildHistoryPanel's second wiring of historyMore,
-// moved out of AdminView.5.cs. The button is wired once, where the constructor creates it.
+// moved out of AdminView.PublisherActionsAndHistory.cs. The button is wired once, where the constructor creates it.
 using System.Windows.Controls;
 
 namespace GALREDOR.Admin;

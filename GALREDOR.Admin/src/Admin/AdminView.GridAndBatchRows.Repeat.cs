@@ -1,6 +1,6 @@
-// Out of the build (see GALREDOR.Admin.csproj): repeats moved out of AdminView.2.cs.
+// Out of the build (see GALREDOR.Admin.csproj): repeats moved out of AdminView.LifecycleAndBatchRun.cs.
 // Grid() was never called and hid the WPF Grid type; the 13-argument BatchRow form of the batch
-// rows is replaced by BatchRowOf (AdminView.9.cs).
+// rows is replaced by BatchRowOf (AdminView.BatchImportAndRows.cs).
 using System.Windows;
 using System.Windows.Controls;
 using GALREDOR.Protocol;

@@ -1,8 +1,8 @@
-// Out of the build (see GALREDOR.Admin.csproj): repeats moved out of AdminView.8.cs.
-// PublicationHistory stood twice with RenderHistory (AdminView.5.cs), which works on the paged
+// Out of the build (see GALREDOR.Admin.csproj): repeats moved out of AdminView.ContentSections.cs.
+// PublicationHistory stood twice with RenderHistory (AdminView.PublisherActionsAndHistory.cs), which works on the paged
 // history. The section wiring below (own file dialog, AddImported, FailImportWork, statusPanel,
 // categories) stood twice with ImportBatchSources, BatchDropped and BatchSelectionChanged
-// (AdminView.9.cs), which ContentSections uses.
+// (AdminView.BatchImportAndRows.cs), which ContentSections uses.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,5 +1,5 @@
 // Out of the build (see GALREDOR.Admin.csproj): the async void ResetBatch moved out of
-// AdminView.9.cs. It stood twice with the Task version in AdminView.Batch.cs, which
+// AdminView.BatchImportAndRows.cs. It stood twice with the Task version in AdminView.Batch.cs, which
 // RequestBatchReset awaits; this one would call back into RequestBatchReset.
 using System.Windows.Controls;
 
