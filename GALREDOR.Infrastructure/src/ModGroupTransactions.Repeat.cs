@@ -1,5 +1,5 @@
 // Repeat of the ModGroupTransactions constructor, moved out of ModGroupTransactions.cs: every caller uses the
-// constructor in ModGroupTransactions.6.cs, so this primary-constructor header is kept out of the build
+// constructor in ModGroupTransactions.ContentWithdrawalReviewAndConstructor.cs, so this primary-constructor header is kept out of the build
 // (see GALREDOR.Infrastructure.csproj).
 using GALREDOR.Protocol;
 
