@@ -1,5 +1,5 @@
-// Decompiled copy of the lambdas of the retirement builder (ModGroupTransactions.17.cs); nothing uses it.
-// Moved out of ModGroupTransactions.21.cs and kept out of the build (see GALREDOR.Infrastructure.csproj).
+// Decompiled copy of the lambdas of the retirement builder (ModGroupTransactions.StagingRetirementBuilder.cs); nothing uses it.
+// Moved out of ContentIdentityRecoveryStatus.cs and kept out of the build (see GALREDOR.Infrastructure.csproj).
 using GALREDOR.Protocol;
 
 namespace GALREDOR.Infrastructure;
