@@ -1,4 +1,4 @@
-// Built: the closure classes of MainWindow.8.cs that the window uses (reporting bearer, approved diagnostic upload, planned manifest, moved-position reassignment). The rest of MainWindow.8.cs is out of the build.
+// Built: the closure classes of MainWindow.Closures.Repeat.cs that the window uses (reporting bearer, approved diagnostic upload, planned manifest, moved-position reassignment). The rest of MainWindow.Closures.Repeat.cs is out of the build.
 using System.ComponentModel;
 using System.IO;
 using System.Text.Json;
