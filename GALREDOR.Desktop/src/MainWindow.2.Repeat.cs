@@ -1,4 +1,4 @@
-// Out of the build (Compile Remove): foreign package handlers (OfficialItem, @public, PublicCatalog, ModReference, diagnostics.Record, StartUserContentOperation). SetOfficialActivationCore is built from MainWindow.11.cs; InstallOfficial is written against the real API in MainWindow.Members.cs; the clean-mode queue item runs SwitchMode.
+// Out of the build (Compile Remove): foreign package handlers (OfficialItem, @public, PublicCatalog, ModReference, diagnostics.Record, StartUserContentOperation). SetOfficialActivationCore is built from MainWindow.ActivationAndDiagnosticUpload.cs; InstallOfficial is written against the real API in MainWindow.Members.cs; the clean-mode queue item runs SwitchMode.
 using System.ComponentModel;
 using System.Text.Json;
 using System.Windows;

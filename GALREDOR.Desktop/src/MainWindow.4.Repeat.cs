@@ -1,4 +1,4 @@
-// Out of the build (Compile Remove): a foreign identity flow (PendingWelcome, WelcomeView, DeviceCache, ServerApi.Json, Wire.Get, MaintenanceCoordinator.Start/Pause/Resume) that the rest of the program does not have. InitializeIdentity is written against the real API in MainWindow.Identity.cs; SignIn/SignOut are built from MainWindow.18.xaml.cs.
+// Out of the build (Compile Remove): a foreign identity flow (PendingWelcome, WelcomeView, DeviceCache, ServerApi.Json, Wire.Get, MaintenanceCoordinator.Start/Pause/Resume) that the rest of the program does not have. InitializeIdentity is written against the real API in MainWindow.Identity.cs; SignIn/SignOut are built from MainWindow.SignInAndModeSwitch.cs.
 using Microsoft.Win32;
 using GALREDOR.App;
 using GALREDOR.Backup;

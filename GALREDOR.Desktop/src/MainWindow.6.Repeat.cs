@@ -1,4 +1,4 @@
-// Out of the build (Compile Remove): the foreign storage scan start (LessonBoundary, DiagnosticUploadPolicy) moved out of ScheduleStorageDiagnostics in MainWindow.6.cs; the scan runs EnsureSupportStorageAsync of MainWindow.9.cs there.
+// Out of the build (Compile Remove): the foreign storage scan start (LessonBoundary, DiagnosticUploadPolicy) moved out of ScheduleStorageDiagnostics in MainWindow.6.cs; the scan runs EnsureSupportStorageAsync of MainWindow.SyncProgressCallbacks.cs there.
 using System.Threading.Tasks;
 using System.Windows;
 

@@ -9,7 +9,7 @@ using GALREDOR.Protocol;
 
 namespace GALREDOR.Desktop;
 
-// The window's second field block (the first is in MainWindow.13.xaml.cs): services, busy flags,
+// The window's second field block (the first is in MainWindow.ConstructionAndPathDiscovery.cs): services, busy flags,
 // counters and the controls built in code.
 public partial class MainWindow : Window, INotifyPropertyChanged
 {

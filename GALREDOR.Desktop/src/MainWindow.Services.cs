@@ -60,7 +60,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     /// <summary>
     /// Builds the content synchronization and its content client; both need configuration and
-    /// identity. The callbacks are the progress handlers of MainWindow.9.cs.
+    /// identity. The callbacks are the progress handlers of MainWindow.SyncProgressCallbacks.cs.
     /// </summary>
     private void InitializeSynchronization()
     {

@@ -1,4 +1,4 @@
-// Out of the build (Compile Remove): a foreign update probe (UpdateProbeWorkflow, WindowsObservedSystemService, DirectoryNative, StartApplicationUpdate) that the rest of the program does not have; the update-offer poll runs TryAutomaticUpdateProbeAsync of MainWindow.16.xaml.cs.
+// Out of the build (Compile Remove): a foreign update probe (UpdateProbeWorkflow, WindowsObservedSystemService, DirectoryNative, StartApplicationUpdate) that the rest of the program does not have; the update-offer poll runs TryAutomaticUpdateProbeAsync of MainWindow.UpdateProbeAndContentAccess.cs.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

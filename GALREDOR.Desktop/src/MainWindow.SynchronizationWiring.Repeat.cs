@@ -1,4 +1,4 @@
-// Out of the build (Compile Remove): InitializeSynchronization wired to callbacks that exist nowhere (PublishStatus, SetContent, TranslationCatalog, RenderMods, AddManifestWork…). The fitting version, wired to the handlers of MainWindow.9.cs, is in MainWindow.Services.cs.
+// Out of the build (Compile Remove): InitializeSynchronization wired to callbacks that exist nowhere (PublishStatus, SetContent, TranslationCatalog, RenderMods, AddManifestWork…). The fitting version, wired to the handlers of MainWindow.SyncProgressCallbacks.cs, is in MainWindow.Services.cs.
 using GALREDOR.Backup;
 using GALREDOR.Infrastructure;
 using GALREDOR.Protocol;

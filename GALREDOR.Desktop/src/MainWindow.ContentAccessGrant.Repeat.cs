@@ -1,4 +1,4 @@
-// Out of the build (Compile Remove): the foreign access grant (RobloxStaging, RobloxPackage, Interop.GrantAccess) moved out of AuthorizeContentAccess_Click in MainWindow.16.xaml.cs; the program grants access through FileServiceRegistration.Configure there.
+// Out of the build (Compile Remove): the foreign access grant (RobloxStaging, RobloxPackage, Interop.GrantAccess) moved out of AuthorizeContentAccess_Click in MainWindow.UpdateProbeAndContentAccess.cs; the program grants access through FileServiceRegistration.Configure there.
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
