@@ -14,20 +14,20 @@ namespace GALREDOR.Desktop;
 
 public partial class MainWindow : System.Windows.Window, INotifyPropertyChanged
 {
-    private sealed partial class dk
+    private sealed partial class WorkChainScope
     {
         public Task previous;
-        public MainWindow akf;
+        public MainWindow window;
         public UserWork work;
     }
 
-private sealed partial class ar
+private sealed partial class OtherProfilesScope
 {
         internal async Task RunOtherProfilesAsync()
         {
             // The current profile runs first; the loop then handles the other registered profiles.
             // Backup and settings are off for both, so only the remaining areas run here.
-            await current.RunAreas(ads.closing.Token, backup: false, settings: false);
+            await current.RunAreas(window.closing.Token, backup: false, settings: false);
             foreach (var path in others)
             {
                 try
@@ -35,30 +35,30 @@ private sealed partial class ar
                     // The coordinator is built on the thread pool so opening its store under the
                     // data root doesn't block the UI thread.
                     var runner = await Task.Run(
-                        () => new BackupCoordinator(Path.Combine(ads.dataRoot, "backups"), lease.Subject,
-                            lease.DeviceId, path, transport, adu)
+                        () => new BackupCoordinator(Path.Combine(window.dataRoot, "backups"), lease.Subject,
+                            lease.DeviceId, path, transport, allowed)
                         {
-                            AreaEnabled = area => ads.moduleConfiguration.BackupAreaEnabled(area.ToString())
+                            AreaEnabled = area => window.moduleConfiguration.BackupAreaEnabled(area.ToString())
                         });
-                    await runner.RunAreas(ads.closing.Token, backup: false, settings: false);
+                    await runner.RunAreas(window.closing.Token, backup: false, settings: false);
                     // A profile that needs recovery is recorded as paused rather than thrown, so
                     // the remaining profiles are still processed.
                     if (runner.RecoveryRequired)
-                        ads.RecordFailure("backup-profile-paused",
+                        window.RecordFailure("backup-profile-paused",
                             new IOException("Another registered profile requires recovery review"));
                 }
                 catch (LocalOperationBusyException)
                 {
                     // A busy local operation isn't a failure; the push is flagged as pending so it
                     // runs again later.
-                    ads.backupPushPending = true;
+                    window.backupPushPending = true;
                 }
                 catch (Exception error) when (
                     BackupFailure(error)
                     && error is not UnauthorizedAccessException
                     && error is not RemoteRequestException)
                 {
-                    ads.RecordFailure("backup-profile-paused", error);
+                    window.RecordFailure("backup-profile-paused", error);
                 }
             }
         }
