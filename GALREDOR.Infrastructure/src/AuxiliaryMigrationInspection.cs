@@ -59,7 +59,7 @@ internal static class AuxiliaryMigrationInspection
                     var journal = PersistedFormat.ReadOwned<DiagnosticJournalState>(
                         fullDirectory, name, pins);
                     if (journal.Schema != 1 || journal.Entries is null ||
-                        journal.Entries.Count > 512)
+                        journal.Entries.Count > DiagnosticJournal.Capacity)
                         throw Invalid();
                     foreach (var entry in journal.Entries)
                     {

@@ -136,7 +136,7 @@ public static class LocalDiagnostics
                 EventsReturned = records.Count,
                 OldestUtc = records.Count == 0 ? (long?)null : records.Min(e => e.Utc),
                 NewestUtc = records.Count == 0 ? (long?)null : records.Max(e => e.Utc),
-                RetentionDays = 14,
+                RetentionDays = DiagnosticRules.RetentionDays,
                 context.ServerReports,
                 ActiveWindow = 8,
                 ActiveBytes = 4 << 20,

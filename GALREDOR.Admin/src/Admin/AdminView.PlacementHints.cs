@@ -37,7 +37,7 @@ public sealed partial class AdminView : UserControl, IDisposable
                 if (latest == null) { cache.Hint = null; continue; }
                 AdministrationRules.Hash(latest.Id);
                 AdministrationRules.Hash(latest.Sha256);
-                if (latest.Bytes < 0 || latest.Bytes > 8 * 1024 * 1024) throw new InvalidDataException("Diagnostic package size");
+                if (latest.Bytes < 0 || latest.Bytes > DiagnosticPackageLimits.ZipBytes) throw new InvalidDataException("Diagnostic package size");
                 // The same package hash means the hint is already current, so the content is not
                 // downloaded again.
                 if (cache.Hash == latest.Sha256) continue;

@@ -52,7 +52,7 @@ internal sealed class RolloutSetupHint {
     internal static RolloutSetupHint Read(DiagnosticPackageInfo package,byte[] bytes,long now){
         // Size, byte count and hash are checked before unzipping, so a swapped or truncated
         // archive throws instead of being read.
-        if(package.Bytes<0||package.Bytes>8388608L||bytes.Length!=package.Bytes||Wire.Hash(bytes)!=package.Sha256)throw new InvalidDataException("Diagnostic archive differs");
+        if(package.Bytes<0||package.Bytes>DiagnosticPackageLimits.ZipBytes||bytes.Length!=package.Bytes||Wire.Hash(bytes)!=package.Sha256)throw new InvalidDataException("Diagnostic archive differs");
         // CreatedMilliseconds is turned into whole seconds so it compares with the second-based
         // now and ReceivedUtc.
         long observed=package.CreatedMilliseconds/1000;
